@@ -1,0 +1,46 @@
+using MimeRa.Helpers;
+using MimeRa.Systems.Abstraction;
+using MimeRa.Systems.Service;
+using Microsoft.AspNetCore.Cors;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging;
+
+namespace MimeRa.Controllers
+{
+    [Route("[controller]")]
+    [ApiController]
+    public class SMBiosTableController : ControllerBase
+    {
+        private readonly ILogger<SMBiosTableController> logger;
+        private IConfiguration iConfig;
+
+        private readonly ISMBiosTool tool;
+
+        public SMBiosTableController(IConfiguration iConfig, ILogger<SMBiosTableController> logger, ISMBiosTool tool)
+        {
+            this.iConfig = iConfig;
+            this.logger = logger;
+            this.tool = tool;
+        }
+
+
+        [HttpGet]
+        [ServiceFilter(typeof(ToolRuningCheck))]
+        public IActionResult Get()
+        {
+            try
+            {
+                Request.Headers.TryGetValue("batchId", out var batchId);
+                tool.BatchId = batchId;
+                IToolResult result = tool.Run();                
+                return Ok(result);
+            }
+            catch (Exception exe)
+            {
+                logger.LogError(exe, "Get SMBIOS Table");
+                return BadRequest(exe);
+            }
+        }
+    }
+}

@@ -1,0 +1,32 @@
+using MimeRa.Systems.Service;
+using Microsoft.AspNetCore.Cors;
+using Microsoft.AspNetCore.Mvc;
+
+namespace MimeRa.Controllers
+{
+    [Route("[controller]")]
+    [ApiController]
+    public class ThermalLogController : ControllerBase
+    {
+        private readonly ThermalLogService _thermalLogService;
+
+        public ThermalLogController(ThermalLogService thermalLogService)
+        {
+            _thermalLogService = thermalLogService;
+        }
+
+        [HttpPost("start")]
+        public IActionResult StartTask()
+        {
+            _thermalLogService.StartTask();
+            return Ok("Task started.");
+        }
+
+        [HttpPost("stop")]
+        public IActionResult StopTask()
+        {
+            _thermalLogService.StopTask();
+            return Ok("Task stopped.");
+        }
+    }
+}

@@ -1,0 +1,63 @@
+using MimeRa.Configuration;
+using MimeRa.Log;
+using MimeRa.Systems.Utils;
+using Swashbuckle.AspNetCore.SwaggerGen;
+
+
+namespace MimeRa
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+
+            var builder = WebApplication.CreateBuilder(args);
+
+            builder.Services.AddCors();
+
+            builder.Services.AddSingleton<MimeRa.Systems.Abstraction.IZipTaskQueue, ZipTaskQueue>();
+            builder.Services.AddSingleton<ZipWorker>();
+            builder.Services.AddHostedService<ZipWorker>(
+                provider => provider.GetRequiredService<ZipWorker>()
+            );
+
+            builder.Services.AddControllers();
+            builder.Services.AddEndpointsApiExplorer();
+            builder.Services.AddSwaggerGen();
+            builder.Services.AddScoped<MimeRa.Controllers.ToolRuningCheck>();
+
+            builder.Services.InjectDependency(builder.Configuration);
+
+            string logLevelString = builder.Configuration["Logging:LogLevel:Default"];
+            LogLevel minLogLevel = Enum.TryParse(logLevelString, out LogLevel level) ? level : LogLevel.Information;
+
+            builder.Logging.ClearProviders();
+            builder.Logging.AddProvider(new IDLoggerProvider(minLogLevel));
+
+            // For WinExe compile platform only, get all paramters defined in command line. To get default value if passed parameter not in rule 
+            CommandLineConfiguration.SetCommandLineConfiguration(args);
+
+            var app = builder.Build();
+
+            if (app.Environment.IsDevelopment())
+            {
+                app.UseSwagger();
+                app.UseSwaggerUI();
+            }
+            app.UseCors(builder =>
+            {
+                builder.AllowAnyOrigin()
+                       .AllowAnyMethod()
+                       .AllowAnyHeader();
+            });
+
+            app.UseHttpsRedirection();
+
+            app.UseAuthorization();
+
+            app.MapControllers();
+
+            app.Run();
+        }
+    }
+}
