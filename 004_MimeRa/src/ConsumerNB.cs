@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Management;
+using MimeRa.Systems.Utils;
 
 namespace MimeRa
 {

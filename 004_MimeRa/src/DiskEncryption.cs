@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Linq;
+using MimeRa.Systems.Utils;
 
 namespace MimeRa
 {

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Diagnostics;
+using MimeRa.Systems.Utils;
 
 namespace MimeRa
 {

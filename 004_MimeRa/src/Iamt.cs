@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Diagnostics;
 using System.Xml;
+using MimeRa.Systems.Utils;
 
 namespace MimeRa
 {

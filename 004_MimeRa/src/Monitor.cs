@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using Microsoft.Win32;
 using System.Management;
+using MimeRa.Systems.Abstraction;
+using MimeRa.Systems.Tools;
 
 namespace MimeRa
 {
@@ -9,12 +11,27 @@ namespace MimeRa
     /// Writes display data for each monitor WMI reports, plus a decoded dump of the EDID base block
     /// read from the registry.
     /// </summary>
-    class Monitor
+    public class DisplayPanelInfoTool : BaseTool, IDisplayPanelInfoTool
     {
+        public string BatchId { get; set; }
+
+        public DisplayPanelInfoTool(IToolResult toolResult) : base("DISPLAY", toolResult)
+        {
+        }
+
+        public override IToolResult Run()
+        {
+            AddSubheading("[EDID Display Data]");
+            WmiEdidMonitor();
+            toolResult.Result = Log.ToString();
+            toolResult.SubHeaders = subheaders;
+            return toolResult;
+        }
+
         // Dump the EDID Display keyName information 
-        // sw = the MimeRa output log
+        // sw = the tool's Log
         // sPNP = system PNP string, e.g. MONITOR\MEI3300\{4d36e96e-e325-11ce-bfc1-08002be10318}\0010
-        private static void DumpEDID(StreamWriter sw, string sPNP)
+        private static void DumpEDID(TextWriter sw, string sPNP)
         {
             sw.WriteLine(" [EDID Info]");
             sw.WriteLine(" -----------");
@@ -338,16 +355,15 @@ namespace MimeRa
         }
 
         // Using WMI get the attached monitor settings
-        public static void WmiEdidMonitor()
+        public void WmiEdidMonitor()
         {
-            // Returns before opening the results file, so no EDID section is written on XP.
+            // Returns before writing, so no EDID section is written on XP.
             if (Program.bIsWinXP)
                 return;        // Not supported by Windows XP!
 
             Console.WriteLine(" Analyzing EDID Display data, please wait... ");
 
-            // The file is appended to, so earlier sections of the results log are kept.
-            StreamWriter sw = System.IO.File.AppendText(Program.sFileResults);
+            TextWriter sw = Log;
             sw.WriteLine("[EDID Display Data]");
             sw.WriteLine("-------------------");
             sw.Flush();

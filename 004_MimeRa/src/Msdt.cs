@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using MimeRa.Systems.Utils;
 
 namespace MimeRa
 {

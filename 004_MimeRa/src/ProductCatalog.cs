@@ -4,6 +4,7 @@ using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Xml;
+using ConfigurationManager = System.Configuration.ConfigurationManager;
 
 namespace MimeRa
 {

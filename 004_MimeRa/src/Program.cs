@@ -8,6 +8,20 @@ namespace MimeRa
 {
     class Program
     {
+        /// <summary>
+        /// The results file and the facts that the older console classes at the root of this
+        /// project write and read.
+        /// </summary>
+        public static string sFileResults = Path.Combine(AppContext.BaseDirectory, "Results.txt");
+        public static string gsOperatingSystem = string.Empty;
+        public static string gsOSArchitecture = Environment.Is64BitOperatingSystem ? "64" : "32";
+        public static bool bIsWinXP = false;
+        public static bool bUltraSlimDocDetected = false;
+        public static bool isKitKat = false;
+        public static bool isBadWorkstation = false;
+        public static bool bEEP = false;
+        public static bool bLeaveRWE => Util.GetBoolConfigSetting("LEAVERWE");
+
         static void Main(string[] args)
         {
 

@@ -3,6 +3,7 @@ using System.IO;
 using System.Reflection;
 using System.Collections.Generic;
 using System.Management;
+using MimeRa.Systems.Utils;
 
 namespace MimeRa
 {

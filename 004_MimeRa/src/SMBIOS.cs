@@ -1,15 +1,32 @@
 using System;
 using System.Management;
 using System.IO;
+using MimeRa.Systems.Abstraction;
+using MimeRa.Systems.Tools;
 
 namespace MimeRa
 {
     /// <summary>
     /// Dumps the raw firmware table returned by the WMI MSSmBios_RawSMBiosTables class into the
-    /// results file.
+    /// tool's result.
     /// </summary>
-    class Smbios
+    public class SMBiosTool : BaseTool, ISMBiosTool
     {
+        public string BatchId { get; set; }
+
+        public SMBiosTool(IToolResult toolResult) : base("SMBIOS", toolResult)
+        {
+        }
+
+        public override IToolResult Run()
+        {
+            AddSubheading("[MSSmBios_RawSMBiosTables Dump]");
+            WmiSMBIOSDump();
+            toolResult.Result = Log.ToString();
+            toolResult.SubHeaders = subheaders;
+            return toolResult;
+        }
+
         /// <summary>
         /// Get the SMBIOS Table Size
         /// </summary>
@@ -26,9 +43,7 @@ namespace MimeRa
                 // With several instances, the last one's size wins.
                 foreach (ManagementObject queryObj in searcher.Get())
                 {
-                    // The value passes through an Int16 conversion; a size above 32767 throws, is
-                    // caught below and is reported as 0.
-                    iSMBiosSize = Convert.ToInt16(queryObj["Size"]);
+                    iSMBiosSize = Convert.ToInt32(queryObj["Size"]);
                 }
 
             }
@@ -56,7 +71,7 @@ namespace MimeRa
                 {
                     // The caller's preallocated array is replaced by the WMI array, not filled in
                     // place.
-                    iSMBiosSize = Convert.ToInt16(queryObj["Size"]);
+                    iSMBiosSize = Convert.ToInt32(queryObj["Size"]);
 
                     // Missing data forces the size to 0 so the caller skips the dump; the array is
                     // then left as passed in.
@@ -76,11 +91,11 @@ namespace MimeRa
         /// <summary>
         /// Dump the SMBIOS table and format it to a stream writer
         /// </summary>
-        public static void WmiSMBIOSDump()
+        public void WmiSMBIOSDump()
         {
             Int32 iTotalBytes = 0;
 
-            StreamWriter writer = File.AppendText(Program.sFileResults);
+            TextWriter writer = Log;
 
             Console.WriteLine(" Dumping SMBIOS Table, please wait...");
 

@@ -8,6 +8,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Configuration; //added to access the config file info
 using System.Linq;
+using MimeRa.Systems.Utils;
 
 namespace MimeRa
 {

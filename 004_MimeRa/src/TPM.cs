@@ -1,17 +1,41 @@
 using System;
 using System.Management;
 using System.IO;
+using MimeRa.Systems.Abstraction;
+using MimeRa.Systems.Tools;
+using MimeRa.Systems.Utils;
 
 namespace MimeRa
 {
-    class Tpm
+    /// <summary>
+    /// Reports the TPM, the disk encryption and the BitLocker startup policy.
+    /// </summary>
+    public class SecurityInfoTool : BaseTool, ISecurityInfoTool
     {
-        public static void DisplayTPM()
+        public string BatchId { get; set; }
+
+        public SecurityInfoTool(IToolResult toolResult) : base("Security", toolResult)
+        {
+        }
+
+        public override IToolResult Run()
+        {
+            AddSubheading("[TPM Info]");
+            DisplayTPM();
+            AddSubheading("[Disk Encryption]");
+            Log.WriteLine("[Disk Encryption]");
+            Log.WriteLine(new DiskEncryption().DetectDiskEncryption(out string provider) ? " Provider: " + provider : " No disk encryption detected");
+            Log.WriteLine(" BitLocker policy RequireAdditionalAuthenticationAtStartup: {0}", Util.IsBitLockerPolicyEnabled(Log));
+            toolResult.Result = Log.ToString();
+            toolResult.SubHeaders = subheaders;
+            return toolResult;
+        }
+
+        public void DisplayTPM()
         {
             Console.WriteLine(" Analyzing TPM Settings, please wait... ");
 
-            // Appends to the shared results file; each section writes its own header.
-            StreamWriter writer = File.AppendText(Program.sFileResults);
+            TextWriter writer = Log;
 
             writer.WriteLine("[TPM Info]");
             writer.WriteLine("----------");
@@ -40,13 +64,11 @@ namespace MimeRa
             }
             catch (ManagementException ex)
             {
-                // Only ManagementException is handled here; other exceptions propagate and leave
-                // the writer open.
+                // Only ManagementException is handled here; other exceptions propagate.
                 writer.WriteLine("  TPM info from WMI is not available. Error: " + ex.Message);
             }
 
             writer.WriteLine();
-            writer.Close();
 
         }
     }

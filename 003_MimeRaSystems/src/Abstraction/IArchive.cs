@@ -12,7 +12,7 @@ namespace MimeRa.Systems.Abstraction
         }
 
         string GetZipArchivePath(string batchId);
-        void AddFile(string batchId, string sourceFile, string folderInZip, TextWriter Log, IToolResult toolResult);
+        void AddFile(string batchId, string sourceFile, string folderInZip, TextWriter Log, IToolResult toolResult = null);
         Task AddFileAsync(string batchId, string sourceFile, string folderInZip, TextWriter Log, IToolResult toolResult);
         (bool, string) SaveZIP(string batchId);
         Task<(bool, string)> SaveZIPAsync(string batchId);

@@ -192,8 +192,7 @@ namespace MimeRa.Systems.Service
                             try
                             {
                                 // The raw value is in tenths of a kelvin. For example, 3010 gives
-                                // 301 K and 28 C. The F value is C + 32 with no 9/5 scaling, so 28
-                                // C is shown as 60.
+                                // 301 K, 28 C and 82 F.
                                 val1 = Convert.ToInt32(columnnames[0]);
 
                                 // A zero or negative reading leaves all three values at 0.
@@ -201,7 +200,7 @@ namespace MimeRa.Systems.Service
                                 {
                                     val = val1 / 10;
                                     valC = val - 273;
-                                    valF = valC + 32;
+                                    valF = valC * 9 / 5 + 32;
                                 }
                             }
                             catch (Exception)

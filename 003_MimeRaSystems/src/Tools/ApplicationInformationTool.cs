@@ -50,7 +50,7 @@ namespace MimeRa.Systems.Tools
             ClearExtractFiles();
         }
 
-        public IToolResult Run()
+        public override IToolResult Run()
         {
             try
             {

@@ -49,7 +49,7 @@ namespace MimeRa.Systems.Tools
             ClearExtractFiles();
         }
 
-        public Abstraction.IToolResult Run()
+        public override Abstraction.IToolResult Run()
         {
             // toolPath is created here if it does not exist, because the Realtek utility's report
             // files are expected in this folder.

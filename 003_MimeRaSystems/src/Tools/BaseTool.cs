@@ -58,6 +58,21 @@ namespace MimeRa.Systems.Tools
         /// </summary>
         public List<string> EmbeddedResourceFilePath => this.embeddedResourceFilePath.ToList();
         public StringWriter Log => this.logger;
+        /// <summary>
+        /// Other names the tools use for Log; all write to the same writer.
+        /// </summary>
+        protected StringWriter eg => this.logger;
+        protected StringWriter sw => this.logger;
+        protected StringWriter tw => this.logger;
+        /// <summary>
+        /// Other names the tools use for the subheading list that AddSubheading fills.
+        /// </summary>
+        protected List<string> ee { get => subheaders; set => subheaders = value; }
+        protected List<string> SubHeaders { get => subheaders; set => subheaders = value; }
+        protected List<string> subHeaders { get => subheaders; set => subheaders = value; }
+        protected List<string> subheader { get => subheaders; set => subheaders = value; }
+        protected List<string> _subHeadings { get => subheaders; set => subheaders = value; }
+        protected List<string> SubHeadersList { get => subheaders; set => subheaders = value; }
 
         public void AddSubheading(string subheading)
         {
@@ -114,5 +129,6 @@ namespace MimeRa.Systems.Tools
         }
 
         public int ExitCode { get => exitCode; set => exitCode = value; }
+        protected int eh { get => exitCode; set => exitCode = value; }
     }
 }

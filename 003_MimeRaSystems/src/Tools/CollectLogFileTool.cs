@@ -32,6 +32,11 @@ namespace MimeRa.Systems.Tools
 		/// The collectionType argument is not used; the shared collector gets this tool's archive
 		/// and BatchId, overwriting values set by any earlier caller.
 		/// </summary>
+		public override IToolResult Run()
+		{
+			return Run(string.Empty);
+		}
+
 		public IToolResult Run(string collectionType)
 		{
 			var mgr = EngineeringReportsCollector.Instance;

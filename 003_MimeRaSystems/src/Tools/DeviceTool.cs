@@ -399,7 +399,7 @@ namespace MimeRa.Systems.Tools
             if (InfInstregkey != null)
             {
                 //Write all the reg values for this location.
-                cwriter.WriteLine(Util.TraverseRegTree(cwriter, InfInstregkey, 0));
+                Util.TraverseRegTree(cwriter, InfInstregkey, 0);
                 InfInstregkey.Close();
             }
             else
@@ -673,7 +673,7 @@ namespace MimeRa.Systems.Tools
             }
             catch (Exception ex)
             {
-                this.Log.WriteLine("Error: " + ex.Message);
+                log.WriteLine("Error: " + ex.Message);
             }
             // Only files that actually exist are archived. Nothing in this method writes
             // pciLogPath, so it is added only if something else created it.
@@ -683,7 +683,7 @@ namespace MimeRa.Systems.Tools
             {
                 if (File.Exists(filePath))
                 {
-                    this.Log.WriteLine("File generated and Added :" + Path.GetFileName(filePath));
+                    log.WriteLine("File generated and Added :" + Path.GetFileName(filePath));
                     archive.AddFile(BatchId, filePath, CommandName, log, toolResult);
                 }
             }

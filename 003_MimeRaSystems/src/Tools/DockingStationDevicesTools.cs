@@ -242,6 +242,7 @@ namespace MimeRa.Systems.Tools
                     Log.WriteLine("No docking/dongle station device detected.\n");
                     GetPNPDetails();
                     toolResult.Result = Log.ToString();
+                    toolResult.SubHeaders = ee;
                     return toolResult;
                 }
 
@@ -267,6 +268,7 @@ namespace MimeRa.Systems.Tools
                     Log.WriteLine("This generation of the dock is not FW upgradeable, so no FW info will be collected.");
                     GetPNPDetails();
                     toolResult.Result = Log.ToString();
+                    toolResult.SubHeaders = ee;
                     return toolResult;
                 }
                 if (dockDetected.CodeName.Equals("Quest2", StringComparison.InvariantCultureIgnoreCase))
@@ -274,6 +276,7 @@ namespace MimeRa.Systems.Tools
                     GetSynapticsDPFWVersion();
                     GetPNPDetails();
                     toolResult.Result = Log.ToString();
+                    toolResult.SubHeaders = ee;
                     return toolResult;
                 }
 
@@ -283,6 +286,7 @@ namespace MimeRa.Systems.Tools
                     GetTrumpDockInfo();
                     GetPNPDetails();
                     toolResult.Result = Log.ToString();
+                    toolResult.SubHeaders = ee;
                     return toolResult;
                 }
 

@@ -42,7 +42,7 @@ public class HPComTool : BaseTool, IHPComTool, IDisposable
     #endregion
 
     #region Implementation
-    public IToolResult Run()
+    public override IToolResult Run()
     {
         (bool isHpModel, string missMatchedManufacturer) = Util.IsHPComputer(Log);
 
@@ -66,9 +66,6 @@ public class HPComTool : BaseTool, IHPComTool, IDisposable
         string cvaFilePath = Path.Combine(toolPath, "CVA_LIST.log");
         string errorFilePath = Path.Combine(toolPath, "PythonHPApp5.exe.txt");
 
-        // The helper needs the browser files from this archive in its working folder; existing
-        // files are overwritten.
-        ZipFile.ExtractToDirectory(Path.Combine(toolPath, "chrome-win.zip"), toolPath, true);
         // Allows one retry that uses the product name in place of the system ID.
         int iRun = 0; //Once HPcom fails, retry in the next iteration with the product name.
         try
@@ -147,6 +144,9 @@ public class HPComTool : BaseTool, IHPComTool, IDisposable
                 return toolResult;
             }
 
+            // The helper needs the browser files from this archive in its working folder; existing
+            // files are overwritten. A missing archive ends the run through the catch below.
+            ZipFile.ExtractToDirectory(Path.Combine(toolPath, "chrome-win.zip"), toolPath, true);
             bool isWin11 = true;
             while (true)
             {

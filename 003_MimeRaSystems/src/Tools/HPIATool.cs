@@ -154,7 +154,7 @@ namespace MimeRa.Systems.Tools
         /// The two halves are independent: a failure in the HPIA part is logged to eg and the
         /// PowerShell analyzer still runs.
         /// </summary>
-        public IToolResult Run()
+        public override IToolResult Run()
         {
             try
             {

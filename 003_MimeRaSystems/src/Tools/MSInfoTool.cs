@@ -31,7 +31,7 @@ namespace MimeRa.Systems.Tools
 
         StringWriter sw;
 
-        public IToolResult Run()
+        public override IToolResult Run()
         {
             sw = new StringWriter();
             try

@@ -42,7 +42,7 @@ namespace MimeRa.Systems.Tools
         public void Dispose() {  ClearExtractFiles(); }
         string sOSArch = string.Empty;
         private void AddSubheading(string subheading) { Subheadings.Add(subheading); }
-        public IToolResult Run()
+        public override IToolResult Run()
         {
             StringWriter sw = new StringWriter();
             string oPSLogPath = Path.Combine(toolPath, "PSCommandRunLog.log");

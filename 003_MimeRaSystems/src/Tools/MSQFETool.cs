@@ -6,7 +6,6 @@ using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using static MimeRa.Systems.Tools.HelperFunctions;
 
 namespace MimeRa.Systems.Tools
 {
@@ -246,7 +245,7 @@ namespace MimeRa.Systems.Tools
             #endregion
 
             toolResult.Result = Log.ToString();
-            toolResult.SubHeaders = getSubHeader();
+            toolResult.SubHeaders = subheaders;
             return toolResult;
         }
 

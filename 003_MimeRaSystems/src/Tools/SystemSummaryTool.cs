@@ -40,7 +40,7 @@ namespace MimeRa.Systems.Tools
         /// Declared with new rather than override, so a call through a BaseTool reference reaches
         /// the base Run, not this one.
         /// </summary>
-        public new IToolResult Run()
+        public override IToolResult Run()
         {
             DateTime wmiStartupTime;
             TimeSpan totalUptime;

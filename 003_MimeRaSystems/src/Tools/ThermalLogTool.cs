@@ -33,7 +33,7 @@ namespace MimeRa.Systems.Tools
         /// is true, and nothing shown sets it, so the reports are written only after the loop exits
         /// with an exception.
         /// </summary>
-        public void Run()
+        public override IToolResult Run()
         {
             try
             {
@@ -52,7 +52,7 @@ namespace MimeRa.Systems.Tools
                 DataTable dtThermals = new DataTable();
                 DataTable dtThermalsKCF = new DataTable();
                 List<string> columndatalistFanDetails = new List<string>();
-                int[] OSVersion = Util.GetOSVersion_1();
+                int[] OSVersion = Util.GetOSVersion_1(Log);
 
                 iOSVersion = OSVersion[1];
                 iOSBuildVersion = OSVersion[2];
@@ -389,7 +389,7 @@ namespace MimeRa.Systems.Tools
 
                     pThermalRunInProgress = false;
                 });
-
+                return toolResult;
             }
             catch (Exception ex)
             {

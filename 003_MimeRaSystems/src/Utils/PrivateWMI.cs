@@ -14,12 +14,7 @@ using MimeRa.Systems.Abstraction;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Win32.TaskScheduler;
 using Microsoft.Extensions.Configuration;
-using mmLibrary;
-using mmLibrary.Secure;
 using Microsoft.Extensions.Logging;
-using HPApiLibrary;
-using HPApiLibrary.Dtos;
-using MimeRa.Systems.Models;
 using System.Text.Json;
 using System.Data.SqlClient;
 

@@ -2773,7 +2773,7 @@ namespace MimeRa.Systems.Utils
             }
         }
 
-        public static void WriteListToTable(TextWriter tw, List<CollectionObjectBase> collection, string[] fields)
+        public static void WriteListToTable(TextWriter tw, List<CollectionObjectBase> collection, params string[] fields)
         {
             try
             {
@@ -3203,6 +3203,28 @@ namespace MimeRa.Systems.Utils
                 return AppDomain.CurrentDomain.BaseDirectory;
             }
         }
+        public static string GetExePath()
+        {
+            return ApplicationPath;
+        }
+
+        /// <summary>
+        /// Extracts the embedded resource whose name ends with the file name into the application
+        /// folder. False when no resource has that name or the file was not written.
+        /// </summary>
+        public static bool ExtractResourceWithFilename(string fileName)
+        {
+            string resourceName = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceNames()
+                .FirstOrDefault(name => name.EndsWith("." + fileName, StringComparison.InvariantCultureIgnoreCase));
+            if (resourceName == null)
+            {
+                return false;
+            }
+            string filePath = Path.Combine(GetExePath(), fileName);
+            ExtractEmbeddedResource(resourceName, filePath);
+            return File.Exists(filePath);
+        }
+
         public static string ApplicationTempPath
         {
             get

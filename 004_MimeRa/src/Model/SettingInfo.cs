@@ -1,3 +1,4 @@
+#nullable disable
 namespace MimeRa.Model
 {
     public class SettingInfo

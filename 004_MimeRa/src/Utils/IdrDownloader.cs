@@ -3,6 +3,7 @@ using System.Net;
 using System.IO;
 using System.Threading;
 using MimeRa.Utils;
+using MimeRa.Systems.Utils;
 
 namespace MimeRa.Utils
 {

@@ -410,7 +410,7 @@ namespace MimeRa.Utils
         /// </summary>
         private Priority GetCollectionType()
         {
-            switch (Utils.Util.GetStringConfigSetting("COLLECTION_TYPE").ToUpper())
+            switch (Systems.Utils.Util.GetStringConfigSetting("COLLECTION_TYPE").ToUpper())
             {
                 case "FASTANDLIGHT":
                 case "FAST_AND_LIGHT":
@@ -452,7 +452,7 @@ namespace MimeRa.Utils
             {
                 // With NONE set, every tool starts disabled, so only switches naming a tool turn
                 // it back on.
-                if (Utils.Util.GetBoolConfigSetting("NONE"))
+                if (Systems.Utils.Util.GetBoolConfigSetting("NONE"))
                 {
                     foreach (var tool in tools)
                     {
@@ -520,7 +520,7 @@ namespace MimeRa.Utils
                 isSpecificOptions = tools.Any(t => !t.Enabled);
             }
 
-            if (!Utils.Util.GetBoolConfigSetting("SILENT"))
+            if (!Systems.Utils.Util.GetBoolConfigSetting("SILENT"))
             {
                 return tools.Where(a => a.Enabled == true).ToList();
             }

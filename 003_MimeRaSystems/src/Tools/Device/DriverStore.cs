@@ -8,8 +8,7 @@ namespace MimeRa.Systems.Tools.Device
     internal class DriverStore
     {
         /// <summary>
-        /// The lists are static and never cleared, so calling Run again in the same process adds
-        /// duplicate entries.
+        /// The lists are static, so Run clears them before each collection.
         /// </summary>
         private static List<Device> devices = new List<Device>();
         private static List<CollectionObjectBase> deviceCollection = new List<CollectionObjectBase>();
@@ -107,6 +106,8 @@ namespace MimeRa.Systems.Tools.Device
         public static void Run()
         {
             StringWriter stringWriter = new StringWriter();
+            devices.Clear();
+            deviceCollection.Clear();
             try
             {
                 GetDrivers();

@@ -1,0 +1,6 @@
+namespace MimeRa.Systems.Abstraction
+{
+    public interface IIntelOptaneTool : ITool
+    {
+    }
+}
