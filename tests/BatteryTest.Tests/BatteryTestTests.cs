@@ -165,6 +165,15 @@ namespace BatteryTest.Tests
         }
 
         [Fact]
+        public void PowerSourceTestPassesAFullHealthyBatteryOnAGoodAdapter()
+        {
+            DescribeBattery(", \"RemainingCapacity\": 3800, \"Current\": 0", ChargeControl: "Legacy");
+
+            Assert.Equal(0, Run("-powersource", "-lowerchargelevel=100", "-lowerparklevel=0", "-chargetimeout=0"));
+            Assert.Equal("0", Report("r6"));
+        }
+
+        [Fact]
         public void StateTestFailsABatteryTheRecallServiceNames()
         {
             DescribeBattery();

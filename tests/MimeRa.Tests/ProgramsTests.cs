@@ -6,6 +6,12 @@ namespace MimeRa.Tests
     /// </summary>
     public class ProgramsTests : ApiTest
     {
+        public ProgramsTests()
+        {
+            // Set on every Windows; ThermalLogService, started by each tool route, reads it.
+            Environment.SetEnvironmentVariable("PROCESSOR_ARCHITECTURE", "AMD64");
+        }
+
         [Fact]
         public async Task TimeReportsWhatW32tmPrints()
         {

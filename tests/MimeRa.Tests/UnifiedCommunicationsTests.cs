@@ -18,6 +18,7 @@ namespace MimeRa.Tests
             SetNativeEnvironmentVariable("WINDOWS_HOST", HostFolder, 1);
             Describe("wmi.json", """
                 { "root\\cimv2": {
+                    "Win32_OperatingSystem": [ { "Version": "10.0.22631", "BuildNumber": "22631" } ],
                     "Win32_ComputerSystemProduct": [ { "Vendor": "IXVEVO" } ],
                     "Win32_BaseBoard": [ { "Product": "8396" } ] } }
                 """);

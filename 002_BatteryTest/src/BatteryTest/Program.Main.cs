@@ -156,11 +156,14 @@ namespace BatteryTest
 
         /// <summary>
         /// Fails when AC power is off or the smart adapter reports a fault. The batteries are read
-        /// for the report but not tested, so their result is BYPASS_BATT.
+        /// for the report but not tested, so their result there is BYPASS_BATT; the copies read
+        /// leave the arrays of the other tests as they were.
         /// </summary>
         bool BatteryACAdapterTest(XmlDocument[] BatteryXmlData, BatteryData[] BatteryData, BatteryInfo[] BatteryInfo, bool ACPowerOn, bool ACadapterOK, uint ACAdapterStatus, bool[] BatteryLowTemp, SystemInfo SysInfo)
         {
             DateTime TestStartTime = DateTime.Now;
+            BatteryData = (BatteryData[])BatteryData.Clone();
+            BatteryInfo = (BatteryInfo[])BatteryInfo.Clone();
             GetBatteryTestData(User_Select_BatteryIndex, BatteryXmlData, BatteryData, BatteryInfo);
             for (int i = 0; i < BatteryData.Length; i++)
             {

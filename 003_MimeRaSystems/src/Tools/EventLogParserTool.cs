@@ -522,14 +522,14 @@ namespace MimeRa.Systems.Tools
 
                     if (mm != 0)
                     {
-                        // Every batch after the first starts with the same header from
-                        // GetEventsFromReader, so the first 191 characters are cut off to keep one
-                        // header for the whole section. This depends on the header's exact length;
-                        // changing GetEventStringHeader or the line ending shifts the cut.
-                        events = events.Substring(191);
+                        // Every batch after the first starts with the same header line from
+                        // GetEventsFromReader (191 characters with a Windows line ending), so it is
+                        // cut off to keep one header for the whole section.
+                        int headerLength = GetEventStringHeader().Length + Environment.NewLine.Length;
+                        events = events.Substring(headerLength);
                         // The BitLocker output is trimmed the same way, so it relies on that
                         // reader producing the same header prefix.
-                        eventsRECO = eventsRECO.Substring(191);
+                        eventsRECO = eventsRECO.Substring(headerLength);
                     }
 
                     // for filter 

@@ -240,6 +240,7 @@ namespace MimeRa.Systems.Tools
             // Returns the Log text rather than sw; sw is written into Log only after the listings
             // are done.
             toolResult.Result = Log.ToString();
+            toolResult.SubHeaders = subheader;
             return toolResult;
         }
 

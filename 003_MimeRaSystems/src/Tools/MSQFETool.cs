@@ -43,7 +43,7 @@ namespace MimeRa.Systems.Tools
             }
 
             // Index 2 holds the build number, as the trailing comment lists.
-            var osver = Util.GetOSVersion(Log); //int[] { versionMajor, versionMinor, bBuildNumber }; 
+            var osver = Util.GetOSVersion_1(Log); //int[] { versionMajor, versionMinor, bBuildNumber }; 
 
             WMIC wmic = new WMIC(Log);
             // Builds up to 19042 list hotfixes with the WMIC QFE alias. Later builds query

@@ -22,8 +22,8 @@ namespace MimeRa.Systems.Tools
         private readonly IMSPowershellTool msPowershellTool;
 
         /// <summary>
-        /// Defaults to true, so HP-only WMI queries and warranty lookups run unless a caller clears
-        /// this before Run.
+        /// Set by Run from the vendor check, so HP-only WMI queries and warranty lookups run only on
+        /// an HP computer.
         /// </summary>
         public bool isHPSystem = true;
         public SystemSummaryTool(IToolResult toolResult, ILogger<SystemSummaryTool> logger, IMSPowershellTool msPowershellTool) : base("SYSTEM", toolResult) {
@@ -36,10 +36,6 @@ namespace MimeRa.Systems.Tools
         {
             return GetSystemInfo();
         }
-        /// <summary>
-        /// Declared with new rather than override, so a call through a BaseTool reference reaches
-        /// the base Run, not this one.
-        /// </summary>
         public override IToolResult Run()
         {
             DateTime wmiStartupTime;
@@ -52,7 +48,7 @@ namespace MimeRa.Systems.Tools
 
             try
             {
-
+                isHPSystem = Util.IsHPComputerNew(Log);
 
                 // Each field is wrapped on its own, so a missing WMI class or property drops only
                 // that line and the rest of the report continues.
@@ -158,11 +154,11 @@ namespace MimeRa.Systems.Tools
                 // the catch rethrows it to the caller.
                 totalMem = Util.QueryWMISingleValue("root\\CIMV2", "SELECT Capacity FROM Win32_PhysicalMemory");
                 usableMem = Util.QueryWMISingleValue("root\\CIMV2", "SELECT TotalPhysicalMemory FROM Win32_ComputerSystem");
-                // Bytes are scaled to GiB; 17179869184 bytes become "16". The format string writes
-                // usableMem first and totalMem in the parentheses.
+                // Bytes are scaled to GiB; 17179869184 bytes become "16". The installed capacity
+                // comes first and the usable memory in the parentheses.
                 totalMem = (Convert.ToDouble(totalMem) / 1024 / 1024 / 1024).ToString("0.##");
                 usableMem = (Convert.ToDouble(usableMem) / 1024 / 1024 / 1024).ToString("0.##");
-                Log.WriteLine(string.Format("Total Memory        = {0} GB ({1} GB usable)", usableMem, totalMem));
+                Log.WriteLine(string.Format("Total Memory        = {0} GB ({1} GB usable)", totalMem, usableMem));
 
                 sFeatureByte = "None (non-HP device)";
                 swBuildNo = "Unable to determine on this non-HP device";
@@ -288,7 +284,7 @@ namespace MimeRa.Systems.Tools
 
                 totalMem = (Convert.ToDouble(totalMem) / 1024 / 1024 / 1024).ToString("0.##");
                 usableMem = (Convert.ToDouble(usableMem) / 1024 / 1024 / 1024).ToString("0.##");
-                return string.Format("{0} GB ({1} GB usable)", usableMem, totalMem);
+                return string.Format("{0} GB ({1} GB usable)", totalMem, usableMem);
             }
             catch (Exception ) { 
                 throw;
