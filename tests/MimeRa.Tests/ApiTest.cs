@@ -51,6 +51,7 @@ namespace MimeRa.Tests
         {
             string bin = Path.Combine(RepoRoot, "stubs", "windows", "bin");
             SetEnvironment("WINDOWS_STUBS_BIN", bin);
+            SetEnvironment("PROCESSOR_ARCHITECTURE", "AMD64");
             SetEnvironment("PATH", bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             return new WebApplicationFactory<Program>();
         }

@@ -1,5 +1,3 @@
-using System.Runtime.InteropServices;
-
 namespace MimeRa.Tests
 {
     /// <summary>
@@ -8,14 +6,12 @@ namespace MimeRa.Tests
     /// </summary>
     public class UnifiedCommunicationsTests : ApiTest
     {
-        [DllImport("libc", EntryPoint = "setenv")]
-        private static extern int SetNativeEnvironmentVariable(string name, string value, int overwrite);
-
+        /// <summary>
+        /// An IXVEVO board of the Unified Communications list; the OS version is read by the
+        /// thermal log that the first tool run starts.
+        /// </summary>
         public UnifiedCommunicationsTests()
         {
-            // The native stand-ins read WINDOWS_HOST with getenv, which on Linux does not see
-            // Environment.SetEnvironmentVariable.
-            SetNativeEnvironmentVariable("WINDOWS_HOST", HostFolder, 1);
             Describe("wmi.json", """
                 { "root\\cimv2": {
                     "Win32_OperatingSystem": [ { "Version": "10.0.22631", "BuildNumber": "22631" } ],

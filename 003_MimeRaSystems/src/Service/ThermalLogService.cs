@@ -139,8 +139,9 @@ namespace MimeRa.Systems.Service
                         catch (Exception ex)
                         {
                             _logger.LogError(ex, "Got Error to get thermal log data.");
-                            // A failed query skips this sample without adding a row. It also skips
-                            // the delay, so the next attempt starts at once.
+                            // A failed query skips this sample without adding a row; the next
+                            // attempt waits the same delay as a sample.
+                            await Task.Delay(1500, stoppingToken);
                             continue;
                         }
 

@@ -8,7 +8,9 @@ named by WINDOWS_HOST:
   "stdout": "text" or ["line", ...], "stderr": ..., "exitCode": 0,
   "files": [ { "path": "$1", "text" or "lines": ..., "encoding": "utf-8|utf-16" } ] } ]
   program: name without folder, case-insensitive, ".exe" optional; "powershell" entries hold a
-  PowerShell command line instead of arguments. args: the arguments split as Windows splits them
+  PowerShell command line instead of arguments. A PowerShell command (Get-NetAdapter) may
+  be described by "objects": [ {property: value}, ... ] and "view": [default table columns];
+  Where-Object, Select-Object, Sort-Object, Group-Object, Format-Table/-List then work on them. args: the arguments split as Windows splits them
   and joined by one space, compared case-insensitively; "*" matches any text and "$1", "$2", ...
   in a file path or the output stand for what the first, second, ... "*" matched (quotes dropped). stdin: for
   a program that reads commands (diskpart), a pattern for the lines it reads, up to "exit".
@@ -183,31 +185,48 @@ def run_program(program, args, io, stdin_lines=None):
         return PowerShell(io, stdin_lines).main(args)
     if name == "wmic":
         return wmic(args, io)
+    if name == "sc" and args[:1] and args[0].lower() == "query" and load("services.json") is not None:
+        return sc_query(args[1:], io)
     return run_described(program, args, io, stdin_lines.rest if stdin_lines else None)
 
 
 # ---------------------------------------------------------------- WMI data
 
 def wmi_namespace(ns):
-    ns = (ns or "root\\cimv2").replace("/", "\\").strip("\\").lower()
-    for key, classes in (load("wmi.json") or {}).items():
+    """Classes of a namespace ("\\\\.\\root\\wmi", "root/wmi" and "ROOT\\WMI" are one), {} for
+    one that only has namespaces below it, None for one wmi.json does not hold."""
+    ns = (ns or "").replace("/", "\\")
+    if ns.startswith("\\\\.\\"):  # this computer; wmic's "\\root\wmi" is root\wmi
+        ns = ns[4:]
+    ns = ns.split(":")[0].strip("\\").lower() or "root\\cimv2"
+    wmi = load("wmi.json") or {}
+    for key, classes in wmi.items():
         if key.replace("/", "\\").strip("\\").lower() == ns:
             return classes
+    if any(k.replace("/", "\\").lower().startswith(ns + "\\") for k in wmi):
+        return {}
     return None
 
 
 def wmi_instances(ns, cls):
-    """Instances of class cls in namespace ns; raises KeyError('namespace'|'class')."""
+    """Instances of class cls in namespace ns, each holding every property any instance of the
+    class has (as WMI returns the class's properties); raises KeyError('namespace'|'class')."""
     classes = wmi_namespace(ns)
     if classes is None:
-        if ns and ns.replace("/", "\\").strip("\\").lower() == "root\\cimv2":
-            classes = {}
-        else:
-            raise KeyError("namespace")
-    for key, inst in classes.items():
-        if "::" not in key and key.lower() == cls.lower():
-            return [dict(i) for i in inst]
-    raise KeyError("class")
+        raise KeyError("namespace")
+    names = {k.split("::")[0].lower() for k in classes}
+    if cls.lower() not in names:
+        raise KeyError("class")
+    rows = next((v for k, v in classes.items() if k.lower() == cls.lower()), None) or []
+    keys = []
+    for r in rows:
+        keys += [k for k in r if k not in keys]
+    return [{k: unwrap(r.get(k)) for k in keys} for r in rows]
+
+
+def unwrap(value):
+    """A wmi.json value: plain, or {"type": "uint16", "value": 0} that names its CIM type."""
+    return value["value"] if isinstance(value, dict) and "value" in value else value
 
 
 def prop(obj, name):
@@ -426,7 +445,7 @@ def wmic(args, io):
     try:
         rows = wmi_instances(ns, cls)
     except KeyError as e:
-        io.error("ERROR:\r\nDescription = Invalid %s\r\n" % e.args[0])
+        io.error("Node - %s\r\nERROR:\r\nDescription = Invalid %s.\r\n" % (computer_name(), e.args[0]))
         return 0x80041010 if e.args[0] == "class" else 0x8004100E
     if where:
         rows = [r for r in rows if wql_where(where)(r)]
@@ -460,6 +479,34 @@ def computer_name():
         return str(prop(wmi_instances("root\\cimv2", "Win32_ComputerSystem")[0], "Name"))
     except (KeyError, IndexError):
         return ""
+
+
+SC_STATES = {"stopped": 1, "startpending": 2, "stoppending": 3, "running": 4, "continuepending": 5,
+             "pausepending": 6, "paused": 7}
+
+
+def sc_query(args, io):
+    """sc query [type= ...] [state= all|inactive] [name]: the services of services.json."""
+    opts = dict(a.lower().split("=", 1) for a in args if "=" in a and not a.endswith("="))
+    for i, a in enumerate(args):
+        if a.endswith("=") and i + 1 < len(args):
+            opts[a[:-1].lower()] = args[i + 1].lower()
+    named = [a for i, a in enumerate(args) if "=" not in a and not (i and args[i - 1].endswith("="))]
+    state = opts.get("state", "active")
+    for svc in load("services.json") or []:
+        code = SC_STATES.get(str(svc.get("Status", "")).lower(), 1)
+        if named and svc.get("ServiceName", "").lower() != named[0].lower():
+            continue
+        if not named and ((state == "active" and code == 1) or (state == "inactive" and code != 1)):
+            continue
+        io.write("\r\nSERVICE_NAME: %s\r\nDISPLAY_NAME: %s\r\n        STATE              : %d  %s\r\n"
+                 % (svc.get("ServiceName"), svc.get("DisplayName"), code,
+                    [k for k, v in SC_STATES.items() if v == code][0].upper().replace("PENDING", "_PENDING")))
+    if named and not any(svc.get("ServiceName", "").lower() == named[0].lower() for svc in load("services.json") or []):
+        io.write("[SC] EnumQueryServicesStatus:OpenService FAILED 1060:\r\n\r\n"
+                 "The specified service does not exist as an installed service.\r\n\r\n")
+        return 1060
+    return 0
 
 
 # ---------------------------------------------------------------- cmd.exe
@@ -857,6 +904,11 @@ class PowerShell:
                 continue
             if isinstance(out, str) and name in OBJECT_CMDLETS:
                 continue  # text from a native command passes through
+            e, m, _ = find_entry(ps_unquote(words[0]), " ".join(ps_unquote(a) for a in args))
+            if e is not None and "objects" in e:  # a described cmdlet: its objects go down the pipeline
+                out = Objects(dict(o) for o in e["objects"])
+                out.names = e.get("view")
+                continue
             native = Io()
             code = None
             if n == 0 and not name.endswith(".ps1"):
@@ -1091,7 +1143,8 @@ def c_format(ps, args, inp, line, table=True):
         return inp
     if not inp:
         return ""
-    names = ps_list(props) if props else (inp.names or [k for k in inp[0] if not k.startswith("__")])
+    names = ps_list(props) if props else ((None if table else getattr(inp, "list_names", None)) or inp.names
+                                          or [k for k in inp[0] if not k.startswith("__")])
     if table:
         return format_table(inp, names, inp.cim, "hidetableheaders" in named or "hide" in named)
     return format_list(inp, names, inp.cim)
@@ -1144,6 +1197,18 @@ def c_set_policy(ps, args, inp, line):
     return ""
 
 
+def c_get_service(ps, args, inp, line):
+    """Get-Service [[-Name] pattern]: the services of services.json, shown as Status, Name, DisplayName."""
+    named, pos = ps_params(args)
+    names = ps_list(param(named, "name") or pos) if (param(named, "name") or pos) else ["*"]
+    out = Objects({"Name": s.get("ServiceName"), "DisplayName": s.get("DisplayName"), "Status": s.get("Status"),
+                   "StartType": s.get("StartType")}
+                  for s in load("services.json") or [] if any(like(s.get("ServiceName"), n, False) for n in names))
+    out.names = ["Status", "Name", "DisplayName"]
+    out.list_names = ["Name", "DisplayName", "Status", "StartType"]
+    return out
+
+
 def c_exit(ps, args, inp, line):
     ps.done = True
     ps.lastexit = int(args[0]) if args and re.fullmatch(r"-?\d+", args[0]) else 0
@@ -1160,6 +1225,7 @@ CMDLETS = {
     "format-list": lambda ps, a, i, l: c_format(ps, a, i, l, False), "fl": lambda ps, a, i, l: c_format(ps, a, i, l, False),
     "out-string": c_out_string, "out-file": c_out_file,
     "echo": c_echo, "write-output": c_echo, "write-host": c_echo,
+    "get-service": c_get_service, "gsv": c_get_service,
     "get-executionpolicy": c_get_policy, "set-executionpolicy": c_set_policy, "exit": c_exit,
 }
 OBJECT_CMDLETS = {"where-object", "where", "?", "select-object", "select", "sort-object", "sort",
