@@ -1,5 +1,9 @@
+using System.Diagnostics;
+using System.IO.Compression;
+using System.Net;
 using System.Net.Http.Json;
-using System.Reflection;
+using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text.Json;
 using MimeRa.Systems.Utils;
 
@@ -7,6 +11,34 @@ namespace MimeRa.Tests
 {
     public class SessionTests : ApiTest
     {
+        private const string SamplePc = """
+        {
+          "root\\cimv2": {
+            "Win32_OperatingSystem": [ { "Version": "10.0.19041", "Caption": "Microsoft Windows 10 Pro", "BuildNumber": "19041" } ],
+            "Win32_ComputerSystemProduct": [ { "IdentifyingNumber": "SN4711", "Vendor": "IXVEVO", "Name": "Tower 400" } ],
+            "Win32_Processor": [ { "Name": "Intel(R) Core(TM) i7-8700 CPU @ 3.20GHz", "NumberOfCores": 6, "NumberOfLogicalProcessors": 12, "Manufacturer": "GenuineIntel" } ]
+          },
+          "root\\WMI": {
+            "MSAcpi_ThermalZoneTemperature": [ { "InstanceName": "ACPI\\ThermalZone\\TZ00_0", "CurrentTemperature": 3132 } ]
+          }
+        }
+        """;
+
+        private void DescribeDumps(string dumps)
+        {
+            Describe("registry.json", JsonSerializer.Serialize(new Dictionary<string, object>
+            {
+                [@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\CrashControl"] = new Dictionary<string, object> { ["MinidumpDir"] = dumps }
+            }));
+        }
+
+        private string MakeDumps()
+        {
+            string dumps = Directory.CreateDirectory(Path.Combine(HostFolder, "Minidump")).FullName;
+            File.WriteAllBytes(Path.Combine(dumps, "121826-01.dmp"), RandomNumberGenerator.GetBytes(12 * 1024 * 1024));
+            return dumps;
+        }
+
         [Fact]
         public async Task ApiVersionAnswersTheAssemblyVersion()
         {
@@ -37,17 +69,109 @@ namespace MimeRa.Tests
         [Fact]
         public async Task DriveFreeSpaceCountsTheDescribedMinidumps()
         {
-            string dumps = Directory.CreateDirectory(Path.Combine(HostFolder, "Minidump")).FullName;
-            File.WriteAllBytes(Path.Combine(dumps, "one.dmp"), new byte[4 * 1024 * 1024]);
-            Describe("registry.json", JsonSerializer.Serialize(new Dictionary<string, object>
-            {
-                [@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\CrashControl"] = new Dictionary<string, object> { ["MinidumpDir"] = dumps }
-            }));
+            DescribeDumps(MakeDumps());
 
             JsonElement json = await GetJson("/AdvanceSetting/GetDriveFreeSpace");
 
             Assert.True(json.GetProperty("freeSpace").GetDouble() > 0);
             Assert.True(json.GetProperty("zipFilesTotalSize").GetDouble() > 0);
+        }
+
+        [Fact]
+        public async Task CrashdumpCountsTheDumpsOfTheDescribedFolder()
+        {
+            DescribeDumps(MakeDumps());
+
+            string result = await Run("/Crashdump");
+
+            Assert.Contains("Dump Files Count:1", result);
+        }
+
+        [Fact]
+        public async Task BatchIsSavedAsZipWithReportToolFilesAndThermalLog()
+        {
+            Describe("wmi.json", SamplePc);
+            var setting = new { advanceSetting = "", collectionType = "Recommended", userNotes = "noisy fan since update" };
+            Assert.True((await Client().PostAsJsonAsync("/AdvanceSetting", setting)).IsSuccessStatusCode);
+            Assert.True((await Client().PostAsync("/ThermalLog/start", null)).IsSuccessStatusCode);
+            Assert.Contains("i7-8700", await Run("/CPUInformation"));
+            await Run("/SecurityInfo");
+            await Run("/Service");
+            await Task.Delay(4000);
+
+            JsonElement saved = await (await Client().PostAsync("/SaveResult", null)).Content.ReadFromJsonAsync<JsonElement>();
+
+            string zipPath = saved.GetProperty("logFilePaths")[0].GetString();
+            Assert.EndsWith($"IDR_SN4711_{BatchId}.zip", zipPath);
+            using ZipArchive zip = ZipFile.OpenRead(zipPath);
+            ZipArchiveEntry report = zip.Entries.First(e => e.Name == $"IDR_SN4711_{BatchId}.htm");
+            string html = new StreamReader(report.Open()).ReadToEnd();
+            Assert.Contains("i7-8700", html);
+            Assert.Contains("noisy fan since update", html);
+            ZipArchiveEntry csv = zip.Entries.First(e => e.Name == "ThermalLog.csv");
+            Assert.Contains("313,40,104", new StreamReader(csv.Open()).ReadToEnd());
+        }
+
+        [Fact]
+        public async Task ExitUIEndsTheUserInterfaceProcess()
+        {
+            string ui = Path.Combine(HostFolder, "MimeRaUI");
+            File.Copy("/bin/sleep", ui);
+            File.SetUnixFileMode(ui, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            using Process process = Process.Start(ui, "60");
+
+            HttpResponseMessage response = await Client().GetAsync("/ExitUI?browserName=Google%20Chrome");
+
+            Assert.True(response.IsSuccessStatusCode);
+            Assert.True(process.WaitForExit(10000));
+        }
+
+        [Fact]
+        public async Task SwitchesOfTheCommandLineReachTheToolsAndTerminateSessionEndsTheProgram()
+        {
+            string dumps = Directory.CreateDirectory(Path.Combine(HostFolder, "dumps")).FullName;
+            File.WriteAllBytes(Path.Combine(dumps, "a.dmp"), RandomNumberGenerator.GetBytes(12 * 1024 * 1024));
+            Describe("wmi.json", SamplePc);
+            int port;
+            using (var listener = new TcpListener(IPAddress.Loopback, 0))
+            {
+                listener.Start();
+                port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            }
+            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "MimeRa.dll"));
+            start.ArgumentList.Add("DumpPath:" + dumps);
+            start.ArgumentList.Add("skiphpcheck");
+            start.Environment["ASPNETCORE_URLS"] = $"http://127.0.0.1:{port}";
+            using Process program = Process.Start(start);
+            program.BeginOutputReadLine();
+            using var client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
+            client.DefaultRequestHeaders.Add("batchId", BatchId);
+            JsonElement space = default;
+            for (int i = 0; i < 60 && space.ValueKind == JsonValueKind.Undefined; i++)
+            {
+                try
+                {
+                    space = await client.GetFromJsonAsync<JsonElement>("/AdvanceSetting/GetDriveFreeSpace");
+                }
+                catch (HttpRequestException)
+                {
+                    await Task.Delay(500);
+                }
+            }
+
+            Assert.True(space.GetProperty("zipFilesTotalSize").GetDouble() > 0);
+            string sureStart = (await client.GetFromJsonAsync<JsonElement>("/HPSureStartLogs")).GetProperty("result").GetString();
+            Assert.Contains("SKIPHPCHECK", sureStart);
+            try
+            {
+                await client.GetAsync("/TerminateSession");
+            }
+            catch (HttpRequestException)
+            {
+            }
+            Assert.True(program.WaitForExit(20000));
+            Assert.Equal(0, program.ExitCode);
         }
     }
 }

@@ -3257,8 +3257,10 @@ namespace MimeRa.Systems.Utils
         {
             get
             {
-                // This is a prefix match on the application base folder, ignoring case.
-                if (ApplicationPath.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.InternetCache), StringComparison.InvariantCultureIgnoreCase))
+                // This is a prefix match on the application base folder, ignoring case. Where the
+                // system has no such folder (an empty path), nothing is launched from it.
+                string internetCache = Environment.GetFolderPath(Environment.SpecialFolder.InternetCache);
+                if (internetCache != string.Empty && ApplicationPath.StartsWith(internetCache, StringComparison.InvariantCultureIgnoreCase))
                 {
                     return true;
                 }

@@ -7,16 +7,19 @@ named by WINDOWS_HOST:
 - programs.json: [ { "program": "w32tm", "args": "/query /status*", "stdin": "...",
   "stdout": "text" or ["line", ...], "stderr": ..., "exitCode": 0,
   "files": [ { "path": "$1", "text" or "lines": ..., "encoding": "utf-8|utf-16" } ] } ]
-  program: name without folder, case-insensitive, ".exe" optional; "powershell" entries hold a
-  PowerShell command line instead of arguments. A PowerShell command (Get-NetAdapter) may
-  be described by "objects": [ {property: value}, ... ] and "view": [default table columns];
-  Where-Object, Select-Object, Sort-Object, Group-Object, Format-Table/-List then work on them. args: the arguments split as Windows splits them
-  and joined by one space, compared case-insensitively; "*" matches any text and "$1", "$2", ...
-  in a file path or the output stand for what the first, second, ... "*" matched (quotes dropped). stdin: for
-  a program that reads commands (diskpart), a pattern for the lines it reads, up to "exit".
+  program: name without folder, case-insensitive, ".exe" optional. args: the arguments split
+  as Windows splits them and joined by one space, compared case-insensitively; "*" matches any
+  text, and "$1", "$2", ... in a file path or the output stand for what the first, second, ...
+  "*" matched (quotes dropped). stdin: for a program that reads commands (diskpart), a pattern
+  for the lines it reads, up to "exit". The first entry that matches answers.
+  "powershell" entries hold a PowerShell command line (or statement) in "args". A PowerShell
+  command (Get-NetAdapter) may be described by "objects": [ {property: value}, ... ] and
+  "view": [default table columns]; Where-Object, Select-Object, Sort-Object, Group-Object,
+  Format-Table and Format-List then work on them.
 - wmi.json (the same data as the in-process WMI stand-in): wmic.exe and PowerShell's
   Get-WmiObject / Get-CimInstance evaluate their class, namespace, filter and property list on it.
 - registry.json: Get-ExecutionPolicy reads the policy values from it.
+- services.json: Get-Service and sc query list its services.
 
 No answer lives here: a command the description does not hold fails as on Windows.
 """
@@ -142,8 +145,12 @@ def write_files(entry, m, cwd=None):
             raw = b"\xff\xfe" + data.encode("utf-16-le")
         else:
             raw = data.encode("utf-8")
-        with open(path, "wb") as fh:
-            fh.write(raw)
+        try:
+            with open(path, "wb") as fh:
+                fh.write(raw)
+        except OSError:
+            return False
+    return True
 
 
 class Io:
@@ -170,7 +177,9 @@ def run_described(program, args, io, stdin=None):
         io.error("%s: the host description (programs.json) holds no answer for the arguments: %s\r\n"
                  % (norm_name(program), " ".join(args)))
         return 1
-    write_files(e, m)
+    if not write_files(e, m):
+        io.error("The system cannot find the path specified.\r\n")
+        return 3
     io.write(fill(text_of(e.get("stdout")), m))
     io.error(fill(text_of(e.get("stderr")), m))
     return int(e.get("exitCode", 0))
@@ -596,8 +605,12 @@ class Cmd:
         io = Io() if target else self.io
         code = self.command(text.strip(), io)
         if target and target.lower() != "nul":
-            with open(target, "a" if append else "w", encoding="utf-8", newline="") as f:
-                f.write("".join(io.out))
+            try:
+                with open(target, "a" if append else "w", encoding="utf-8", newline="") as f:
+                    f.write("".join(io.out))
+            except OSError:
+                self.io.error("The system cannot find the path specified.\r\n")
+                code = 1
             self.io.error("".join(io.err))
         self.errorlevel = code
 
@@ -760,9 +773,18 @@ def ps_value(v, cim):
 
 
 class Objects(list):
-    """Pipeline objects, with the property order and whether they came from CIM."""
+    """Pipeline objects: the properties shown (names), whether a table view shows them (table),
+    those Format-List shows (list_names), whether they came from CIM (dates shown as dates)."""
     cim = False
     names = None
+    list_names = None
+    table = False
+
+
+def same_view(out, inp):
+    for key in ("cim", "names", "list_names", "table"):
+        setattr(out, key, getattr(inp, key, getattr(Objects, key)))
+    return out
 
 
 class PowerShell:
@@ -828,7 +850,10 @@ class PowerShell:
                 self.statement(stmt.strip())
 
     def described(self, e, m):
-        write_files(e, m)
+        if not write_files(e, m):
+            self.io.error("The system cannot find the path specified.\r\n")
+            self.ok, self.lastexit = False, 3
+            return
         self.io.write(fill(text_of(e.get("stdout")), m))
         self.io.error(fill(text_of(e.get("stderr")), m))
         code = int(e.get("exitCode", 0))
@@ -836,6 +861,7 @@ class PowerShell:
         self.lastexit = code
 
     def statement(self, line):
+        self.line = line
         e, m, _ = find_entry("powershell", line)
         if e:
             self.described(e, m)
@@ -868,14 +894,23 @@ class PowerShell:
             out = [ps_value(v, out.cim) for v in vals if v is not None]
         io.write(self.render(out))
         if target:
-            self.write_file(target, "".join(io.out), append)
+            try:
+                self.write_file(target, "".join(io.out), append)
+            except PsError as err:
+                self.io.error(str(err))
+                self.ok = False
         self.ok = self.ok and not isinstance(out, PsFailed)
 
     def write_file(self, path, text, append):
         """Windows PowerShell's > and >> write UTF-16 LE."""
         exists = append and os.path.isfile(path)
-        with open(path, "ab" if exists else "wb") as f:
-            f.write((b"" if exists else b"\xff\xfe") + text.encode("utf-16-le"))
+        try:
+            with open(path, "ab" if exists else "wb") as f:
+                f.write((b"" if exists else b"\xff\xfe") + text.encode("utf-16-le"))
+        except OSError:
+            raise PsError(ps_error("Out-File", "Could not find a part of the path '%s'." % os.path.abspath(path),
+                                   "OpenError: (:) [Out-File], DirectoryNotFoundException",
+                                   "FileOpenFailure,Microsoft.PowerShell.Commands.OutFileCommand", self.line))
 
     def render(self, out):
         if isinstance(out, str):
@@ -884,7 +919,7 @@ class PowerShell:
             if not out:
                 return ""
             names = out.names or [k for k in out[0] if not k.startswith("__")]
-            return format_table(out, names, out.cim) if len(names) <= 4 else format_list(out, names, out.cim)
+            return format_table(out, names, out.cim) if out.table or len(names) <= 4 else format_list(out, names, out.cim)
         return "".join(str(x) + "\r\n" for x in out)
 
     def pipeline(self, elements, line, io):
@@ -907,7 +942,7 @@ class PowerShell:
             e, m, _ = find_entry(ps_unquote(words[0]), " ".join(ps_unquote(a) for a in args))
             if e is not None and "objects" in e:  # a described cmdlet: its objects go down the pipeline
                 out = Objects(dict(o) for o in e["objects"])
-                out.names = e.get("view")
+                out.names, out.table = e.get("view"), "view" in e
                 continue
             native = Io()
             code = None
@@ -1007,8 +1042,7 @@ def c_where(ps, args, inp, line):
         value = ps_literal(words[2]) if len(words) > 2 else True
         test = lambda o: compare(prop(o, prop_w), op, value)
     out = Objects(o for o in inp or [] if test(o))
-    out.cim, out.names = getattr(inp, "cim", False), getattr(inp, "names", None)
-    return out
+    return same_view(out, inp)
 
 
 def ps_literal(w):
@@ -1120,8 +1154,7 @@ def c_sort(ps, args, inp, line):
         return vals
     rows.sort(key=key, reverse="descending" in named)
     out = Objects(rows)
-    out.cim, out.names = getattr(inp, "cim", False), getattr(inp, "names", None)
-    return out
+    return same_view(out, inp)
 
 
 def c_group(ps, args, inp, line):
@@ -1204,7 +1237,7 @@ def c_get_service(ps, args, inp, line):
     out = Objects({"Name": s.get("ServiceName"), "DisplayName": s.get("DisplayName"), "Status": s.get("Status"),
                    "StartType": s.get("StartType")}
                   for s in load("services.json") or [] if any(like(s.get("ServiceName"), n, False) for n in names))
-    out.names = ["Status", "Name", "DisplayName"]
+    out.names, out.table = ["Status", "Name", "DisplayName"], True
     out.list_names = ["Name", "DisplayName", "Status", "StartType"]
     return out
 
