@@ -19,6 +19,18 @@ namespace MimeRa.Tests
                 { "ApplicationBase": { "type": "REG_EXPAND_SZ", "value": "%WINDOWS_STUBS_BIN%" } }
             """;
 
+        /// <summary>
+        /// The archive that a job adds files to is named by this serial number.
+        /// </summary>
+        private const string Product = """
+            "Win32_ComputerSystemProduct": [ { "IdentifyingNumber": "CZC1234567", "Vendor": "Contoso" } ]
+            """;
+
+        private void DescribeProduct()
+        {
+            Describe("wmi.json", "{ \"root\\\\cimv2\": { " + Product + " } }");
+        }
+
         private void DescribeRegistry(string keys = "")
         {
             Describe("registry.json", "{" + PowerShellKey + (keys == "" ? "" : "," + keys) + "}");
@@ -26,7 +38,7 @@ namespace MimeRa.Tests
 
         private void DescribeOsBuild(string version, string more = "")
         {
-            Describe("wmi.json", "{ \"root\\\\cimv2\": { \"Win32_OperatingSystem\": [ { \"Version\": \"" + version + "\", \"OSArchitecture\": \"64-bit\" } ]" + more + " } }");
+            Describe("wmi.json", "{ \"root\\\\cimv2\": { \"Win32_OperatingSystem\": [ { \"Version\": \"" + version + "\", \"OSArchitecture\": \"64-bit\" } ], " + Product + more + " } }");
         }
 
         /// <summary>
@@ -300,6 +312,7 @@ namespace MimeRa.Tests
         [Fact]
         public async Task MSInfoArchivesTheMsinfo32Report()
         {
+            DescribeProduct();
             Describe("programs.json", """
                 [ { "program": "msinfo32", "args": "/report *", "files": [ { "path": "$1", "lines": [ "System Name: WS-0815", "OS Name\tMicrosoft Windows 11 Enterprise\t" ] } ] },
                   { "program": "msinfo32", "args": "/nfo *", "files": [ { "path": "$1", "text": "<MsInfo/>" } ] } ]
@@ -315,6 +328,7 @@ namespace MimeRa.Tests
         [Fact]
         public async Task MSPowershellReportsServicesAndMitigationKeys()
         {
+            DescribeProduct();
             DescribeRegistry("""
                 "HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Control\\Session Manager\\Memory Management": { "FeatureSettingsOverride": 72, "FeatureSettingsOverrideMask": 3 },
                 "HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\QualityCompat": { "cadca5fe-87d3-4b96-b7fb-a231484277cc": 0 }
@@ -323,6 +337,7 @@ namespace MimeRa.Tests
                 [ { "ServiceName": "ContosoAgent", "DisplayName": "Contoso Update Agent", "Status": "Running", "StartType": "Automatic" } ]
                 """);
 
+            HttpResponseMessage dbg = await Client().GetAsync("/MSPowershell"); File.WriteAllText("/tmp/dbg_msps.txt", await dbg.Content.ReadAsStringAsync()); // DBG
             JsonElement json = await GetJson("/MSPowershell");
             string result = json.GetProperty("result").GetString();
 
@@ -387,6 +402,7 @@ namespace MimeRa.Tests
                 """);
 
             string result = await Run("/EventLogParser");
+            File.WriteAllText("/tmp/dbg_elp.txt", result); // DBG
 
             Assert.Matches(@"Critical\s+\S+ \S+\s+Microsoft-Windows-Kernel-Power\s+41\s+The system has rebooted without cleanly shutting down first\.", result);
             Assert.Matches(@"Error\s+\S+ \S+\s+Application Error\s+1000\s+contoso\.exe\s+3\.1\.4\.0", result);
@@ -412,6 +428,7 @@ namespace MimeRa.Tests
         public async Task NetworkReportsAdaptersCommandsAndArchivesTheWlanReport()
         {
             string report = Path.Combine(HostFolder, "wlan-report-latest.html");
+            DescribeProduct();
             DescribeRegistry("""
                 "HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Control\\Class\\{4D36E972-E325-11CE-BFC1-08002bE10318}\\0001": { "DriverDesc": "Contoso Gigabit Ethernet" },
                 "HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Services\\Tcpip\\Parameters": { "Domain": "branch.contoso.test" }
