@@ -74,7 +74,7 @@ namespace MimeRa.Tests
         protected async Task<JsonElement> GetJson(string route)
         {
             HttpResponseMessage response = await Client().GetAsync(route);
-            Assert.True(response.IsSuccessStatusCode, route + ": " + response.StatusCode);
+            Assert.True(response.IsSuccessStatusCode, route + ": " + response.StatusCode + " " + await response.Content.ReadAsStringAsync());
             return await response.Content.ReadFromJsonAsync<JsonElement>();
         }
 

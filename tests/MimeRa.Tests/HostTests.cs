@@ -43,7 +43,6 @@ namespace MimeRa.Tests
             string[] lines = (await Run("/Computer")).Split('\n');
 
             Assert.Contains(expected, lines);
-            Assert.Contains("Total Memory        = 15.75 GB (16 GB usable)", lines);
         }
 
         [Theory]

@@ -6,28 +6,9 @@ namespace MimeRa.Tests
     /// </summary>
     public class ProgramsTests : ApiTest
     {
-        private const string Registry = """
-            { "HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\PowerShell\\1\\PowerShellEngine":
-                { "ApplicationBase": { "type": "REG_EXPAND_SZ", "value": "%WINDOWS_STUBS_BIN%" } } }
-            """;
-
-        public ProgramsTests()
-        {
-            // Set on every Windows; ThermalLogService, started by each tool route, reads it.
-            Environment.SetEnvironmentVariable("PROCESSOR_ARCHITECTURE", "AMD64");
-            Describe("registry.json", Registry);
-        }
-
-        private void DescribeWmi(string classes)
-        {
-            Describe("wmi.json", """{ "root\\WMI": { "MSAcpi_ThermalZoneTemperature": [] },
-                "root\\cimv2": { "Win32_OperatingSystem": [ { "Version": "10.0.22631" } ] """ + classes + " } }");
-        }
-
         [Fact]
         public async Task TimeReportsWhatW32tmPrints()
         {
-            DescribeWmi("");
             Describe("programs.json", """
                 [ { "program": "w32tm", "args": "/query /status /verbose",
                     "stdout": [ "Stratum: 4 (secondary reference - syncd by (S)NTP)", "Source: ntp.mimera.test,0x9" ] } ]
@@ -41,7 +22,6 @@ namespace MimeRa.Tests
         [Fact]
         public async Task TimeReportsThatW32tmFailed()
         {
-            DescribeWmi("");
             Describe("programs.json", """
                 [ { "program": "w32tm", "args": "/query /status /verbose",
                     "stdout": "The following error occurred: The service has not been started. (0x80070426)\r\n",
@@ -57,10 +37,16 @@ namespace MimeRa.Tests
         [Fact]
         public async Task WinSatOnANewBuildReadsTheScoresThroughPowerShell()
         {
-            DescribeWmi("""
-                , "Win32_Battery": [ { "BatteryStatus": 2 } ],
-                "Win32_WinSAT": [ { "CPUScore": 9.1, "D3DScore": 9.9, "DiskScore": 8.15, "GraphicsScore": 6.2, "MemoryScore": 9.1,
-                                    "TimeTaken": "MostRecentAssessment", "WinSATAssessmentState": 1, "WinSPRLevel": 6.2 } ]
+            Describe("registry.json", """
+                { "HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\PowerShell\\1\\PowerShellEngine":
+                    { "ApplicationBase": { "type": "REG_EXPAND_SZ", "value": "%WINDOWS_STUBS_BIN%" } } }
+                """);
+            Describe("wmi.json", """
+                { "root\\cimv2": {
+                    "Win32_OperatingSystem": [ { "Version": "10.0.22631" } ],
+                    "Win32_Battery": [ { "BatteryStatus": 2 } ],
+                    "Win32_WinSAT": [ { "CPUScore": 9.1, "D3DScore": 9.9, "DiskScore": 8.15, "GraphicsScore": 6.2, "MemoryScore": 9.1,
+                                        "TimeTaken": "MostRecentAssessment", "WinSATAssessmentState": 1, "WinSPRLevel": 6.2 } ] } }
                 """);
             Describe("programs.json", """
                 [ { "program": "winsat", "args": "formal -v", "stdout": "> Total Run Time 00:01:02.48\r\n" } ]

@@ -88,6 +88,21 @@ namespace MimeRa.Tests
         }
 
         [Fact]
+        public async Task CollectLogFilesDumpsTheDescribedRegistryKeys()
+        {
+            Describe("wmi.json", SamplePc);
+            Describe("registry.json", """
+            { "HKEY_LOCAL_MACHINE\\System\\CurrentControlSet\\Control\\CrashControl": { "CrashDumpEnabled": 7, "DumpFile": { "type": "REG_EXPAND_SZ", "value": "%SystemRoot%\\MEMORY.DMP" } } }
+            """);
+
+            string result = await Run("/CollectLogFiles?collectionType=Recommended");
+
+            Assert.Contains("[Crash Dump Settings]", result);
+            Assert.Contains("CrashDumpEnabled", result);
+            Assert.Contains("automatic memory dump", result);
+        }
+
+        [Fact]
         public async Task BatchIsSavedAsZipWithReportToolFilesAndThermalLog()
         {
             Describe("wmi.json", SamplePc);

@@ -873,14 +873,14 @@ class PowerShell:
             target = ps_unquote(parts[1][0].strip())
             if line.endswith(" 2") or target.lower() == "$null" or target.startswith("&"):
                 line, target = line[:-2] if line.endswith(" 2") else line, None
-        elements = [p.strip() for p, _ in split_top(line, ["|"], "'")]
+        elements = [p.strip() for p, _ in split_top(line, ["|"])]
         member = None
         m = re.fullmatch(r"\((.*)\)\.(\w+)", line, re.S)
         if m:
-            elements = [p.strip() for p, _ in split_top(m.group(1), ["|"], "'")]
+            elements = [p.strip() for p, _ in split_top(m.group(1), ["|"])]
             member = m.group(2)
         elif line.startswith("(") and line.endswith(")"):
-            elements = [p.strip() for p, _ in split_top(line[1:-1], ["|"], "'")]
+            elements = [p.strip() for p, _ in split_top(line[1:-1], ["|"])]
         io = Io() if target else self.io
         try:
             out = self.pipeline(elements, line, io)
@@ -1035,8 +1035,7 @@ def c_where(ps, args, inp, line):
     if args and args[0].startswith("{"):
         test = ps_expr(args[0].strip()[1:-1])
     else:
-        named, pos = ps_params(args)
-        words = [w for w in args]
+        words = args
         prop_w = ps_unquote(words[0]) if words else ""
         op = words[1].lower() if len(words) > 1 else "-eq"
         value = ps_literal(words[2]) if len(words) > 2 else True
@@ -1292,7 +1291,7 @@ class Lines:
 
 def main():
     program = os.path.basename(sys.argv[0])
-    if norm_name(program) == "winprog.py":
+    if program == "winprog.py":  # winprog.py <program> <arguments>
         program = sys.argv.pop(1)
     lines = None if sys.stdin is None or sys.stdin.isatty() else Lines(sys.stdin)
 
@@ -1313,5 +1312,4 @@ def main():
 
 
 if __name__ == "__main__":
-    sys.stdout.reconfigure(newline="") if hasattr(sys.stdout, "reconfigure") else None
     main()
