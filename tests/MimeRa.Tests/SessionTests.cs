@@ -160,6 +160,21 @@ namespace MimeRa.Tests
             start.Environment["ASPNETCORE_URLS"] = $"http://127.0.0.1:{port}";
             using Process program = Process.Start(start);
             program.BeginOutputReadLine();
+            try
+            {
+                await SwitchesReachTheTools(program, port);
+            }
+            finally
+            {
+                if (!program.HasExited)
+                {
+                    program.Kill(true);
+                }
+            }
+        }
+
+        private async Task SwitchesReachTheTools(Process program, int port)
+        {
             using var client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
             client.DefaultRequestHeaders.Add("batchId", BatchId);
             JsonElement space = default;

@@ -1,8 +1,10 @@
 #!/usr/bin/env python3
 """Stand-in for the Windows programs that MimeRa starts (cmd.exe, powershell.exe, wmic.exe,
 w32tm.exe, powercfg.exe, systeminfo.exe, ...): every other file in this folder is a link to this
-one, and the link's name says which program is meant. It answers from the host description
-named by WINDOWS_HOST:
+one, and the link's name says which program is meant ("w32tm.exe " and "Dism.exe " end in a
+space because the code starts them so, and .NET on Linux looks the name up as given). The
+folder goes on PATH; the sample registry's PowerShell ApplicationBase is %WINDOWS_STUBS_BIN%.
+It answers from the host description named by WINDOWS_HOST:
 
 - programs.json: [ { "program": "w32tm", "args": "/query /status*", "stdin": "...",
   "stdout": "text" or ["line", ...], "stderr": ..., "exitCode": 0,
