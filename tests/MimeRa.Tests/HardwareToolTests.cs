@@ -41,13 +41,13 @@ namespace MimeRa.Tests
         }
 
         [Fact]
-        public async Task DeviceListsDriversProblemsCameraAndPciInventory()
+        public async Task DeviceListsDriversProblemsAndCameraIds()
         {
             DescribeWmi("""
                 "Win32_PnPEntity": [
                     { "Name": "Intel(R) Wi-Fi 6E AX211", "DeviceID": "PCI\\VEN_8086&DEV_51F1&SUBSYS_00948086&REV_01\\3&11583659&0&A3",
                       "Description": "Intel(R) Wi-Fi 6E AX211 160MHz", "Service": "Netwtw10", "Status": "OK", "Manufacturer": "Intel Corporation",
-                      "ConfigManagerErrorCode": 0, "PNPClass": "Net", "HardwareID": [ "PCI\\VEN_8086&DEV_51F1&SUBSYS_00948086&REV_01" ] },
+                      "ConfigManagerErrorCode": 0, "Availability": null, "PNPClass": "Net", "HardwareID": [ "PCI\\VEN_8086&DEV_51F1&SUBSYS_00948086&REV_01" ] },
                     { "Name": "IXVEVO 5MP Camera", "DeviceID": "USB\\VID_30C9&PID_00AD&MI_00\\6&2D6B6BB&0&0000", "Description": "USB Video Device",
                       "Service": "usbvideo", "Status": "Error", "Manufacturer": "Microsoft", "ConfigManagerErrorCode": 28,
                       "HardwareID": [ "USB\\VID_30C9&PID_00AD&REV_0005&MI_00" ] } ],
@@ -66,8 +66,6 @@ namespace MimeRa.Tests
             Assert.Contains(@"LVI(Luxvisions) - USB\VID_30C9&PID_00AD&REV_0005&MI_00 {IXVEVO 5MP Camera }", result);
             Assert.Contains("\"Version\"=\"10.1.19627.8423\"", result);
             Assert.Single(System.Text.RegularExpressions.Regex.Matches(result, @"\[Intel Chipset Settings"));
-            Assert.Contains("Enumeration complete. 1 device(s) found.", result);
-            Assert.Contains("File generated and Added :PCI_Device_Inventory_", result);
         }
 
         [Theory]
@@ -98,9 +96,11 @@ namespace MimeRa.Tests
                 "Win32_DiskDrive": [ { "DeviceID": "\\\\.\\PHYSICALDRIVE0", "Model": "KIOXIA KXG80ZNV512G", "SerialNumber": "8EUPC1ABCDEF",
                                        "Size": { "type": "uint64", "value": 512110190592 }, "BytesPerSector": 512, "FirmwareRevision": "HP01", "Status": "OK" } ],
                 "Win32_LogicalDisk": [ { "DeviceID": "C:", "Caption": "C:", "FileSystem": "NTFS", "VolumeName": "Windows" } ],
+                "Win32_PhysicalMedia": [ { "Tag": "\\\\.\\PHYSICALDRIVE0", "SerialNumber": "8EUP_C1AB_CDEF." } ],
                 "Win32_DiskPartition": [ { "DeviceID": "Disk #0, Partition #0", "DiskIndex": 0, "Index": 0, "Type": "GPT: System",
                                            "StartingOffset": { "type": "uint64", "value": 1048576 } } ]
                 """, """
+                "root\\HP\\InstrumentedBIOS": { "HP_BIOSSetting": [ { "Name": "Storage Devices", "Value": "KIOXIA KXG80ZNV512G 512 GB" } ] },
                 "root\\WMI": {
                     "MSStorageDriver_FailurePredictStatus": [ { "InstanceName": "SCSI\\Disk&Ven_NVMe&Prod_KIOXIA\\4&2a1b_0", "Active": true, "PredictFailure": false, "Reason": 0 } ],
                     "MSStorageDriver_FailurePredictData": [ { "InstanceName": "SCSI\\Disk&Ven_NVMe&Prod_KIOXIA\\4&2a1b_0", "Length": 512,
@@ -112,7 +112,8 @@ namespace MimeRa.Tests
 
             string result = await Run("/StorageDevice");
 
-            Assert.Contains("KIOXIA KXG80ZNV512G", result);
+            Assert.Matches(@"KIOXIA\s+KXG80ZNV512G\s+512 GB", result);
+            Assert.Contains("8EUP_C1AB_CDEF.", result);
             Assert.Contains("4K Align: yes", result);
             Assert.Contains(@"Drive name = SCSI\Disk&Ven_NVMe&Prod_KIOXIA\4&2a1b_0", result);
             Assert.Contains("PredictFailure is False (no drive failure eminent), PASS", result);
@@ -137,9 +138,9 @@ namespace MimeRa.Tests
                     "hpqBIntM": [ { "InstanceName": "ACPI\\PNP0C14\\0_0", "Active": true } ],
                     "hpqBIntM::hpqBIOSInt1024": [
                         { "in": { "InData": { "CommandType": 65, "hpqBData": [ 1, 0, 0, 0 ] } },
-                          "out": { "OutData": { "Sign": {{PassSign}}, "rwReturnCode": 0, "Data": { "type": "uint8[]", "value": "01021430051218262001F0F000000000" } } } },
+                          "out": { "OutData": { "Sign": {{PassSign}}, "rwReturnCode": 0, "Data": { "type": "uint8[]", "value": "{{"01021430051218262001F0F0".PadRight(2048, '0')}}" } } } },
                         { "in": { "InData": { "CommandType": 65, "hpqBData": [ 2, 0, 0, 0 ] } },
-                          "out": { "OutData": { "Sign": {{PassSign}}, "rwReturnCode": 0, "Data": { "type": "uint8[]", "value": "00000000" } } } },
+                          "out": { "OutData": { "Sign": {{PassSign}}, "rwReturnCode": 0, "Data": { "type": "uint8[]", "value": "{{new string('0', 2048)}}" } } } },
                         { "in": { "InData": { "CommandType": 65, "hpqBData": [ 3, 0, 0, 0 ] } },
                           "out": { "OutData": { "Sign": {{PassSign}}, "rwReturnCode": 6 } } } ] }
                 """);

@@ -69,7 +69,7 @@ namespace MimeRa.Tests
         }
 
         private const string SummaryWmi = """
-            "Win32_PhysicalMemory": [ { "Capacity": { "type": "uint64", "value": 17179869184 } } ],
+            "Win32_PhysicalMemory": [ { "Capacity": { "type": "uint64", "value": 8589934592 } }, { "Capacity": { "type": "uint64", "value": 8589934592 } } ],
             "Win32_ComputerSystem": [ { "TotalPhysicalMemory": { "type": "uint64", "value": 16642998272 } } ],
             "Win32_OperatingSystem": [ { "Version": "10.0.22631", "LastBootUpTime": "20261218071502.500000+000" } ]
             """;
@@ -305,7 +305,7 @@ namespace MimeRa.Tests
             string result = await Run("/WindowsSystemAssessmentTool");
 
             Assert.Matches(@"CPUScore\s+D3DScore\s+DiskScore\s+GraphicsScore\s+MemoryScore", result);
-            Assert.Matches(@"7\.3\s+9\.9\s+8\.1\s+5\.4\s+7\.3\s+MostRecentAssessment", result);
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(result, @"7\.3\s+9\.9\s+8\.1\s+5\.4\s+7\.3\s+MostRecentAssessment"));
             Assert.DoesNotContain("returned exit code", result);
         }
 

@@ -655,7 +655,6 @@ namespace MimeRa.Systems.Tools
                 {
                     _logger.LogError(ex, "Error occurred while processing CMSL items");
                 }
-                sw.WriteLine($"CMSL System Version:{szcontent[iIndex]}       Latest Version:{strCMSLibraryVersion}");
 
                 if (iIndex > 0)
                 {

@@ -150,9 +150,10 @@ namespace MimeRa.Systems.Tools
                     Log.WriteLine(string.Format("System Up Time      = {0}", string.Format("{0} days, {1} hours, {2} minutes, {3} seconds", totalUptime.Days, totalUptime.Hours, totalUptime.Minutes, totalUptime.Seconds)));
                 }
                 catch { }
-                // These memory queries are not guarded, so a failure here ends the whole Run and
-                // the catch rethrows it to the caller.
-                totalMem = Util.QueryWMISingleValue("root\\CIMV2", "SELECT Capacity FROM Win32_PhysicalMemory");
+                // The capacities of all memory modules are added up; a failing module query is
+                // written to Log. The usable memory query is not guarded, so a failure there ends
+                // the whole Run and the catch rethrows it to the caller.
+                totalMem = Util.QueryWMITable_GenerateKey(Log, "root\\CIMV2", "SELECT Capacity FROM Win32_PhysicalMemory").Values.Sum(module => Convert.ToDouble(module["Capacity"])).ToString();
                 usableMem = Util.QueryWMISingleValue("root\\CIMV2", "SELECT TotalPhysicalMemory FROM Win32_ComputerSystem");
                 // Bytes are scaled to GiB; 17179869184 bytes become "16". The installed capacity
                 // comes first and the usable memory in the parentheses.

@@ -76,7 +76,6 @@ namespace MimeRa.Systems.Tools
                 wmic.Format = WMICFormat.TABLE;
                 wmic.Run();
                 Log.WriteLine(sw);
-                Log.WriteLine(wmic.Results);
             }
             else
             {

@@ -40,7 +40,7 @@ namespace System.Management
         }
 
         /// <summary>
-        /// A property's value; a name the object does not have gives ManagementException NotFound.
+        /// A property's value, null for one the description leaves out.
         /// </summary>
         public object GetPropertyValue(string propertyName)
         {
@@ -252,7 +252,9 @@ namespace System.Management
     }
 
     /// <summary>
-    /// The properties of a WMI object; an absent name gives ManagementException NotFound.
+    /// The properties of a WMI object. A name the description leaves out reads as null: the
+    /// description holds no class schema, and WMI gives null for a property its class defines
+    /// but the instance does not set.
     /// </summary>
     public class PropertyDataCollection : IEnumerable
     {
@@ -267,7 +269,7 @@ namespace System.Management
 
         public PropertyData this[string propertyName] =>
             properties.FirstOrDefault(p => p.Name.Equals(propertyName, StringComparison.OrdinalIgnoreCase))
-            ?? throw new ManagementException(ManagementStatus.NotFound, "Not found ");
+            ?? new PropertyData(propertyName, null);
 
         public IEnumerator GetEnumerator()
         {

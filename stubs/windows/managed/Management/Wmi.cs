@@ -105,11 +105,8 @@ namespace System.Management
             {
                 throw new ManagementException(ManagementStatus.InvalidClass, "Invalid class ");
             }
-            // The class's properties are those any described instance has; an instance that
-            // leaves one out holds it as null, as WMI returns a property the class defines.
-            JObject[] described = ((Host.Get(classes, name) as JArray) ?? new JArray()).OfType<JObject>().ToArray();
-            string[] schema = described.SelectMany(o => o.Properties().Select(p => p.Name)).Where(n => !n.StartsWith("__")).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
-            return described.Select(o => (ManagementBaseObject)new ManagementObject(name, ns, o).Select(schema)).ToList();
+            return ((Host.Get(classes, name) as JArray) ?? new JArray()).OfType<JObject>()
+                .Select(o => (ManagementBaseObject)new ManagementObject(name, ns, o)).ToList();
         }
 
         /// <summary>
