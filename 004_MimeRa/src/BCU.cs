@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using Microsoft.Win32;
-using MimeRa.Systems.Utils;
 
 namespace MimeRa
 {

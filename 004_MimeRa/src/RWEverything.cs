@@ -3,7 +3,6 @@ using System.IO;
 using System.Reflection;
 using System.Collections.Generic;
 using System.Management;
-using MimeRa.Systems.Utils;
 
 namespace MimeRa
 {
