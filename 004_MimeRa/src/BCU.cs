@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using Microsoft.Win32;
+using MimeRa.Systems.Utils;
 
 namespace MimeRa
 {
@@ -21,12 +22,12 @@ namespace MimeRa
 
             string sTargetbiosConfigUtilityFilename = "BiosConfigUtility.exe";
             // Any architecture value other than 64 keeps the 32-bit utility name.
-            if (Computer.OSArchitecture == 32)
+            if (Program.gsOSArchitecture == "32")
             {
                 //32 bit Operating System
                 sTargetbiosConfigUtilityFilename = "BiosConfigUtility.exe";
             }
-            else if (Computer.OSArchitecture == 64)
+            else if (Program.gsOSArchitecture == "64")
             {
                 //64 bit Operating System
                 sTargetbiosConfigUtilityFilename = "BiosConfigUtility64.exe";

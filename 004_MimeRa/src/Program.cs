@@ -17,7 +17,10 @@ namespace MimeRa
         public static string gsOSArchitecture = Environment.Is64BitOperatingSystem ? "64" : "32";
         public static bool bIsWinXP = false;
         public static bool bUltraSlimDocDetected = false;
+        public static bool isKitKat = false;
+        public static bool isBadWorkstation = false;
         public static bool bEEP = false;
+        public static bool bLeaveRWE => Util.GetBoolConfigSetting("LEAVERWE");
 
         static void Main(string[] args)
         {

@@ -3,6 +3,7 @@ using System.IO;
 using System.Reflection;
 using System.Collections.Generic;
 using System.Management;
+using MimeRa.Systems.Utils;
 
 namespace MimeRa
 {
@@ -127,9 +128,9 @@ namespace MimeRa
             string prefix = string.Empty;
             // For any other architecture value the prefix stays empty, and every resource name
             // matches StartsWith("").
-            if (Computer.OSArchitecture == 32)
+            if (Program.gsOSArchitecture == "32")
                 prefix = "MimeRa.RWEverything.Win32";
-            else if (Computer.OSArchitecture == 64)
+            else if (Program.gsOSArchitecture == "64")
                 prefix = "MimeRa.RWEverything.Win64";
 
             if (!Directory.Exists(path))
