@@ -1,6 +1,7 @@
 using MimeRa.Configuration;
 using MimeRa.Log;
 using MimeRa.Systems.Utils;
+using MimeRa.Utils;
 using Swashbuckle.AspNetCore.SwaggerGen;
 
 
@@ -71,7 +72,24 @@ namespace MimeRa
 
             app.MapControllers();
 
-            app.Run();
+            if (Util.GetBoolConfigSetting("NOUI"))
+            {
+                // Unattended run: ToolServices drives this program's own API, then the program ends.
+                app.Start();
+                var toolServices = new ToolServices(new Uri(app.Urls.First()).Port);
+                if (toolServices.GetDriveFreeSpace().Result)
+                {
+                    string batchId = toolServices.GetBatchId();
+                    toolServices.RunTools(batchId, args).Wait();
+                    toolServices.SaveAdvanceSetting(batchId, Util.GetBoolConfigSetting("YESAGREE"), false).Wait();
+                    toolServices.SaveResult(batchId).Wait();
+                }
+                app.StopAsync().Wait();
+            }
+            else
+            {
+                app.Run();
+            }
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Configuration;
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Net;
@@ -6,6 +7,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using MimeRa.Systems.Utils;
+using MimeRa.Utils;
 
 namespace MimeRa.Tests
 {
@@ -147,19 +149,7 @@ namespace MimeRa.Tests
             string dumps = Directory.CreateDirectory(Path.Combine(HostFolder, "dumps")).FullName;
             File.WriteAllBytes(Path.Combine(dumps, "a.dmp"), RandomNumberGenerator.GetBytes(12 * 1024 * 1024));
             Describe("wmi.json", SamplePc);
-            int port;
-            using (var listener = new TcpListener(IPAddress.Loopback, 0))
-            {
-                listener.Start();
-                port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            }
-            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true };
-            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "MimeRa.dll"));
-            start.ArgumentList.Add("DumpPath:" + dumps);
-            start.ArgumentList.Add("skiphpcheck");
-            start.Environment["ASPNETCORE_URLS"] = $"http://127.0.0.1:{port}";
-            using Process program = Process.Start(start);
-            program.BeginOutputReadLine();
+            using Process program = StartProgram(out int port, "DumpPath:" + dumps, "skiphpcheck");
             try
             {
                 await SwitchesReachTheTools(program, port);
@@ -171,6 +161,78 @@ namespace MimeRa.Tests
                     program.Kill(true);
                 }
             }
+        }
+
+        [Fact]
+        public async Task UnattendedRunSavesTheSelectedToolsIntoNtPath()
+        {
+            Describe("wmi.json", SamplePc);
+            Describe("services.json", """[ { "ServiceName": "Spooler", "DisplayName": "Print Spooler", "Status": "Stopped" } ]""");
+            string ntPath = Directory.CreateDirectory(Path.Combine(HostFolder, "nt")).FullName;
+            // The batch id names the minute, so a run of the same minute would add to its zip.
+            Array.ForEach(Directory.GetFiles(AppContext.BaseDirectory, "IDR_SN4711_*.zip"), File.Delete);
+            using Process program = StartProgram(out _, "NOUI", "NTPATH:" + ntPath, "NONE", "CPUInfo", "Services");
+            try
+            {
+                Assert.True(await Task.Run(() => program.WaitForExit(120000)));
+            }
+            finally
+            {
+                if (!program.HasExited)
+                {
+                    program.Kill(true);
+                }
+            }
+
+            using ZipArchive zip = ZipFile.OpenRead(Assert.Single(Directory.GetFiles(ntPath, "IDR_SN4711_*.zip")));
+            string html = new StreamReader(zip.Entries.First(e => e.Name.EndsWith(".htm")).Open()).ReadToEnd();
+            Assert.Contains("i7-8700", html);
+            Assert.Matches(@"Spooler\s+Stopped\s+Print Spooler", html);
+            Assert.Contains("Collection Type : Specific Options", html);
+            Assert.DoesNotContain("[COMPUTER]", html);
+        }
+
+        [Fact]
+        public void UnattendedRunSelectsToolsByCollectionTypeOrSwitches()
+        {
+            var services = new ToolServices(0);
+            string[] Selected(params string[] args) => services.GetSelectedTools(args).Select(t => t.Name).ToArray();
+            try
+            {
+                ConfigurationManager.AppSettings["COLLECTION_TYPE"] = "Fast_And_Light";
+                Assert.Contains("CPUInformation", Selected("NOCPUINFO"));
+                Assert.DoesNotContain("ROIScan", Selected("ROIScan"));
+                ConfigurationManager.AppSettings["COLLECTION_TYPE"] = "";
+                Assert.DoesNotContain("CPUInformation", Selected("CPUInfo", "NOCPUINFO"));
+                Assert.Equal(new[] { "Computer", "CPUInformation", "OperatingSystem" }, Selected("CPUInfoOnly"));
+                Assert.Equal(new[] { "CPUInformation" }, Selected("NOSYSTEM", "NOOS", "OnlyCPUInfo"));
+            }
+            finally
+            {
+                ConfigurationManager.AppSettings["COLLECTION_TYPE"] = "";
+            }
+        }
+
+        /// <summary>
+        /// Starts the built program as a user does, with these switches, on a free port of this machine.
+        /// </summary>
+        private static Process StartProgram(out int port, params string[] switches)
+        {
+            using (var listener = new TcpListener(IPAddress.Loopback, 0))
+            {
+                listener.Start();
+                port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            }
+            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "MimeRa.dll"));
+            foreach (string item in switches)
+            {
+                start.ArgumentList.Add(item);
+            }
+            start.Environment["ASPNETCORE_URLS"] = $"http://127.0.0.1:{port}";
+            Process program = Process.Start(start);
+            program.BeginOutputReadLine();
+            return program;
         }
 
         private async Task SwitchesReachTheTools(Process program, int port)

@@ -555,7 +555,9 @@ namespace MimeRa.Utils
         /// </summary>
         public class GetDriveFreeSpaceResponseDto
         {
+            [JsonProperty("zipFilesTotalSize")]
             public double DumpFilesSize;
+            [JsonProperty("freeSpace")]
             public double DriveFreeSpace;
         }
         public enum Priority
