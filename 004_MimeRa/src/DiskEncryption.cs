@@ -25,8 +25,8 @@ namespace MimeRa
 		{0x53, 0x61, 0x66, 0x65, 0x42, 0x6F, 0x6F, 0x74};
 
         /// <summary>
-        /// Every path returns false and diskEncryptionProvider stays empty; the collected boot
-        /// record bytes are not compared here.
+        /// True when a collected boot record holds one of the patterns; diskEncryptionProvider
+        /// then names its maker. Any failure returns false.
         /// </summary>
         public bool DetectDiskEncryption(out string diskEncryptionProvider)
         {
@@ -44,9 +44,7 @@ namespace MimeRa
                 // call secinspect.exe to list the encryption
                 Util.ExecuteProcess("secinspect.exe", output);
 
-                // Splitting on '\r' alone leaves the '\n' at the start of each following line, so
-                // lines are trimmed before the prefix test.
-                string[] lines = output.ToString().Split(new char[] { '\r' });
+                string[] lines = output.ToString().Split(Environment.NewLine);
 
                 for (int i = 0; i < lines.Length; i++)
                 {
@@ -93,12 +91,22 @@ namespace MimeRa
                         }
                     }
                 }
+
+                foreach (List<byte> bootRecordBytes in bootRecordDictionary.Values)
+                {
+                    if (SearchForDiskEncryptionBytePattern(CHECKPOINT_OFFSET, CHECKPOINT_BYTE_PATTERN, bootRecordBytes))
+                        diskEncryptionProvider = "CheckPoint";
+                    else if (SearchForDiskEncryptionBytePattern(SYMANTEC_OFFSET, SYMANTEC_BYTE_PATTERN, bootRecordBytes))
+                        diskEncryptionProvider = "Symantec";
+                    else if (SearchForDiskEncryptionBytePattern(MCAFEE_OFFSET, MCAFEE_BYTE_PATTERN, bootRecordBytes))
+                        diskEncryptionProvider = "McAfee";
+                }
             }
             catch (Exception)
             {
                 return false;
             }
-            return false;
+            return diskEncryptionProvider != "";
         }
         private bool SearchForDiskEncryptionBytePattern(int offset, byte[] pattern, List<byte> bootRecordBytes)
         {

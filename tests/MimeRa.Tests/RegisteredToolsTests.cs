@@ -61,10 +61,14 @@ namespace MimeRa.Tests
               "root\\RSOP\\Computer": { "RSOP_SecuritySettingBoolean": [ { "KeyName": "RequireAdditionalAuthenticationAtStartup", "Setting": true } ] }
             }
             """);
+            Describe("programs.json", """
+            [ { "program": "secinspect", "args": "", "stdout": [ "LBN 0 (MBR)", "", " 0000  EB 52 90 00 00 00 53 61-66 65 42 6F 6F 74 00 02  .R....SafeBoot.." ] } ]
+            """);
 
             string result = await Run("/SecurityInfo");
 
             Assert.Contains(" ManufacturerVersion: 7.2.1.0", result);
+            Assert.Contains(" Provider: McAfee", result);
             Assert.Contains(" SpecVersion: 2.0, 0, 1.59", result);
             Assert.Contains("RequireAdditionalAuthenticationAtStartup: True", result);
         }

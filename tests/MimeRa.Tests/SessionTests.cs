@@ -105,7 +105,11 @@ namespace MimeRa.Tests
         [Fact]
         public async Task BatchIsSavedAsZipWithReportToolFilesAndThermalLog()
         {
-            Describe("wmi.json", SamplePc);
+            // Above build 19042 the thermal zones are read through PowerShell.
+            Describe("wmi.json", SamplePc.Replace("19041", "22631"));
+            Describe("registry.json", """
+            { "HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\PowerShell\\1\\PowerShellEngine": { "ApplicationBase": { "type": "REG_EXPAND_SZ", "value": "%WINDOWS_STUBS_BIN%" } } }
+            """);
             var setting = new { advanceSetting = "", collectionType = "Recommended", userNotes = "noisy fan since update" };
             Assert.True((await Client().PostAsJsonAsync("/AdvanceSetting", setting)).IsSuccessStatusCode);
             Assert.True((await Client().PostAsync("/ThermalLog/start", null)).IsSuccessStatusCode);

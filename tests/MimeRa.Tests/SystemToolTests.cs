@@ -90,7 +90,8 @@ namespace MimeRa.Tests
                     "ModuleType Version    Name                 ExportedCommands",
                     "---------- -------    ----                 ----------------",
                     "Script     1.8.6      HP.ClientManagement  {Get-HPWarrantyInfo}" ] },
-                  { "program": "powershell", "args": "Get-HPWarrantyInfo", "stdout": "Warranty end date : 2027-05-31\r\n" } ]
+                  { "program": "powershell", "args": "Get-HPWarrantyInfo", "stdout": "Warranty end date : 2027-05-31\r\n" },
+                  { "program": "powershell", "args": "*(Get-SecureBootUEFI db).bytes) -match 'Microsoft Corporation UEFI CA 2011'", "stdout": "True\r\n" } ]
                 """);
 
             string result = await Run("/Computer");
@@ -101,6 +102,7 @@ namespace MimeRa.Tests
             Assert.Contains("SerialNumber=5CD3141XYZ", result);
             Assert.Contains("Warranty end date : 2027-05-31", result);
             Assert.Contains("Host Name:                 PROBOOK-7", result);
+            Assert.Contains("Microsoft 3rd Party UEFI CA is enabled", result);
         }
 
         [Fact]
@@ -111,6 +113,9 @@ namespace MimeRa.Tests
                     "Win32_ComputerSystemProduct": [ { "Name": "Contoso Book", "IdentifyingNumber": "CT-1", "Vendor": "Contoso" } ],
                 """ + SummaryWmi + "} }");
             DescribeRegistry();
+            Describe("programs.json", """
+                [ { "program": "powershell", "args": "*(Get-SecureBootUEFI db).bytes) -match 'Microsoft Corporation UEFI CA 2011'", "stdout": "False\r\n" } ]
+                """);
 
             string result = await RunOnOtherVendor("/Computer");
 
@@ -118,6 +123,7 @@ namespace MimeRa.Tests
             Assert.Contains("SN Tracking         = Link not available for non-HP devices", result);
             Assert.Contains("Bios Credential Set = None (non-HP device)", result);
             Assert.DoesNotContain("[HP Warranty Info]", result);
+            Assert.Contains("Microsoft 3rd Party UEFI CA is disabled", result);
         }
 
         [Fact]
@@ -236,7 +242,8 @@ namespace MimeRa.Tests
                 "HKEY_LOCAL_MACHINE\\SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\FabrikamReader":
                     { "DisplayName": "Fabrikam Reader", "DisplayVersion": "11.0", "Publisher": "Fabrikam" },
                 "HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\NET Framework Setup\\NDP\\v4\\Full": { "Release": 533320 },
-                "HKEY_LOCAL_MACHINE\\SOFTWARE\\Policies\\Microsoft\\Windows\\Appx": { "AllowDevelopmentWithoutDevLicense": 1 }
+                "HKEY_LOCAL_MACHINE\\SOFTWARE\\Policies\\Microsoft\\Windows\\Appx": { "AllowDevelopmentWithoutDevLicense": 1 },
+                "HKEY_LOCAL_MACHINE\\SOFTWARE\\Hewlett-Packard\\HP Touchpoint Manager\\Agent": { "DeviceEnrolled": 1 }
                 """);
 
             JsonElement json = await GetJson("/ApplicationInformation");
@@ -247,7 +254,8 @@ namespace MimeRa.Tests
             Assert.Matches(@"Fabrikam Reader\s+11\.0", result);
             Assert.Contains(".NET Framework 4.8\t\t Installed", result);
             Assert.Contains("Release :533320", result);
-            Assert.Contains("AllowDevelopmentWithoutDevLicense   1", result);
+            Assert.Contains("[Windows Development Mode]\nAllowDevelopmentWithoutDevLicense   1", result);
+            Assert.Contains("DeviceEnrolled :True", result);
             Assert.Contains("OneDrive | \"C:\\Program Files\\Microsoft OneDrive\\OneDrive.exe\" /background", result);
             Assert.Contains("APPINFO/WindowsStartup.html", ArchivedFiles(json));
             Assert.Contains("APPINFO/WindowsStartup.csv", ArchivedFiles(json));
@@ -390,7 +398,9 @@ namespace MimeRa.Tests
                     { "RecordId": 1, "Id": 41, "TimeCreated": "2026-12-17T18:02:44Z", "ProviderName": "Microsoft-Windows-Kernel-Power", "Level": 1,
                       "Message": "The system has rebooted without cleanly shutting down first." },
                     { "RecordId": 2, "Id": 7000, "TimeCreated": "2026-12-17T18:03:10Z", "ProviderName": "Service Control Manager", "Level": 2,
-                      "Message": "The Contoso Agent service failed to start." } ],
+                      "Message": "The Contoso Agent service failed to start." },
+                    { "RecordId": 3, "Id": 5002, "TimeCreated": "2026-12-17T18:05:00Z", "ProviderName": "Microsoft-Windows-WLAN-AutoConfig", "Level": 2 },
+                    { "RecordId": 4, "Id": 10000, "TimeCreated": "2026-12-17T18:06:00Z", "ProviderName": "Microsoft-Windows-WLAN-AutoConfig", "Level": 2 } ],
                   "Microsoft-Windows-BitLocker/BitLocker Management": [],
                   "Application": [
                     { "RecordId": 1, "Id": 1000, "TimeCreated": "2026-12-18T08:40:12Z", "ProviderName": "Application Error", "Level": 2,
@@ -408,6 +418,8 @@ namespace MimeRa.Tests
             Assert.Matches(@"Error\s+\S+ \S+\s+Application Error\s+1000\s+contoso\.exe\s+3\.1\.4\.0", result);
             Assert.Contains("The Contoso Agent service failed to start.", result);
             Assert.Contains("Package KB5048667 was successfully changed to the Installed state.", result);
+            // The WLAN rows of both IDs follow one header, each on its own line.
+            Assert.Matches(@"-- +\nError +\S+ \S+ +Microsoft-Windows-WLAN-AutoConfig +5002 *\nError +\S+ \S+ +Microsoft-Windows-WLAN-AutoConfig +10000 *\n", result);
         }
 
         [Fact]
@@ -431,7 +443,11 @@ namespace MimeRa.Tests
             DescribeProduct();
             DescribeRegistry("""
                 "HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Control\\Class\\{4D36E972-E325-11CE-BFC1-08002bE10318}\\0001": { "DriverDesc": "Contoso Gigabit Ethernet" },
-                "HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Services\\Tcpip\\Parameters": { "Domain": "branch.contoso.test" }
+                "HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Services\\Tcpip\\Parameters": { "Domain": "branch.contoso.test" },
+                "HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Winlogon": { "Ginadll": "msgina.dll" },
+                "HKEY_LOCAL_MACHINE\\SOFTWARE\\CheckPoint": { "InstallDir": "C:\\Program Files\\CheckPoint" },
+                "HKEY_LOCAL_MACHINE\\SOFTWARE\\Cisco Systems": { "Product": "Secure Client" },
+                "HKEY_LOCAL_MACHINE\\Software\\Policies\\Microsoft\\Windows\\WcmSvc\\GroupPolicy": { "fMinimizeConnections": 1 }
                 """);
             Describe("programs.json", JsonSerializer.Serialize(new object[]
             {
@@ -449,6 +465,9 @@ namespace MimeRa.Tests
             Assert.Contains("\"Domain\"=\"branch.contoso.test\"", result);
             Assert.Contains("IPv4 Address. . . . . . . . . . . : 10.20.30.40(Preferred)", result);
             Assert.Contains("10.20.30.1      10.20.30.40", result);
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(result, "msgina.dll"));
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(result, "InstallDir"));
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(result, "fMinimizeConnections"));
             Assert.Contains("Network/wlan-report-latest.html", ArchivedFiles(json));
         }
     }

@@ -798,7 +798,7 @@ namespace MimeRa.Systems.Tools
             try
             {
                 AddSubheading("[Windows Development Mode]");
-                Log.Write("[Windows Development Mode]");
+                Log.WriteLine("[Windows Development Mode]");
 
                 string appXRegistryKeyPath = @"SOFTWARE\Policies\Microsoft\Windows\Appx";
 

@@ -97,20 +97,19 @@ namespace MimeRa.Systems.Tools
                     {
                         if (!hasRecords)
                         {
-                            // The first result with records keeps its column header. The last two
-                            // characters, the trailing newline, are dropped, because every later
-                            // result starts by skipping its own first line.
-                            sw.Write(result.Substring(0, result.Length - 2));
+                            // The first result with records keeps its column header. Its trailing
+                            // newline is dropped, because every later result starts with the newline
+                            // that ends its own header.
+                            sw.Write(result.Substring(0, result.Length - Environment.NewLine.Length));
                         }
 
                         else
                         {
-                            // Later results drop everything up to the first newline, which is the
-                            // header's column-title line. The dash line that follows the header
-                            // stays in the output.
-                            int index = result.IndexOf(Environment.NewLine);
-                            result = result.Substring(index + 1);
-                            sw.Write(result.Substring(0, result.Length - 2));
+                            // Later results drop their header, the column-title and dash lines, and
+                            // keep the newline after it.
+                            int index = result.IndexOf(Environment.NewLine, GetEventStringHeader().Length);
+                            result = result.Substring(index);
+                            sw.Write(result.Substring(0, result.Length - Environment.NewLine.Length));
                         }
 
                         hasRecords = true;

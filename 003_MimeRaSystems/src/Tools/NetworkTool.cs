@@ -460,11 +460,9 @@ namespace MimeRa.Systems.Tools
                     Log.WriteLine(@"[GINA Settings]");
                     Log.WriteLine(@"---------------");
                     StringWriter sw = new StringWriter();
-                    // The same writer is reused for every vendor key. Each later
-                    // Log.WriteLine(sw.ToString()) also repeats the text already written for the
-                    // earlier keys, because Flush does not clear the buffer.
-                    sw.WriteLine(Util.TraverseSingleRegItem(sw, o_Regkey,"Ginadll",1));
-                    Log.WriteLine(sw.ToString());
+                    // Each vendor key is written from a writer of its own, so no key repeats the
+                    // text of an earlier one.
+                    Log.WriteLine(Util.TraverseSingleRegItem(sw, o_Regkey,"Ginadll",1));
                     sw.Flush();
                     o_Regkey.Close();
                     Log.WriteLine();
@@ -474,8 +472,7 @@ namespace MimeRa.Systems.Tools
                     if (o_Regkey != null)
                     {
 
-                        sw.WriteLine(Util.TraverseRegTree(sw, o_Regkey, 1));
-                        Log.WriteLine(sw.ToString());
+                        Log.WriteLine(Util.TraverseRegTree(new StringWriter(), o_Regkey, 1));
                         sw.Flush();
                         Log.WriteLine();
                         if (o_Regkey != null)
@@ -486,8 +483,7 @@ namespace MimeRa.Systems.Tools
                     o_Regkey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\CheckPoint");
                     if (o_Regkey != null)
                     {
-                        sw.WriteLine(Util.TraverseRegTree(sw, o_Regkey, 1));
-                        Log.WriteLine(sw.ToString());
+                        Log.WriteLine(Util.TraverseRegTree(new StringWriter(), o_Regkey, 1));
                         sw.Flush();
                         Log.WriteLine();
                         if (o_Regkey != null)
@@ -500,8 +496,7 @@ namespace MimeRa.Systems.Tools
                     if (o_Regkey != null)
                     {
 
-                        sw.WriteLine(Util.TraverseRegTree(sw, o_Regkey, 1));
-                        Log.WriteLine(sw.ToString());
+                        Log.WriteLine(Util.TraverseRegTree(new StringWriter(), o_Regkey, 1));
                         sw.Flush();
                         Log.WriteLine();
                         if (o_Regkey != null)
@@ -514,8 +509,7 @@ namespace MimeRa.Systems.Tools
                     if (o_Regkey != null)
                     {
 
-                        sw.WriteLine(Util.TraverseRegTree(sw,o_Regkey, 1));
-                        Log.WriteLine(sw.ToString());
+                        Log.WriteLine(Util.TraverseRegTree(new StringWriter(), o_Regkey, 1));
                         sw.Flush();
                         // The writer is closed only in this last branch.
                         sw.Close();
@@ -838,8 +832,7 @@ namespace MimeRa.Systems.Tools
             else
             {
                 StringWriter sw = new StringWriter();
-                sw.WriteLine(Util.TraverseRegTree(sw, sub, 0));
-                Log.WriteLine(sw.ToString());
+                Log.WriteLine(Util.TraverseRegTree(sw, sub, 0));
                 sw.Close();
                 sub.Close();
             }

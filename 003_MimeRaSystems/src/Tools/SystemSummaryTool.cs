@@ -446,9 +446,10 @@ namespace MimeRa.Systems.Tools
                 List<string> values = new List<string>();
                 values.Add(sCmd);
                 StringWriter t = new StringWriter();
-                // The ExecuteProcessPsNew return value is treated as the result of the -match
-                // test, so a PowerShell failure is also reported as disabled.
-                bool bSuccess = Util.ExecuteProcessPsNew(MSPowershellHelper.PowershellPath(), toolPath, values, t, true);
+                // PowerShell runs in the tool folder and prints True when the db holds the CA; a
+                // PowerShell failure is reported as disabled.
+                Directory.CreateDirectory(toolPath);
+                bool bSuccess = Util.ExecuteProcessPsNew(MSPowershellHelper.PowershellPath(), toolPath, values, t, true) && t.ToString().Contains("True");
                 if (bSuccess)
                 {
 

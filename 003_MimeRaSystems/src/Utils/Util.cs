@@ -153,9 +153,9 @@ namespace MimeRa.Systems.Utils
                 RegistryKey regKey = hiveKey.OpenSubKey(keyPath);
                 if (regKey != null)
                 {
-                    // The unboxing cast needs the stored value to be a boxed bool. Any other
-                    // stored type throws, and the catch returns defaultValue.
-                    retValue = (bool)regKey.GetValue(valueName, defaultValue);
+                    // The registry stores no bool: a number is true when not 0, a string when it
+                    // reads "True"; any other value throws, and the catch returns defaultValue.
+                    retValue = Convert.ToBoolean(regKey.GetValue(valueName, defaultValue));
                     regKey.Close();
                 }
             }
@@ -1886,8 +1886,8 @@ namespace MimeRa.Systems.Utils
                 datetime1 = now;
 
                 StringWriter objErrOut = new StringWriter();
-                // The PowerShell output is gathered into a string first, then split on CRLF. Empty
-                // lines are dropped before the file and the list are written.
+                // The PowerShell output is gathered into a string first, then split into lines.
+                // Empty lines are dropped before the file and the list are written.
                 bool bStatus = RunPowershellCmd1(arguments, objErrOut);
 
                 if (bStatus)
@@ -1896,7 +1896,7 @@ namespace MimeRa.Systems.Utils
                     StreamWriter sw_1 = File.AppendText(filepath);
 
                     //split the output of the command into lines
-                    var lines = objErrOut.ToString().Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                    var lines = objErrOut.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
 
                     foreach (var line in lines)
                     {
