@@ -66,6 +66,7 @@ namespace MimeRa.Tests
             Assert.Contains(@"LVI(Luxvisions) - USB\VID_30C9&PID_00AD&REV_0005&MI_00 {IXVEVO 5MP Camera }", result);
             Assert.Contains("\"Version\"=\"10.1.19627.8423\"", result);
             Assert.Single(System.Text.RegularExpressions.Regex.Matches(result, @"\[Intel Chipset Settings"));
+            Assert.Contains("Enumeration complete. 1 device(s) found.", result);
         }
 
         [Theory]

@@ -331,8 +331,8 @@ namespace MimeRa.Systems.Tools
         {
             StringWriter writer = new StringWriter();
             // The root is taken from the System folder, for example "C:\", so these paths follow
-            // the Windows drive rather than assuming C:.
-            string systemDrive = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System));
+            // the Windows drive rather than assuming C:; a system folder without a root gives "".
+            string systemDrive = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System)) ?? "";
             string smartLNDfilePath = Path.Combine(systemDrive, @"Windows\Temp\HPSmartCamera-Lnd.txt");
             if (File.Exists(smartLNDfilePath))
             {
