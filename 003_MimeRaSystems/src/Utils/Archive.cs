@@ -220,11 +220,9 @@ namespace MimeRa.Systems.Utils
                 await semaphore.WaitAsync();
                 _logger.LogInformation("Lock acquired for zip file, adding {0}", sourceFile );
                 
-                // If opening the archive throws, control never reaches the try block and the
-                // semaphore is never released.
-                var zip = await this.GetZipArchiveAsync(filePath);
                 try
                 {
+                    var zip = await this.GetZipArchiveAsync(filePath);
                     // CreateEntryFromFile blocks, so it runs on a worker thread. Adding the same
                     // path twice creates a duplicate entry.
                     await Task.Run(() => zip.CreateEntryFromFile(sourceFile, sArchiveFilePAth, CompressionLevel.SmallestSize));
