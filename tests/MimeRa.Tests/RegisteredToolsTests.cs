@@ -80,6 +80,17 @@ namespace MimeRa.Tests
         }
 
         [Fact]
+        public async Task SecurityInfoAnswersAFailureWithItsMessage()
+        {
+            DescribeWmi(@"root\RSOP\Computer", "RSOP_SecuritySettingBoolean", new { KeyName = "RequireAdditionalAuthenticationAtStartup", Setting = 1 });
+
+            HttpResponseMessage response = await Client().GetAsync("/SecurityInfo");
+
+            Assert.Equal(System.Net.HttpStatusCode.BadRequest, response.StatusCode);
+            Assert.Contains("to type 'System.Boolean'", await response.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
         public async Task DisplayPanelInfoDecodesTheMonitorAndItsEdid()
         {
             DescribeWmi(@"root\WMI", "WmiMonitorID", new Dictionary<string, object>

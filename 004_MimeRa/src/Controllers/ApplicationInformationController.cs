@@ -40,7 +40,7 @@ namespace MimeRa.Controllers
             catch (Exception ex)
             {
                 logger.LogError(ex, "Get Application Information");
-                return BadRequest(ex);
+                return BadRequest(ex.Message);
             }
         }
     }

@@ -45,7 +45,7 @@ namespace MimeRa.Controllers
             catch (Exception ex)
             {
                 logger.LogError(ex, "Get Audio Devices Information");
-                return BadRequest(ex);
+                return BadRequest(ex.Message);
             }
         }
     }

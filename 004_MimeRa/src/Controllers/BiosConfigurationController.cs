@@ -45,7 +45,7 @@ namespace MimeRa.Controllers
             catch (Exception ex)
             {
                 logger.LogError(ex, "Get BIOS Configuration Utility");
-                return BadRequest(ex);
+                return BadRequest(ex.Message);
             }
         }
     }

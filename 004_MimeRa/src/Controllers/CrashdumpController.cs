@@ -43,8 +43,8 @@ namespace MimeRa.Controllers
             catch (Exception ex)
             {
                 logger.LogError(ex, "Get Crashdump Tool");
-                // The exception object itself is passed into the 400 response body.
-                return BadRequest(ex);
+                // The exception message is passed into the 400 response body.
+                return BadRequest(ex.Message);
                 
             }
         }

@@ -42,8 +42,8 @@ namespace MimeRa.Controllers
             catch (Exception ex)
             {
                 logger.LogError(ex, "Get Windows devices and drivers");
-                // The 400 response body is built from the whole exception object.
-                return BadRequest(ex);
+                // The 400 response body is the exception message.
+                return BadRequest(ex.Message);
             }
         }
     }

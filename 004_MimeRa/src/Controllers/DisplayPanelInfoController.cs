@@ -44,8 +44,8 @@ namespace MimeRa.Controllers
             {
             
                 logger.LogError(ex, "Get Display Panel Info");
-                // Failures are logged, then returned as 400 with the exception as the body.
-                return BadRequest(ex);
+                // Failures are logged, then returned as 400 with the exception message as the body.
+                return BadRequest(ex.Message);
             }
         }
     }

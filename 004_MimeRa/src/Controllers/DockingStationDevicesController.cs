@@ -42,8 +42,8 @@ namespace MimeRa.Controllers
             catch (Exception ex)
             {
                 logger.LogError(ex, "Get Docking Station Devices");
-                // Any exception becomes a 400 response carrying the exception object.
-                return BadRequest(ex);
+                // Any exception becomes a 400 response carrying the exception message.
+                return BadRequest(ex.Message);
             }
         }
     }

@@ -42,8 +42,8 @@ namespace MimeRa.Controllers
             catch (Exception ex)
             {
                 logger.LogError(ex, "Get Fan Information");
-                // The exception is logged and returned in a 400 response body.
-                return BadRequest(ex);
+                // The exception is logged and its message returned in a 400 response body.
+                return BadRequest(ex.Message);
             }
         }
     }

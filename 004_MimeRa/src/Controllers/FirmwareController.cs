@@ -42,8 +42,8 @@ namespace MimeRa.Controllers
             catch (Exception ex)
             {
                 logger.LogError(ex, "Get Firmware Information");
-                // Errors are reported as 400 with the exception object in the body.
-                return BadRequest(ex); 
+                // Errors are reported as 400 with the exception message in the body.
+                return BadRequest(ex.Message); 
             }
         }
     }

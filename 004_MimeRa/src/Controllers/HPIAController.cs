@@ -51,8 +51,8 @@ namespace MimeRa.Controllers
             catch (Exception ex)
             {
                 logger.LogError(ex, "Get HPIA");
-                // The exception is logged and returned as the body of a 400 response.
-                return BadRequest(ex);
+                // The exception is logged and its message returned as the body of a 400 response.
+                return BadRequest(ex.Message);
             }
         }
     }

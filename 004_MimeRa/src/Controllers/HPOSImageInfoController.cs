@@ -42,8 +42,8 @@ namespace MimeRa.Controllers
             catch (Exception ex)
             {
                 logger.LogError(ex, "Get IXVEVO OS Image Information");
-                // Failures are logged, then returned as 400 with the exception in the body.
-                return BadRequest(ex); 
+                // Failures are logged, then returned as 400 with the exception message in the body.
+                return BadRequest(ex.Message); 
             }
         }
     }

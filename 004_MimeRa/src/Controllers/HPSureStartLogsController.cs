@@ -42,8 +42,8 @@ namespace MimeRa.Controllers
             catch (Exception ex)
             {
                 logger.LogError(ex, "Get IXVEVO Sure Start Logs");
-                // Any exception is logged and sent back as a 400 response body.
-                return BadRequest(ex);
+                // Any exception is logged and its message sent back as a 400 response body.
+                return BadRequest(ex.Message);
             }
         }
     }

@@ -42,8 +42,8 @@ namespace MimeRa.Controllers
             catch (Exception ex)
             {
                 logger.LogError(ex, "Get Intel AMT");
-                // Errors become 400 responses with the exception object as the body.
-                return BadRequest(ex);
+                // Errors become 400 responses with the exception message as the body.
+                return BadRequest(ex.Message);
             }
         }
     }

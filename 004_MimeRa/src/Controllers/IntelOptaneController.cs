@@ -42,8 +42,8 @@ namespace MimeRa.Controllers
             catch (Exception ex)
             {
                 logger.LogError(ex, "Get -Robust Office Inventory Scan");
-                // The exception is logged, then returned in the body of a 400 response.
-                return BadRequest(ex); 
+                // The exception is logged, then its message returned in the body of a 400 response.
+                return BadRequest(ex.Message); 
             }
         }
     }

@@ -42,8 +42,8 @@ namespace MimeRa.Controllers
             catch (Exception ex)
             {
                 logger.LogError(ex, "Get MSInfo Tool");
-                // Exceptions are returned as the body of a 400 response after being logged.
-                return BadRequest(ex); 
+                // Exception messages are returned as the body of a 400 response after being logged.
+                return BadRequest(ex.Message); 
             }
         }
     }

@@ -42,8 +42,8 @@ namespace MimeRa.Controllers
             catch (Exception ex)
             {
                 logger.LogError(ex, "Get Powershell Reports");
-                // The exception is logged, then sent back as the body of a 400 response.
-                return BadRequest(ex);
+                // The exception is logged, then its message sent back as the body of a 400 response.
+                return BadRequest(ex.Message);
             }
         }
     }

@@ -43,8 +43,8 @@ namespace MimeRa.Controllers
             catch (Exception ex)
             {
                 logger.LogError(ex, "Get MS QFEs Installed");
-                // Failures are logged and returned as 400 with the exception object.
-                return BadRequest(ex);
+                // Failures are logged and returned as 400 with the exception message.
+                return BadRequest(ex.Message);
             }
         }
     }

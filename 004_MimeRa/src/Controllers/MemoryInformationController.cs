@@ -42,8 +42,8 @@ namespace MimeRa.Controllers
             catch (Exception ex)
             {
                 logger.LogError(ex, "Get Memory Information");
-                // Any failure is logged and returned as 400 with the exception in the body.
-                return BadRequest(ex); 
+                // Any failure is logged and returned as 400 with the exception message in the body.
+                return BadRequest(ex.Message); 
             }
         }
     }

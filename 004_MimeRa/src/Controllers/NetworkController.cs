@@ -38,7 +38,7 @@ namespace MimeRa.Controllers
             catch (Exception exe)
             {
                 logger.LogError(exe, "Get Network Information");
-                return BadRequest(exe);
+                return BadRequest(exe.Message);
             }
         }
     }

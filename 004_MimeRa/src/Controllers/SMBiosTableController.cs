@@ -39,7 +39,7 @@ namespace MimeRa.Controllers
             catch (Exception exe)
             {
                 logger.LogError(exe, "Get SMBIOS Table");
-                return BadRequest(exe);
+                return BadRequest(exe.Message);
             }
         }
     }

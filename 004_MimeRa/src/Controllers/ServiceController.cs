@@ -37,7 +37,7 @@ namespace MimeRa.Controllers
             catch (Exception exe)
             {
                 logger.LogError(exe, "Get Services Info");
-                return BadRequest(exe);
+                return BadRequest(exe.Message);
             }
         }
     }

@@ -43,7 +43,7 @@ namespace MimeRa.Controllers
             catch (Exception exe)
             {
                 logger.LogError(exe, "Get Universal Serial Bus Details");
-                return BadRequest(exe);
+                return BadRequest(exe.Message);
             }
         }
     }

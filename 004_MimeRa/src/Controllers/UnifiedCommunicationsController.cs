@@ -38,7 +38,7 @@ namespace MimeRa.Controllers
             catch (Exception exe)
             {
                 logger.LogError(exe, "Get Unified Communications");
-                return BadRequest(exe);
+                return BadRequest(exe.Message);
             }
         }
     }
