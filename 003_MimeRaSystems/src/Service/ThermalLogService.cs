@@ -64,8 +64,13 @@ namespace MimeRa.Systems.Service
         /// </summary>
         public void StartTask()
         {
-            // The flag is set before the loop starts, and the finally block in ExecuteAsync always
-            // clears it, even when collection or writing fails.
+            // One sampler runs at a time: a start while the flag is set is ignored. The flag is set
+            // before the loop starts, and the finally block in ExecuteAsync always clears it, even
+            // when collection or writing fails.
+            if (archive.IsThermalLogRuning)
+            {
+                return;
+            }
             archive.IsThermalLogRuning = true;
             // A new token source is made on each start, so a stop only cancels the run it belongs
             // to and an earlier cancelled source is never reused.

@@ -43,7 +43,6 @@ namespace MimeRa.Controllers
                 ////To stop the thermal log service if it is running
                 _thermalLogService.BatchId = batchId;
                 _thermalLogService.StopTask();
-                ToolsHelper.SetThermalLogRuningStatus(false);
                 IToolResult result = tool.Run();
                 logger.LogInformation(result.Result);
                 return Ok(result);

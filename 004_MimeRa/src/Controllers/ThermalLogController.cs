@@ -25,6 +25,9 @@ namespace MimeRa.Controllers
         [HttpPost("stop")]
         public IActionResult StopTask()
         {
+            // The stopped sampler adds its files to the batch of this request.
+            Request.Headers.TryGetValue("batchId", out var batchId);
+            _thermalLogService.BatchId = batchId;
             _thermalLogService.StopTask();
             return Ok("Task stopped.");
         }

@@ -83,13 +83,9 @@ namespace MimeRa.Controllers
                 // arriving together can both pass the check.
                 if (!ToolsHelper.GetToolRuningStatus(toolName))
                 {
-                    // Thermal logging is started once and is shared by every tool; the flag is set
-                    // before StartTask so later tools do not start it again.
-                    if (!ToolsHelper.IsThermalLogRuning())
-                    {
-                        ToolsHelper.SetThermalLogRuningStatus(true);
-                        _thermalLogService.StartTask();
-                    }
+                    // Thermal logging is shared by every tool; StartTask starts it only when no
+                    // sampler runs, whether a tool or POST /ThermalLog/start started it.
+                    _thermalLogService.StartTask();
                     ToolsHelper.SetToolRuningStatus(toolName, true);
                 }
                 else

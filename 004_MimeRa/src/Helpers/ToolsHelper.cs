@@ -9,8 +9,6 @@ namespace MimeRa.Helpers
 
         private static readonly List<(string toolName, string header, string icon)> tools = new List<(string toolName, string header, string icon)>();
 
-        private static bool isThermalLogRuning = false;
-
         static ToolsHelper()
         {
             LoadTools();
@@ -74,26 +72,6 @@ namespace MimeRa.Helpers
         {
             var tool = tools.FirstOrDefault(a => a.toolName == toolName);
             return (tool.icon, tool.header);
-        }
-
-
-        /// <summary>
-        ///  Check is Thermal Log run tools
-        /// </summary>
-        /// <returns></returns>
-        public static bool IsThermalLogRuning()
-        {
-            return isThermalLogRuning;
-        }
-
-
-        /// <summary>
-        ///  Set tool is running
-        /// </summary>
-        /// <param name="start"></param>
-        public static void SetThermalLogRuningStatus(bool start)
-        {
-            isThermalLogRuning = start;
         }
 
 
