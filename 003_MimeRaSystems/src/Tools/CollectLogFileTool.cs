@@ -3,8 +3,8 @@ using MimeRa.Systems.Abstraction;
 namespace MimeRa.Systems.Tools
 {
 	/// <summary>
-	/// Collects engineering logs into an archive; the work is delegated to the shared
-	/// EngineeringReportsCollector instance.
+	/// Collects engineering logs into an archive; the work is delegated to a new
+	/// EngineeringReportsCollector for each run.
 	/// </summary>
 	public class CollectLogFileTool : BaseTool, ICollectLogFileTool
 	{
@@ -29,22 +29,22 @@ namespace MimeRa.Systems.Tools
 		}
 
 		/// <summary>
-		/// The collectionType argument is not used; the shared collector gets this tool's archive
-		/// and BatchId, overwriting values set by any earlier caller.
+		/// The collectionType argument is not used; a collector of this run's own gets this tool's
+		/// archive, BatchId and result, so the result holds only this run's collection.
 		/// </summary>
-		public override IToolResult Run()
-		{
-			return Run(string.Empty);
-		}
-
 		public IToolResult Run(string collectionType)
 		{
-			var mgr = EngineeringReportsCollector.Instance;
+			var mgr = new EngineeringReportsCollector(this.toolResult);
 			mgr.archive = archive;
 			mgr.BatchId = BatchId;
 			var toolResult = mgr.Run();
 
 			return toolResult;
+		}
+
+		public override IToolResult Run()
+		{
+			return Run(string.Empty);
 		}
 
 	}

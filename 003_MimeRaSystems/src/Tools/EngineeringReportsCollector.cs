@@ -560,7 +560,7 @@ namespace MimeRa.Systems.Tools
             GenerateMeasuredBootLogs();
 
             //Copy the file listings defined in the text file.
-            instance.Instance_Collect();
+            Instance_Collect();
 
 
             WriteRegKeys();
@@ -844,6 +844,7 @@ namespace MimeRa.Systems.Tools
 
                                 MimeRa.Systems.Utils.Util.PrintRegistryKeyPath(swregKeys, row.FromPath, subFolderOption, Log);
 
+                                Directory.CreateDirectory(Util.ApplicationTempPath);
                                 string filePath = Path.Combine(Util.ApplicationTempPath, String.Format("{0}.log", row.FromPath.Replace('\\', '_')));
                                 Encoding encoding = Encoding.GetEncoding("utf-8", new EncoderReplacementFallback(string.Empty), new DecoderReplacementFallback(string.Empty));
                                 File.WriteAllText(filePath, swregKeys.ToString(), encoding);
