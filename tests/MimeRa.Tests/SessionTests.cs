@@ -88,24 +88,42 @@ namespace MimeRa.Tests
         }
 
         [Fact]
-        public async Task CollectLogFilesDumpsTheDescribedRegistryKeys()
+        public async Task CollectLogFilesDumpsAndArchivesTheDescribedRegistryKeysOncePerRun()
         {
             Describe("wmi.json", SamplePc);
             Describe("registry.json", """
             { "HKEY_LOCAL_MACHINE\\System\\CurrentControlSet\\Control\\CrashControl": { "CrashDumpEnabled": 7, "DumpFile": { "type": "REG_EXPAND_SZ", "value": "%SystemRoot%\\MEMORY.DMP" } } }
             """);
+            // A fresh temp folder, without the program's MimeRa folder in it.
+            string temp = Environment.GetEnvironmentVariable("TMPDIR");
+            Environment.SetEnvironmentVariable("TMPDIR", HostFolder);
+            try
+            {
+                await Run("/CollectLogFiles?collectionType=Recommended");
+                JsonElement json = await GetJson("/CollectLogFiles?collectionType=Recommended");
 
-            string result = await Run("/CollectLogFiles?collectionType=Recommended");
-
-            Assert.Contains("[Crash Dump Settings]", result);
-            Assert.Contains("CrashDumpEnabled", result);
-            Assert.Contains("automatic memory dump", result);
+                string result = json.GetProperty("result").GetString();
+                Assert.Single(System.Text.RegularExpressions.Regex.Matches(result, @"\[Registry Key Dumps\]"));
+                Assert.Contains("[Crash Dump Settings]", result);
+                Assert.Contains("CrashDumpEnabled", result);
+                Assert.Contains("automatic memory dump", result);
+                Assert.Single(json.GetProperty("logFilePaths").EnumerateArray(), f => f.GetString().EndsWith("HKLM_System_CurrentControlSet_Control_CrashControl.log"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TMPDIR", temp);
+            }
         }
 
         [Fact]
         public async Task BatchIsSavedAsZipWithReportToolFilesAndThermalLog()
         {
             Describe("wmi.json", SamplePc);
+            // Saving another batch ends a sampler that an earlier test's tool started.
+            HttpClient other = Client();
+            other.DefaultRequestHeaders.Remove("batchId");
+            other.DefaultRequestHeaders.Add("batchId", Guid.NewGuid().ToString("N"));
+            await other.PostAsync("/SaveResult", null);
             var setting = new { advanceSetting = "", collectionType = "Recommended", userNotes = "noisy fan since update" };
             Assert.True((await Client().PostAsJsonAsync("/AdvanceSetting", setting)).IsSuccessStatusCode);
             Assert.True((await Client().PostAsync("/ThermalLog/start", null)).IsSuccessStatusCode);
@@ -113,6 +131,7 @@ namespace MimeRa.Tests
             await Run("/SecurityInfo");
             await Run("/Service");
             await Task.Delay(4000);
+            Assert.True((await Client().PostAsync("/ThermalLog/stop", null)).IsSuccessStatusCode);
 
             JsonElement saved = await (await Client().PostAsync("/SaveResult", null)).Content.ReadFromJsonAsync<JsonElement>();
 
@@ -125,6 +144,27 @@ namespace MimeRa.Tests
             Assert.Contains("noisy fan since update", html);
             ZipArchiveEntry csv = zip.Entries.First(e => e.Name == "ThermalLog.csv");
             Assert.Contains("313,40,104", new StreamReader(csv.Open()).ReadToEnd());
+            var samples = new FileInfo(Path.Combine(Util.ToolPath, "ThermalLog", "ThermalLog.log"));
+            long sampled = samples.Length;
+            await Task.Delay(3000);
+            samples.Refresh();
+            Assert.Equal(sampled, samples.Length);
+        }
+
+        [Fact]
+        public async Task AToolOfABatchWithAHalfWrittenZipReportsEveryFileItCouldNotAdd()
+        {
+            Describe("wmi.json", SamplePc);
+            Describe("programs.json", """
+                [ { "program": "msinfo32", "args": "/report *", "files": [ { "path": "$1", "text": "System Name: WS-0815" } ] },
+                  { "program": "msinfo32", "args": "/nfo *", "files": [ { "path": "$1", "text": "<MsInfo/>" } ] } ]
+                """);
+            File.WriteAllBytes(Path.Combine(AppContext.BaseDirectory, $"IDR_SN4711_{BatchId}.zip"), "PK\u0003\u0004"u8.ToArray());
+
+            string result = await Run("/MSInfo").WaitAsync(TimeSpan.FromSeconds(60));
+
+            Assert.Contains("Error : Try to Add MSINFO/msinfo.txt: Central Directory corrupt.", result);
+            Assert.Contains("Error : Try to Add MSINFO/msinfo.nfo: ", result);
         }
 
         [Fact]
