@@ -10,9 +10,16 @@ namespace MimeRa.Systems.Common
     {
         private List<(string, IToolResult, DateTime)> toolResults = new List<(string, IToolResult, DateTime)>();
 
+        /// <summary>
+        /// Tools of one batch finish at the same time (the unattended run runs two at once), so the
+        /// list is changed under a lock.
+        /// </summary>
         public void setToolResult(string batchId, IToolResult toolResult, DateTime toolStartTime)
         {
-            toolResults.Add((batchId, toolResult, toolStartTime));
+            lock (toolResults)
+            {
+                toolResults.Add((batchId, toolResult, toolStartTime));
+            }
         }
 
 
@@ -55,7 +62,10 @@ namespace MimeRa.Systems.Common
         {
             if (toolResults != null)
             {
-                toolResults?.RemoveAll(a => a.Item1 == batchId);
+                lock (toolResults)
+                {
+                    toolResults?.RemoveAll(a => a.Item1 == batchId);
+                }
             }
         }
     }
