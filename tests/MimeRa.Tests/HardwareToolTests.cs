@@ -75,7 +75,9 @@ namespace MimeRa.Tests
         {
             DescribeWmi("""
                 "Win32_SoundDevice": [ { "Name": "Realtek(R) Audio", "Caption": "Realtek(R) Audio", "Manufacturer": "Realtek", "Status": "OK",
-                                         "DeviceID": "HDAUDIO\\FUNC_01&VEN_10EC&DEV_0236\\4&1B0D5C3&0&0001" } ]
+                                         "DeviceID": "HDAUDIO\\FUNC_01&VEN_10EC&DEV_0236\\4&1B0D5C3&0&0001" } ],
+                "Win32_PnPSignedDriver": [ { "DeviceName": "Intel(R) Smart Sound Technology for Digital Microphones", "DriverVersion": "10.29.0.9677" },
+                                           { "DeviceName": null, "DriverVersion": "1.0.0.0" }, { "DeviceName": "Intel(R) Wi-Fi 6E AX211", "DriverVersion": "23.60.0.10" } ]
                 """, version: version);
             Describe("registry.json", $$"""
                 { {{PowerShellEngine}},
@@ -87,6 +89,8 @@ namespace MimeRa.Tests
             Assert.Matches(listing, result);
             Assert.Contains("Realtek(R) Audio", result);
             Assert.Contains("DisableStartupSound               : 1 (Startup sound disabled)", result);
+            Assert.Matches(@"DeviceName\s+: Intel\(R\) Smart Sound Technology for Digital Microphones\s+Description\s+: \s+DriverVersion\s+: 10\.29\.0\.9677", result);
+            Assert.DoesNotContain("Wi-Fi", result);
         }
 
         [Fact]

@@ -428,7 +428,11 @@ namespace MimeRa.Tests
         public async Task NetworkReportsAdaptersCommandsAndArchivesTheWlanReport()
         {
             string report = Path.Combine(HostFolder, "wlan-report-latest.html");
-            DescribeProduct();
+            Describe("wmi.json", $$"""
+                { "root\\cimv2": { {{Product}} },
+                  "root\\StandardCimv2": { "MSFT_NetAdapter": [ { "Name": "Ethernet", "InterfaceDescription": "Contoso Gigabit Ethernet", "State": 2,
+                    "OperationalStatusDownMediaDisconnected": false, "NdisPhysicalMedium": 14, "Virtual": false, "FullDuplex": true, "Speed": 1000000000 } ] } }
+                """);
             DescribeRegistry("""
                 "HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Control\\Class\\{4D36E972-E325-11CE-BFC1-08002bE10318}\\0001": { "DriverDesc": "Contoso Gigabit Ethernet" },
                 "HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Services\\Tcpip\\Parameters": { "Domain": "branch.contoso.test" }
@@ -446,6 +450,8 @@ namespace MimeRa.Tests
             string result = json.GetProperty("result").GetString();
 
             Assert.Contains("\"DriverDesc\"=\"Contoso Gigabit Ethernet\"", result);
+            Assert.Matches(@"Name\s+Virtual\s+State\s+NdisPhysicalMedium\s+Connected\s+Speed\(MB\)\s+FullDuplex\s+InterfaceDescription\s+[- ]+\s+"
+                           + @"Ethernet\s+False\s+2\s+14\s+True\s+1000\s+True\s+Contoso Gigabit Ethernet", result);
             Assert.Contains("\"Domain\"=\"branch.contoso.test\"", result);
             Assert.Contains("IPv4 Address. . . . . . . . . . . : 10.20.30.40(Preferred)", result);
             Assert.Contains("10.20.30.1      10.20.30.40", result);

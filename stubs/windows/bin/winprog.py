@@ -1,9 +1,9 @@
 #!/usr/bin/env python3
 """Stand-in for the Windows programs that MimeRa starts (cmd.exe, powershell.exe, wmic.exe,
-w32tm.exe, powercfg.exe, systeminfo.exe, ...): every other file in this folder is a link to this
-one, and the link's name says which program is meant ("w32tm.exe " and "Dism.exe " end in a
-space because the code starts them so, and .NET on Linux looks the name up as given). The
-folder goes on PATH; the sample registry's PowerShell ApplicationBase is %WINDOWS_STUBS_BIN%.
+w32tm.exe, powercfg.exe, systeminfo.exe, ...): every other file in this folder is a small wrapper
+of this one, and the wrapper's name says which program is meant ("w32tm.exe " and "Dism.exe "
+end in a space because the code starts them so, and .NET on Linux looks the name up as given).
+The folder goes on PATH; the sample registry's PowerShell ApplicationBase is %WINDOWS_STUBS_BIN%.
 It answers from the host description named by WINDOWS_HOST:
 
 - programs.json: [ { "program": "w32tm", "args": "/query /status*", "stdin": "...",
@@ -17,7 +17,8 @@ It answers from the host description named by WINDOWS_HOST:
   "powershell" entries hold a PowerShell command line (or statement) in "args". A PowerShell
   command (Get-NetAdapter) may be described by "objects": [ {property: value}, ... ] and
   "view": [default table columns]; Where-Object, Select-Object, Sort-Object, Group-Object,
-  Format-Table and Format-List then work on them.
+  Format-Table and Format-List then work on them, script blocks and calculated properties
+  evaluated on each object (ps_block).
 - wmi.json (the same data as the in-process WMI stand-in): wmic.exe and PowerShell's
   Get-WmiObject / Get-CimInstance evaluate their class, namespace, filter and property list on it.
 - registry.json: Get-ExecutionPolicy reads the policy values from it.
@@ -384,7 +385,7 @@ def wql_where(text):
 
 def dmtf_to_datetime(value):
     """A CIM datetime string as Get-CimInstance shows it (en-US), or the value unchanged."""
-    m = re.fullmatch(r"(\d{4})(\d\d)(\d\d)(\d\d)(\d\d)(\d\d)\.\d{6}[+-]\d{3}", value) if isinstance(value, str) else None
+    m = re.fullmatch(r"(\d{4})(\d\d)(\d\d)(\d\d)(\d\d)(\d\d)\.[\d*]{6}[+-]\d{3}", value) if isinstance(value, str) else None
     if not m:
         return value
     y, mo, d, h, mi, s = (int(g) for g in m.groups())
@@ -1035,7 +1036,8 @@ def c_get_wmi(ps, args, inp, line, cim=False):
 
 def c_where(ps, args, inp, line):
     if args and args[0].startswith("{"):
-        test = ps_expr(args[0].strip()[1:-1])
+        block = ps_block(args[0].strip()[1:-1], line)
+        test = lambda o: bool(run_block(ps, block, o))
     else:
         words = args
         prop_w = ps_unquote(words[0]) if words else ""
@@ -1057,68 +1059,189 @@ def ps_literal(w):
     return ps_unquote(w)
 
 
-_PS_TOKEN = re.compile(r"\s*(?:('(?:[^']|'')*'|\"[^\"]*\")|(\$_\.\w+|\$\w+)|(-\w+)|(\(|\)|!)|([^\s()]+))")
+class PsRuntime(PsError):
+    """An error of a script block on one object: PowerShell writes it and goes on."""
 
 
-def ps_expr(text):
-    """Predicate of a Where-Object script block: $_.P -op value joined by -and, -or, -not."""
-    toks, pos = [], 0
-    while pos < len(text):
+def ps_fault(message, token, line, category, error_id, parse=False):
+    """PowerShell's error record text: a parse error puts the message below the marked token."""
+    col = max(line.find(token), 0)
+    where = "At line:1 char:%d\r\n+ %s\r\n+ %s%s\r\n" % (col + 1, line, " " * col, "~" * len(token))
+    text = where + message + "\r\n" if parse else message + "\r\n" + where
+    return text + ("    + CategoryInfo          : %s\r\n    + FullyQualifiedErrorId : %s\r\n \r\n" % (category, error_id))
+
+
+_PS_TOKEN = re.compile(r"\s*('(?:[^']|'')*'|\"[^\"$`]*\"|\d+(?:\.\d+)?\b|\$\w+|-[A-Za-z]+|\[string\]::\w+|\.\w+|[()!,+*/%-])", re.I)
+_PS_COMPARE = ("-eq", "-ne", "-gt", "-ge", "-lt", "-le", "-like", "-notlike", "-match", "-notmatch")
+
+
+def ps_unexpected(token, line):
+    return PsError(ps_fault("Unexpected token '%s' in expression or statement." % token, token, line,
+                            "ParserError: (:) [], ParentContainsErrorRecordException", "UnexpectedToken", True))
+
+
+def ps_block(text, line):
+    """A script block (Where-Object's test, a calculated property's Expression) as a function of
+    $_: literals, $_, $true, $false, $null, .Property, .ToLower(), [string]::IsNullOrEmpty(),
+    -not, !, + - * / %, the comparison operators, -and, -or and parentheses. Anything else fails
+    as PowerShell fails on a bad expression, before the pipeline runs."""
+    def bad(token):
+        raise ps_unexpected(token, line)
+
+    def fail(message, category, error_id):
+        raise PsRuntime(ps_fault(message, text.strip(), line, category + ": (:) [], RuntimeException", error_id))
+
+    toks, pos, at = [], 0, [0]
+    while text[pos:].strip():
         m = _PS_TOKEN.match(text, pos)
-        if not m or m.end() == pos:
-            break
+        if not m:
+            bad(text[pos:].split()[0])
+        toks.append(m.group(1))
         pos = m.end()
-        toks.append(m.group(0).strip())
-    at = [0]
 
     def peek():
         return toks[at[0]].lower() if at[0] < len(toks) else None
 
-    def take():
+    def take(expected=None):
+        if at[0] >= len(toks) or (expected and toks[at[0]] != expected):
+            bad(toks[at[0]] if at[0] < len(toks) else "}")
         at[0] += 1
         return toks[at[0] - 1]
 
-    def operand(t):
-        if t.lower().startswith("$_."):
-            n = t[3:]
-            return lambda o: prop(o, n)
-        v = ps_literal(t)
-        return lambda o: v
-
-    def p_or():
-        left = p_and()
-        while peek() == "-or":
-            take()
-            right = p_and()
-            left = (lambda l, r: lambda o: l(o) or r(o))(left, right)
+    def logical():  # -and and -or bind equally, left to right; the right side runs only if needed
+        left = binary(additive, _PS_COMPARE, compare)
+        while peek() in ("-and", "-or"):
+            both, right = take().lower() == "-and", binary(additive, _PS_COMPARE, compare)
+            left = (lambda l, r, both: lambda o: bool(l(o)) and bool(r(o)) if both
+                    else bool(l(o)) or bool(r(o)))(left, right, both)
         return left
 
-    def p_and():
-        left = p_not()
-        while peek() == "-and":
-            take()
-            right = p_not()
-            left = (lambda l, r: lambda o: l(o) and r(o))(left, right)
+    def additive():
+        return binary(lambda: binary(unary, ("*", "/", "%"), arith), ("+", "-"), arith)
+
+    def binary(operand, ops, apply):
+        left = operand()
+        while peek() in ops:
+            op, right = take().lower(), operand()
+            left = (lambda l, r, op: lambda o: apply(l(o), op, r(o)))(left, right, op)
         return left
 
-    def p_not():
+    def arith(a, op, b):
+        if op == "+" and isinstance(a, str):
+            return a + ps_value(b, False)
+        if op == "+" and a is None:
+            return b
+        x, y = number(a), number(b)
+        if op in "/%" and y == 0:
+            fail("Attempted to divide by zero.", "NotSpecified", "RuntimeException")
+        r = x + y if op == "+" else x - y if op == "-" else x * y if op == "*" else x / y if op == "/" else x % y
+        return int(r) if r == int(r) else r
+
+    def number(v):
+        try:
+            return float(v or 0)
+        except (TypeError, ValueError):
+            fail('Cannot convert value "%s" to type "System.Double".' % ps_value(v, False), "InvalidArgument",
+                 "InvalidCastFromStringToDoubleOrSingle")
+
+    def unary():
         if peek() in ("-not", "!"):
             take()
-            inner = p_not()
+            inner = unary()
             return lambda o: not inner(o)
-        if peek() == "(":
-            take()
-            inner = p_or()
-            take()
-            return inner
-        left = operand(take())
-        if peek() and peek().startswith("-") and peek() not in ("-and", "-or"):
-            op = take().lower()
-            right = operand(take())
-            return lambda o: compare(left(o), op, right(o))
-        return lambda o: bool(left(o))
+        get = primary()
+        while peek() and peek().startswith("."):
+            name = take()[1:]
+            if peek() != "(":
+                get = (lambda g, n: lambda o: member(g(o), n))(get, name)
+                continue
+            take("(")
+            take(")")
+            if name.lower() != "tolower":
+                bad("." + name)
+            get = (lambda g: lambda o: lower(g(o)))(get)
+        return get
 
-    return p_or()
+    def member(v, name):
+        return prop(v, name) if isinstance(v, dict) else None
+
+    def lower(v):
+        if isinstance(v, str):
+            return v.lower()
+        if v is None:
+            fail("You cannot call a method on a null-valued expression.", "InvalidOperation", "InvokeMethodOnNull")
+        fail("Method invocation failed because [%s] does not contain a method named 'ToLower'."
+             % ("System.Boolean" if isinstance(v, bool) else "System.Object[]" if isinstance(v, list) else "System.UInt32"),
+             "InvalidOperation", "MethodNotFound")
+
+    def primary():
+        t = take()
+        low = t.lower()
+        if t[0] in "'\"":
+            v = t[1:-1].replace("''", "'") if t[0] == "'" else t[1:-1]
+        elif t[0].isdigit():
+            v = float(t) if "." in t else int(t)
+        elif low in ("$_", "$psitem"):
+            return lambda o: o
+        elif low in ("$true", "$false", "$null"):
+            v = {"$true": True, "$false": False, "$null": None}[low]
+        elif low == "[string]::isnullorempty":
+            take("(")
+            arg = logical()
+            take(")")
+            return lambda o: arg(o) in (None, "")
+        elif t == "(":
+            inner = logical()
+            take(")")
+            return inner
+        else:
+            bad(t)
+        return lambda o: v
+
+    test = logical()
+    if at[0] < len(toks):
+        bad(toks[at[0]])
+    return test
+
+
+def run_block(ps, block, o):
+    """A script block's value for one object; an error is written, and the value is $null."""
+    try:
+        return block(o)
+    except PsRuntime as err:
+        ps.io.error(str(err))
+        ps.ok = False
+        return None
+
+
+def ps_select(ps, names, rows, line):
+    """(rows, column names) of the properties a list names: a property, * or a calculated
+    property @{Name|Label|N|L=...; Expression|E={...}}."""
+    out, cols = [{} for _ in rows], []
+    for n in names:
+        if n.startswith("@{"):
+            label, block = None, None
+            for part, _ in split_top(n[2:-1], [";"]):
+                key, _, value = part.partition("=")
+                key, value = key.strip().lower(), value.strip()
+                if key and "expression".startswith(key) and value.startswith("{"):
+                    block = ps_block(value[1:-1], line)
+                elif key and ("name".startswith(key) or "label".startswith(key)):
+                    label = ps_unquote(value)
+            if label is None or block is None:
+                raise ps_unexpected(n, line)
+            cols.append(label)
+            for r, o in zip(out, rows):
+                r[label] = run_block(ps, block, o)
+        elif n == "*":
+            for r, o in zip(out, rows):
+                r.update(o)
+            cols += [k for k in (rows[0] if rows else {}) if k not in cols]
+        else:
+            cols.append(prop_name(rows[0], n) if rows else n)
+            for r, o in zip(out, rows):
+                r[cols[-1]] = prop(o, n)
+    return out, cols
 
 
 def c_select(ps, args, inp, line):
@@ -1133,12 +1256,13 @@ def c_select(ps, args, inp, line):
     if expand:
         n = ps_unquote(expand[0])
         return [ps_value(prop(o, n), cim) for o in rows if prop(o, n) is not None]
-    out = Objects()
-    names = [p for p in ps_list(props) if not p.startswith("@{")] if props else None
-    for o in rows:
-        out.append({prop_name(o, n): prop(o, n) for n in names} if names and names != ["*"] else o)
-    out.cim = cim
-    out.names = [prop_name(rows[0], n) if rows else n for n in names] if names and names != ["*"] else getattr(inp, "names", None)
+    names = ps_list(props) if props else None
+    if names and names != ["*"]:
+        rows, view = ps_select(ps, names, rows, line)
+    else:
+        view = getattr(inp, "names", None)
+    out = Objects(rows)
+    out.cim, out.names = cim, view
     return out
 
 
@@ -1177,11 +1301,13 @@ def c_format(ps, args, inp, line, table=True):
         return inp
     if not inp:
         return ""
-    names = ps_list(props) if props else ((None if table else getattr(inp, "list_names", None)) or inp.names
-                                          or [k for k in inp[0] if not k.startswith("__")])
+    rows, names = inp, ((None if table else getattr(inp, "list_names", None)) or inp.names
+                        or [k for k in inp[0] if not k.startswith("__")])
+    if props:
+        rows, names = ps_select(ps, ps_list(props), inp, line)
     if table:
-        return format_table(inp, names, inp.cim, "hidetableheaders" in named or "hide" in named)
-    return format_list(inp, names, inp.cim)
+        return format_table(rows, names, inp.cim, "hidetableheaders" in named or "hide" in named)
+    return format_list(rows, names, inp.cim)
 
 
 def c_out_string(ps, args, inp, line):
