@@ -385,6 +385,11 @@ namespace MimeRa.Tests
         [Fact]
         public async Task EventLogParserListsTheDescribedEvents()
         {
+            DescribeRegistry();
+            Describe("wmi.json", """
+                { "root\\cimv2": { "Win32_ReliabilityRecords": [ { "SourceName": "Application Error", "EventIdentifier": 1000 },
+                    { "SourceName": "Microsoft-Windows-WindowsUpdateClient", "EventIdentifier": 19 }, { "SourceName": "Application Error", "EventIdentifier": 1000 } ] } }
+                """);
             Describe("eventlogs.json", """
                 { "System": [
                     { "RecordId": 1, "Id": 41, "TimeCreated": "2026-12-17T18:02:44Z", "ProviderName": "Microsoft-Windows-Kernel-Power", "Level": 1,
@@ -402,6 +407,7 @@ namespace MimeRa.Tests
 
             string result = await Run("/EventLogParser");
 
+            Assert.Matches(@"Microsoft-Windows-WindowsUpdateClient, 19\s+1\s+Application Error, 1000\s+2", result);
             Assert.Matches(@"Critical\s+\S+ \S+\s+Microsoft-Windows-Kernel-Power\s+41\s", result);
             // Each later batch of reboot IDs has its header cut, and only its header.
             Assert.Contains("\nNo Records Found.[24652 or 817 or 28 or 65 or 5600 ]\n", result);
