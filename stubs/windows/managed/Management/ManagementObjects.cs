@@ -287,11 +287,6 @@ namespace System.Management
             Path = new ManagementPath(path);
         }
 
-        public ManagementScope(string path, ConnectionOptions options)
-            : this(path)
-        {
-        }
-
         public ManagementPath Path { get; set; }
 
         public void Connect()
@@ -326,10 +321,6 @@ namespace System.Management
             : base(query)
         {
         }
-    }
-
-    public class ConnectionOptions
-    {
     }
 
     public class InvokeMethodOptions

@@ -19,15 +19,6 @@ namespace System.ServiceProcess
         Paused = 7,
     }
 
-    public enum ServiceStartMode
-    {
-        Boot = 0,
-        System = 1,
-        Automatic = 2,
-        Manual = 3,
-        Disabled = 4,
-    }
-
     /// <summary>
     /// A described service. A name that is not described gives InvalidOperationException when
     /// its status is read, as on Windows.
@@ -45,8 +36,6 @@ namespace System.ServiceProcess
         public string ServiceName { get; }
 
         public string DisplayName => (string)Host.Get(Service(), "DisplayName") ?? ServiceName;
-
-        public ServiceStartMode StartType => (ServiceStartMode)Enum.Parse(typeof(ServiceStartMode), (string)Host.Get(Service(), "StartType") ?? "Manual", true);
 
         public ServiceControllerStatus Status
         {
