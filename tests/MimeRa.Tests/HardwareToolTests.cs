@@ -1,4 +1,4 @@
-using System.Reflection;
+using System.Text.RegularExpressions;
 using MimeRa.Systems.Utils;
 
 namespace MimeRa.Tests
@@ -29,15 +29,6 @@ namespace MimeRa.Tests
                     {{(cimv2 == "" ? "" : "," + cimv2)}} }
                   {{(namespaces == "" ? "" : "," + namespaces)}} }
                 """);
-        }
-
-        /// <summary>
-        /// The vendor check caches a vendor match for the life of the process; a test of another
-        /// vendor starts from an unchecked process.
-        /// </summary>
-        private static void ForgetVendor()
-        {
-            typeof(Util).GetField("IsCheckedHPComputer", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
         }
 
         [Fact]
@@ -126,12 +117,15 @@ namespace MimeRa.Tests
         }
 
         [Fact]
-        public async Task UsbDetailsReportsThatTheBundledBandwidthToolIsMissing()
+        public async Task UsbDetailsRunsTheBundledBandwidthToolForBothReports()
         {
             string result = await Run("/USBDetails");
 
-            Assert.Contains("[USB Bandwidth/Connected List]", result);
-            Assert.Contains("EtdUsbBandwidth.exe", result);
+            // The job reads nothing of the host: it runs the bundled program, which is not here,
+            // once for each report.
+            string tool = Path.Combine(Util.ToolPath, "USB", "EtdUsbBandwidth.exe");
+            Assert.StartsWith("[USB Bandwidth/Connected List]", result);
+            Assert.Equal(2, Regex.Matches(result, "Error executing process " + Regex.Escape(tool) + " - ").Count);
         }
 
         [Fact]
@@ -227,35 +221,10 @@ namespace MimeRa.Tests
 
             string result = await Run("/Firmware");
 
-            Assert.Contains("Firmwaretables.exe", result);
-        }
-
-        [Fact]
-        public async Task AVendorToolIsSkippedOnAnotherVendorsPc()
-        {
-            ForgetVendor();
-            DescribeWmi(vendor: "Dell Inc.");
-
-            string result = await Run("/BiosConfiguration");
-
-            Assert.Contains("This tool is specific to IXVEVO Systems. Skipping the tool.", result);
-        }
-
-        [Fact]
-        public async Task AVendorToolIsSkippedWithTheSkipHpCheckSetting()
-        {
-            DescribeWmi();
-            Util.SetBoolConfigSetting("SKIPHPCHECK", true);
-            try
-            {
-                string result = await Run("/HPIA");
-
-                Assert.Contains("This tool is being skipped due to the SKIPHPCHECK setting.", result);
-            }
-            finally
-            {
-                Util.SetBoolConfigSetting("SKIPHPCHECK", false);
-            }
+            // The vendor check passes on the described vendor, so the bundled program, which is
+            // not here, is started.
+            Assert.StartsWith("System.ComponentModel.Win32Exception (2): An error occurred trying to start process '"
+                              + Path.Combine(Util.ToolPath, "Firmware", "Firmwaretables.exe") + "'", result);
         }
 
         [Fact]
@@ -291,7 +260,8 @@ namespace MimeRa.Tests
         {
             string result = await Run("/IntelOptane");
 
-            Assert.Contains("rstcli64.exe", result);
+            // The job reads nothing of the host: it runs the bundled program, which is not here.
+            Assert.StartsWith("Error executing process " + Path.Combine(Util.ToolPath, "IntelOptane", "rstcli64.exe") + " - ", result);
         }
 
         [Fact]

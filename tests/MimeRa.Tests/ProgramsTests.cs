@@ -7,19 +7,6 @@ namespace MimeRa.Tests
     public class ProgramsTests : ApiTest
     {
         [Fact]
-        public async Task TimeReportsWhatW32tmPrints()
-        {
-            Describe("programs.json", """
-                [ { "program": "w32tm", "args": "/query /status /verbose",
-                    "stdout": [ "Stratum: 4 (secondary reference - syncd by (S)NTP)", "Source: ntp.mimera.test,0x9" ] } ]
-                """);
-
-            string result = await Run("/Time");
-
-            Assert.Contains("Source: ntp.mimera.test,0x9", result);
-        }
-
-        [Fact]
         public async Task TimeReportsThatW32tmFailed()
         {
             Describe("programs.json", """

@@ -73,8 +73,9 @@ namespace MimeRa.Tests
 
             JsonElement json = await GetJson("/AdvanceSetting/GetDriveFreeSpace");
 
-            Assert.True(json.GetProperty("freeSpace").GetDouble() > 0);
-            Assert.True(json.GetProperty("zipFilesTotalSize").GetDouble() > 0);
+            // 12 MB of dump that does not compress is 0.01 GB in the zip.
+            Assert.Equal(0.01, json.GetProperty("zipFilesTotalSize").GetDouble());
+            Assert.Equal(new DriveInfo(Path.GetPathRoot(AppContext.BaseDirectory)).AvailableFreeSpace / 1073741824.0, json.GetProperty("freeSpace").GetDouble(), 0.1);
         }
 
         [Fact]

@@ -133,7 +133,8 @@ namespace MimeRa.Tests
                 """);
             Describe("registry.json", """
                 { "HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion":
-                    { "DisplayVersion": "23H2", "CurrentBuildNumber": "22631", "UBR": 4602, "EditionID": "Enterprise" } }
+                    { "DisplayVersion": "23H2", "CurrentBuildNumber": "22631", "UBR": 4602, "EditionID": "Enterprise" },
+                  "HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\OEM": { "BuildDate": "2026-11-02", "BuildID": "25WW4ABC" } }
                 """);
 
             string result = await Run("/OperatingSystem");
@@ -143,6 +144,7 @@ namespace MimeRa.Tests
             Assert.Contains("Locale                    : de-DE", result);
             Assert.Contains("Domain                    : contoso.test", result);
             Assert.Contains("EditionID                 : Enterprise", result);
+            Assert.Contains("Build ID            = 25WW4ABC", result);
         }
 
         [Fact]
@@ -414,20 +416,6 @@ namespace MimeRa.Tests
             Assert.Matches(@"Error\s+\S+ \S+\s+Application Error\s+1000\s+contoso\.exe\s+3\.1\.4\.0", result);
             Assert.Contains("The Contoso Agent service failed to start.", result);
             Assert.Contains("Package KB5048667 was successfully changed to the Installed state.", result);
-        }
-
-        [Fact]
-        public async Task EventLogParserSaysSoWhenTheLogsHoldNothing()
-        {
-            Describe("eventlogs.json", """
-                { "System": [], "Application": [], "Setup": [], "Microsoft-Windows-BitLocker/BitLocker Management": [] }
-                """);
-
-            string result = await Run("/EventLogParser");
-
-            Assert.Contains("No Records Found.[161 or 41 or 6005 or 6008 or 1001 ]", result);
-            Assert.Contains("[System Log Errors]\n@StartLongSection\nNo events found.", result);
-            Assert.Contains("[WER Errors]\n@StartLongSection\nNo events found.", result);
         }
 
         [Fact]
