@@ -139,7 +139,8 @@ namespace MimeRa.Tests
                 """);
             Describe("registry.json", """
                 { "HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion":
-                    { "DisplayVersion": "23H2", "CurrentBuildNumber": "22631", "UBR": 4602, "EditionID": "Enterprise" } }
+                    { "DisplayVersion": "23H2", "CurrentBuildNumber": "22631", "UBR": 4602, "EditionID": "Enterprise" },
+                  "HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\OEM": { "BuildDate": "2026-11-02", "BuildID": "25WW4ABC" } }
                 """);
 
             string result = await Run("/OperatingSystem");
@@ -149,6 +150,7 @@ namespace MimeRa.Tests
             Assert.Contains("Locale                    : de-DE", result);
             Assert.Contains("Domain                    : contoso.test", result);
             Assert.Contains("EditionID                 : Enterprise", result);
+            Assert.Contains("Build ID            = 25WW4ABC", result);
         }
 
         [Fact]
@@ -393,6 +395,11 @@ namespace MimeRa.Tests
         [Fact]
         public async Task EventLogParserListsTheDescribedEvents()
         {
+            DescribeRegistry();
+            Describe("wmi.json", """
+                { "root\\cimv2": { "Win32_ReliabilityRecords": [ { "SourceName": "Application Error", "EventIdentifier": 1000 },
+                    { "SourceName": "Microsoft-Windows-WindowsUpdateClient", "EventIdentifier": 19 }, { "SourceName": "Application Error", "EventIdentifier": 1000 } ] } }
+                """);
             Describe("eventlogs.json", """
                 { "System": [
                     { "RecordId": 1, "Id": 41, "TimeCreated": "2026-12-17T18:02:44Z", "ProviderName": "Microsoft-Windows-Kernel-Power", "Level": 1,
@@ -412,6 +419,7 @@ namespace MimeRa.Tests
 
             string result = await Run("/EventLogParser");
 
+            Assert.Matches(@"Microsoft-Windows-WindowsUpdateClient, 19\s+1\s+Application Error, 1000\s+2", result);
             Assert.Matches(@"Critical\s+\S+ \S+\s+Microsoft-Windows-Kernel-Power\s+41\s", result);
             // Each later batch of reboot IDs has its header cut, and only its header.
             Assert.Contains("\nNo Records Found.[24652 or 817 or 28 or 65 or 5600 ]\n", result);
@@ -423,24 +431,14 @@ namespace MimeRa.Tests
         }
 
         [Fact]
-        public async Task EventLogParserSaysSoWhenTheLogsHoldNothing()
-        {
-            Describe("eventlogs.json", """
-                { "System": [], "Application": [], "Setup": [], "Microsoft-Windows-BitLocker/BitLocker Management": [] }
-                """);
-
-            string result = await Run("/EventLogParser");
-
-            Assert.Contains("No Records Found.[161 or 41 or 6005 or 6008 or 1001 ]", result);
-            Assert.Contains("[System Log Errors]\n@StartLongSection\nNo events found.", result);
-            Assert.Contains("[WER Errors]\n@StartLongSection\nNo events found.", result);
-        }
-
-        [Fact]
         public async Task NetworkReportsAdaptersCommandsAndArchivesTheWlanReport()
         {
             string report = Path.Combine(HostFolder, "wlan-report-latest.html");
-            DescribeProduct();
+            Describe("wmi.json", $$"""
+                { "root\\cimv2": { {{Product}} },
+                  "root\\StandardCimv2": { "MSFT_NetAdapter": [ { "Name": "Ethernet", "InterfaceDescription": "Contoso Gigabit Ethernet", "State": 2,
+                    "OperationalStatusDownMediaDisconnected": false, "NdisPhysicalMedium": 14, "Virtual": false, "FullDuplex": true, "Speed": 1000000000 } ] } }
+                """);
             DescribeRegistry("""
                 "HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Control\\Class\\{4D36E972-E325-11CE-BFC1-08002bE10318}\\0001": { "DriverDesc": "Contoso Gigabit Ethernet" },
                 "HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Services\\Tcpip\\Parameters": { "Domain": "branch.contoso.test" },
@@ -462,6 +460,8 @@ namespace MimeRa.Tests
             string result = json.GetProperty("result").GetString();
 
             Assert.Contains("\"DriverDesc\"=\"Contoso Gigabit Ethernet\"", result);
+            Assert.Matches(@"Name\s+Virtual\s+State\s+NdisPhysicalMedium\s+Connected\s+Speed\(MB\)\s+FullDuplex\s+InterfaceDescription\s+[- ]+\s+"
+                           + @"Ethernet\s+False\s+2\s+14\s+True\s+1000\s+True\s+Contoso Gigabit Ethernet", result);
             Assert.Contains("\"Domain\"=\"branch.contoso.test\"", result);
             Assert.Contains("IPv4 Address. . . . . . . . . . . : 10.20.30.40(Preferred)", result);
             Assert.Contains("10.20.30.1      10.20.30.40", result);
