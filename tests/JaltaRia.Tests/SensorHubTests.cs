@@ -9,8 +9,10 @@ namespace JaltaRia.Tests
 {
     /// <summary>
     /// Each test describes a PC in a temporary folder named by WINDOWS_HOST (sensorhub.json) and
-    /// drives the hub through the library. The native stand-ins read the process environment,
-    /// which Environment.SetEnvironmentVariable does not change on Linux, so it is set there too.
+    /// drives the hub through the library, starting as its users do with a SensorHubObject (its
+    /// constructor sets the HID collection the hub answers on). The native stand-ins read the
+    /// process environment, which Environment.SetEnvironmentVariable does not change on Linux, so
+    /// it is set there too.
     /// </summary>
     public class SensorHubTests : IDisposable
     {
@@ -85,6 +87,7 @@ namespace JaltaRia.Tests
         public void SwitchesToDebugModeAndBackAndVerifiesEach()
         {
             Describe(Hub);
+            Assert.Equal(SensorHubObject.Mode.Sensor, new SensorHubObject().DeviceMode);
 
             Assert.True(new SensorClass().SwitchModes(SensorHubObject.Mode.Debug));
             Assert.Equal(SensorHubObject.Mode.Debug, new SensorHubObject().DeviceMode);
@@ -99,6 +102,7 @@ namespace JaltaRia.Tests
         public void SetsAndReadsBackTheLidAngleAndHysteresis()
         {
             Describe(Hub);
+            Assert.Equal(SensorHubObject.Mode.Sensor, new SensorHubObject().DeviceMode);
             SensorClass sensorClass = new SensorClass();
             int angle = 0;
             int hysteresis = 0;
@@ -117,6 +121,7 @@ namespace JaltaRia.Tests
         public void WritesAndReadsBackCalibration()
         {
             Describe(Hub.Replace(@"""Mode"": ""Sensor""", @"""Mode"": ""Debug"""));
+            Assert.Equal(SensorHubObject.Mode.Debug, new SensorHubObject().DeviceMode);
             DebugClass debugClass = new DebugClass();
             int[] offsets = new int[3];
             ushort[][] curve = new ushort[10][];
