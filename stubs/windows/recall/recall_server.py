@@ -4,13 +4,15 @@
 Serves GET <any path>?ct=<CT number>&sn=<serial> on 127.0.0.1 and answers the recall state
 described in the host description (folder named by WINDOWS_HOST), file recalls.json:
     { "<CT number>": "Recall" | "Recalled" | "NoRecall", ... }
-A battery not described answers NoRecall. Usage: recall_server.py [port] (0 or none: a free port);
+A battery not described answers NoRecall. Connections are kept open between answers (HTTP/1.1):
+under Mono, with the idle time of 0 that the recall check sets, a request that follows a closed
+connection is cancelled. Usage: recall_server.py [port] (0 or none: a free port);
 it prints the address to set as the WebServiceUrl setting, then serves until stopped.
 """
 import json
 import os
 import sys
-from http.server import BaseHTTPRequestHandler, HTTPServer
+from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlparse
 
 
@@ -24,6 +26,8 @@ def recall_state(ct):
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"
+
     def do_GET(self):
         query = parse_qs(urlparse(self.path).query)
         ct = query.get("ct", [""])[0]
@@ -41,6 +45,6 @@ class Handler(BaseHTTPRequestHandler):
         pass
 
 
-server = HTTPServer(("127.0.0.1", int(sys.argv[1]) if len(sys.argv) > 1 else 0), Handler)
+server = ThreadingHTTPServer(("127.0.0.1", int(sys.argv[1]) if len(sys.argv) > 1 else 0), Handler)
 print("http://127.0.0.1:%d/recall" % server.server_port, flush=True)
 server.serve_forever()
