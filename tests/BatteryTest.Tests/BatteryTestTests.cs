@@ -22,8 +22,6 @@ namespace BatteryTest.Tests
         public BatteryTestTests()
         {
             Directory.CreateDirectory(Folder);
-            File.WriteAllText(Path.Combine(Folder, "wmi.json"),
-                "{ \"root\\\\cimv2\": { \"Win32_BaseBoard\": [ { \"Product\": \"8A3E\" } ], \"Win32_PnPEntity\": [ { \"DeviceID\": \"ACPI\\\\PNP0C0A\\\\1\" } ] } }");
             Environment.SetEnvironmentVariable("WINDOWS_HOST", Folder);
         }
 
@@ -36,9 +34,11 @@ namespace BatteryTest.Tests
         }
 
         /// <summary>
-        /// A battery set of one battery, healthy unless the test changes its values.
+        /// A battery set of one battery, healthy unless the test changes its values, or of two when
+        /// Second gives the changes of the second; the machine has a battery slot for each, and is
+        /// one the recall check asks about when RecallSystem is set.
         /// </summary>
-        void DescribeBattery(string Changes = "", int AdapterStatus = 1, string ChargeControl = null)
+        void DescribeBattery(string Changes = "", int AdapterStatus = 1, string ChargeControl = null, string Second = null, int CalibrationType = 0, bool RecallSystem = false)
         {
             string Battery = "\"Manufacturer\": \"SANYO\", \"SerialNumber\": \"41167 2021/05/17\", \"CTLabel\": \"5CH1234567890AB\", \"RemainingCapacity\": 3000, " +
                 "\"CellVoltage1\": 3900, \"CellVoltage2\": 3910, \"CellVoltage3\": 3905, \"CellVoltage4\": 0, \"Current\": -500, \"CycleCount\": 120, " +
@@ -46,7 +46,12 @@ namespace BatteryTest.Tests
             File.WriteAllText(Path.Combine(Folder, "batteries.json"),
                 "{ \"Casl\": { \"Version\": \"6.1\", \"FileVersion\": \"6.1.9\" }, \"SmartAdapter\": { \"Status\": " + AdapterStatus + " }, " +
                 (ChargeControl == null ? "" : "\"ChargeControl\": \"" + ChargeControl + "\", ") +
-                "\"Batteries\": [ { " + Battery + Changes + " } ] }");
+                "\"Manufacturers\": { \"SANYO\": { \"CalibrationType\": " + CalibrationType + " } }, " +
+                "\"Batteries\": [ { " + Battery + Changes + " }" + (Second == null ? "" : ", { " + Battery + Second + " }") + " ] }");
+            File.WriteAllText(Path.Combine(Folder, "wmi.json"),
+                "{ \"root\\\\cimv2\": { \"Win32_BaseBoard\": [ { \"Product\": \"" + (RecallSystem ? "81C7" : "8A3E") + "\" } ], " +
+                "\"Win32_PnPEntity\": [ { \"DeviceID\": \"ACPI\\\\PNP0C0A\\\\1\" }" + (Second == null ? "" : ", { \"DeviceID\": \"ACPI\\\\PNP0C0A\\\\2\" }") + " ] }" +
+                (RecallSystem ? ", \"root\\\\HP\\\\InstrumentedBIOS\": { \"HP_BIOSSetting\": [ { \"Name\": \"Serial Number\", \"Value\": \"5CG8401234\" } ] }" : "") + " }");
         }
 
         int Run(params string[] Options)
@@ -57,11 +62,12 @@ namespace BatteryTest.Tests
         }
 
         /// <summary>
-        /// The result codes and measurements of the report, keyed as the caller reads them ("r6", "p2").
+        /// The result codes and measurements of a battery in the report, keyed as the caller reads
+        /// them ("r6", "p2").
         /// </summary>
-        string Report(string Key)
+        string Report(string Key, int Index = 0)
         {
-            XElement Battery = XDocument.Load(Path.Combine(Folder, "Battery.xml")).Root.Element("Battery");
+            XElement Battery = XDocument.Load(Path.Combine(Folder, "Battery.xml")).Root.Elements("Battery").Single(e => (string)e.Attribute("i") == Index.ToString());
             return Battery.Elements(Key.Substring(0, 1)).Single(e => (string)e.Attribute("i") == Key.Substring(1)).Value;
         }
 
@@ -146,13 +152,52 @@ namespace BatteryTest.Tests
         }
     
         [Fact]
+        public void ChargeTestPassesAChargingBatteryAndBypassesTheOther()
+        {
+            DescribeBattery(", \"RemainingCapacity\": 1900, \"Current\": 850", ChargeControl: "Legacy", Second: ", \"LastFullChargeCapacity\": 1600");
+
+            Assert.Equal(0, Run("-subtest=chargetest"));
+            Assert.Equal("0", Report("r6"));
+            Assert.Equal("850", Report("p8"));
+            Assert.Equal(0xFF.ToString(), Report("r6", 1));
+            Assert.Equal("1600", Report("p2", 1));
+        }
+
+        [Fact]
         public void ChargeTestFailsABatteryThatDoesNotCharge()
         {
             DescribeBattery(", \"RemainingCapacity\": 1900", ChargeControl: "Legacy");
 
-            Assert.Equal(2, Run("-subtest=chargetest", "-chargetimeout=0"));
+            Assert.Equal(2, Run("-subtest=chargetest"));
             Assert.Equal(0x45.ToString(), Report("r6"));
             Assert.Equal("1900", Report("p3"));
+        }
+
+        [Fact]
+        public void ChargeAndCalibrationTestsReportABiosFailureWithoutChargeControl()
+        {
+            DescribeBattery(", \"Current\": 850", Second: "");
+
+            Assert.Equal(2, Run("-subtest=chargetest"));
+            Assert.Equal(0x95.ToString(), Report("r6"));
+            Assert.Equal(0xFF.ToString(), Report("r6", 1));
+            Assert.Equal(4, Run("-subtest=calibration"));
+            Assert.Equal(0x95.ToString(), Report("r6"));
+        }
+
+        /// <summary>
+        /// The maker calls for calibration: the battery is charged full, discharged and charged
+        /// full again, which it can do because it charges.
+        /// </summary>
+        [Fact]
+        public void CalibrationTestCalibratesAChargingBatteryAndBypassesTheOther()
+        {
+            DescribeBattery(", \"RemainingCapacity\": 1900, \"Current\": 850", ChargeControl: "Override", Second: ", \"LastFullChargeCapacity\": 1600", CalibrationType: 1);
+
+            Assert.Equal(0, Run("-subtest=calibration", "-chargetimeout=10", "-logfrequency=1"));
+            Assert.Equal("0", Report("r6"));
+            Assert.Equal("3800", Report("p3"));
+            Assert.Equal(0xFF.ToString(), Report("r6", 1));
         }
 
         [Fact]
@@ -164,23 +209,26 @@ namespace BatteryTest.Tests
             Assert.Equal("0", Report("r6"));
         }
 
+        /// <summary>
+        /// Battery 0 charges; battery 1 is worn and nearly full, so its charge is not tested.
+        /// </summary>
         [Fact]
-        public void PowerSourceTestPassesAFullHealthyBatteryOnAGoodAdapter()
+        public void PowerSourceTestReportsEachBatteryWithItsChargeState()
         {
-            DescribeBattery(", \"RemainingCapacity\": 3800, \"Current\": 0", ChargeControl: "Legacy");
+            DescribeBattery(", \"RemainingCapacity\": 1900, \"Current\": 850", ChargeControl: "Legacy", Second: ", \"RemainingCapacity\": 1500, \"LastFullChargeCapacity\": 1600");
 
-            Assert.Equal(0, Run("-powersource", "-lowerchargelevel=100", "-lowerparklevel=0", "-chargetimeout=0"));
+            Assert.Equal(1, Run("-powersource"));
             Assert.Equal("0", Report("r6"));
+            Assert.Equal("0", Report("r9"));
+            Assert.Equal(0x30.ToString(), Report("r6", 1));
+            Assert.Equal(0x93.ToString(), Report("r9", 1));
         }
 
         [Fact]
-        public void StateTestFailsABatteryTheRecallServiceNames()
+        public void StateTestFailsBothBatteriesWhenTheRecallServiceNamesOne()
         {
-            DescribeBattery();
-            File.WriteAllText(Path.Combine(Folder, "wmi.json"),
-                "{ \"root\\\\cimv2\": { \"Win32_BaseBoard\": [ { \"Product\": \"81C7\" } ], \"Win32_PnPEntity\": [ { \"DeviceID\": \"ACPI\\\\PNP0C0A\\\\1\" } ] }, " +
-                "\"root\\\\HP\\\\InstrumentedBIOS\": { \"HP_BIOSSetting\": [ { \"Name\": \"Serial Number\", \"Value\": \"5CG8401234\" } ] } }");
-            File.WriteAllText(Path.Combine(Folder, "recalls.json"), "{ \"5CH1234567890AB\": \"Recall\" }");
+            DescribeBattery(Second: ", \"CTLabel\": \"5CH9876543210CD\"", RecallSystem: true);
+            File.WriteAllText(Path.Combine(Folder, "recalls.json"), "{ \"5CH9876543210CD\": \"Recall\" }");
             RecallServer = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "recall_server.py") + "\"")
             {
                 UseShellExecute = false,
@@ -190,7 +238,9 @@ namespace BatteryTest.Tests
 
             Assert.Equal(1, Run());
             Assert.Equal(0x93.ToString(), Report("r6"));
-            Assert.Equal("Recall", Report("p22"));
+            Assert.Equal("NoRecall", Report("p22"));
+            Assert.Equal(0x93.ToString(), Report("r6", 1));
+            Assert.Equal("Recall", Report("p22", 1));
         }
     }
 }

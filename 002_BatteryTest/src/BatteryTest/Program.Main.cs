@@ -51,11 +51,8 @@ namespace BatteryTest
             // WriteDebugLogs writes into .\Debug and does not create it.
             Directory.CreateDirectory("Debug");
             User_Select_BatteryIndex = 0xFF;
-            ChargeTest_CycleCount = 1;
             ChargeTest_ChargeTimeout = 7200;
-            ChargeTest_UpperChargeLevel = 100;
             ChargeTest_LowerChargeLevel = 20;
-            ChargeTest_LowerParkValue = 50;
             ChargeTest_LogFrequency = 60;
             ParseCommandLineOptions(args);
             return LoadCaslObject();
@@ -86,8 +83,9 @@ namespace BatteryTest
         }
 
         /// <summary>
-        /// Runs the tests the options selected (the power source test is the state, charge and AC
-        /// adapter tests together) and returns the exit code. Each test writes the XML report.
+        /// Runs the tests the options selected and returns the exit code. Each test writes the XML
+        /// report. The power source test is the AC adapter test and the state test, whose charge
+        /// state test judges the charge of each battery; its report is the state test's.
         /// </summary>
         internal int RunSelectedTest()
         {
@@ -130,7 +128,7 @@ namespace BatteryTest
                 new EBR2_DET().runDetection(ref SysInfo);
                 BatteryStateTest((ushort)SystemBatterySupport, BatteryXmlData, BatteryData, BatteryInfo, ACPowerOn, ACadapterOK, BatteryLowTemp, HPBatteryCountrefeit, SysInfo, SmartChargeStatus.FALSE);
             }
-            if (ChargeTest || PowerSourceTest)
+            if (ChargeTest)
             {
                 BatteryChargeTest(BatteryXmlData, BatteryData, BatteryInfo, ACPowerOn, ACadapterOK, BatteryLowTemp, SysInfo);
             }
@@ -187,40 +185,31 @@ namespace BatteryTest
         }
 
         /// <summary>
-        /// Charges the selected battery (the primary when all are selected) to the upper level and
-        /// discharges it to the lower level once a cycle, then parks it at the lower park level;
-        /// the charge logic then judges it, and the fail levels of full charge capacity (percent of
-        /// design) and cycle count mark it weak.
+        /// Reads the batteries as the other tests do, each while it is forced to charge, and judges
+        /// the selected battery (the primary when all are selected) from that reading by the
+        /// charge logic; the fail levels of full charge capacity (percent of design) and cycle
+        /// count mark it weak.
         /// </summary>
         bool BatteryChargeTest(XmlDocument[] BatteryXmlData, BatteryData[] BatteryData, BatteryInfo[] BatteryInfo, bool ACPowerOn, bool ACadapterOK, bool[] BatteryLowTemp, SystemInfo SysInfo)
         {
             DateTime TestStartTime = DateTime.Now;
-            byte Index = User_Select_BatteryIndex == 0xFF ? (byte)0 : User_Select_BatteryIndex;
-            bool Charged = ACPowerOn && ChargeControlSupported == ChargeControlSupport.Supported;
-            for (uint Cycle = 0; Charged && Cycle < ChargeTest_CycleCount; Cycle++)
-            {
-                VisionControlFileCheck(false, (byte)VisionDebugSelect.BATTERY_CHARGE_TYPE);
-                Charged = ChargeToLevel(Index, ChargeControl.ForcedCharge, ChargeTest_UpperChargeLevel, BatteryXmlData, BatteryData, BatteryInfo)
-                    && ChargeToLevel(Index, ChargeControl.ForcedDischarge, ChargeTest_LowerChargeLevel, BatteryXmlData, BatteryData, BatteryInfo);
-            }
-            if (Charged)
-            {
-                Charged = ChargeToLevel(Index, ChargeControl.ForcedCharge, ChargeTest_LowerParkValue, BatteryXmlData, BatteryData, BatteryInfo);
-                CurrentState = ChargeTestStates.ParkingState;
-            }
-            SetBatteryChargeState(Index, ChargeControl.Normal);
-            return JudgeCharge(Index, Charged, "Battery Charge Test Failed.  Battery ", BatteryTestErrorCodes.ERROR_CHARGETEST_FAILURE,
+            VisionControlFileCheck(false, (byte)VisionDebugSelect.BATTERY_CHARGE_TYPE);
+            GetBatteryTestData(User_Select_BatteryIndex, BatteryXmlData, BatteryData, BatteryInfo);
+            return JudgeCharge(User_Select_BatteryIndex == 0xFF ? (byte)0 : User_Select_BatteryIndex, true, "Battery Charge Test Failed.  Battery ", BatteryTestErrorCodes.ERROR_CHARGETEST_FAILURE,
                 TestStartTime, BatteryXmlData, BatteryData, BatteryInfo, ACPowerOn, ACadapterOK, BatteryLowTemp, SysInfo);
         }
 
         /// <summary>
         /// Calibrates a battery whose maker calls for it: a full charge, a discharge to the lower
-        /// level and a full charge again, so the gauge learns the full range.
+        /// level and a full charge again, so the gauge learns the full range. The batteries are read
+        /// first as the other tests do; the selected one (the primary when all are selected) is
+        /// calibrated.
         /// </summary>
         bool BatteryCalibrationTest(XmlDocument[] BatteryXmlData, BatteryData[] BatteryData, BatteryInfo[] BatteryInfo, bool ACPowerOn, bool ACadapterOK, bool[] BatteryLowTemp, SystemInfo SysInfo)
         {
             DateTime TestStartTime = DateTime.Now;
             byte Index = User_Select_BatteryIndex == 0xFF ? (byte)0 : User_Select_BatteryIndex;
+            GetBatteryTestData(User_Select_BatteryIndex, BatteryXmlData, BatteryData, BatteryInfo);
             VisionControlFileCheck(false, (byte)VisionDebugSelect.BATTERY_CALIBRATION_TYPE);
             bool Calibrated = ACPowerOn && ChargeControlSupported == ChargeControlSupport.Supported
                 && ChargeToLevel(Index, ChargeControl.ForcedCharge, 100, BatteryXmlData, BatteryData, BatteryInfo);
@@ -275,9 +264,22 @@ namespace BatteryTest
             }
         }
 
+        /// <summary>
+        /// Judges battery Index after a charge procedure (Charged: whether it did what the procedure
+        /// asked) and writes the report; the other batteries read are not tested, as in the AC
+        /// adapter test. Without working charge control the battery cannot be charged under test,
+        /// which is a BIOS failure, as in the state test.
+        /// </summary>
         bool JudgeCharge(byte Index, bool Charged, string FailMessage, BatteryTestErrorCodes ErrorCode, DateTime TestStartTime, XmlDocument[] BatteryXmlData, BatteryData[] BatteryData, BatteryInfo[] BatteryInfo,
                          bool ACPowerOn, bool ACadapterOK, bool[] BatteryLowTemp, SystemInfo SysInfo)
         {
+            for (int i = 0; i < BatteryData.Length; i++)
+            {
+                if (i != Index && BatteryData[i].Present)
+                {
+                    BatteryData[i].TestResult = (uint)BatteryTestResult.BYPASS_BATT;
+                }
+            }
             uint Result = BatteryData[Index].TestResult;
             if (BatteryData[Index].Present)
             {
@@ -292,6 +294,10 @@ namespace BatteryTest
                      (ChargeTest_FailCycleCount != 0 && BatteryInfo[Index].CycleCount > ChargeTest_FailCycleCount)))
                 {
                     Result = 0x30;
+                }
+                if (ChargeControlSupported != ChargeControlSupport.Supported)
+                {
+                    Result = (uint)BatteryTestResult.HP_BATTERY_BIOS_FAILURE;
                 }
                 BatteryData[Index].BatteryIndividualChargeStateResult = Result;
                 BatteryData[Index].TestResult = Result;

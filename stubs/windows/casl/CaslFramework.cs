@@ -7,7 +7,10 @@
 //   "Batteries": [ { "Manufacturer": "...", "SerialNumber": "...", "CTLabel": "...", "RemainingCapacity": 3000, ... }, null, ... ],
 //   "Manufacturers": { "<name>": { "WarrantyLength": 12, "DesignCycleCount": 300, "CalibrationType": 0 } } }
 // Battery.Info answers each described battery's properties as <BatteryInfo><Name>value</Name>...;
-// a null or missing battery is "not present". Failures are thrown as COMExceptions whose HRESULT
+// a null or missing battery is "not present". A forced charge or discharge shows from the second
+// reading after the command on: a battery whose described Current is positive (it charges) then
+// reads charged to its LastFullChargeCapacity, a discharged one empty; the first reading after a
+// command is the battery as it was. Failures are thrown as COMExceptions whose HRESULT
 // carries the CASL code (BIOS codes are 0x100 + the BIOS return code).
 using System;
 using System.Runtime.InteropServices;
@@ -25,6 +28,10 @@ namespace Casl
         readonly JObject Described;
         // The last charge control command per battery (low byte battery, next byte command).
         readonly byte[] ChargeState = new byte[4];
+        // Whether each battery was read since its last command, and the remaining capacity that a
+        // forced charge or discharge left it with.
+        readonly bool[] ReadSinceCommand = new bool[4];
+        readonly long?[] Remaining = new long?[4];
 
         public CaslFramework()
         {
@@ -79,6 +86,7 @@ namespace Casl
                 throw Error(BatteryNotPresent, Command);
             }
             ChargeState[Selected] = State;
+            ReadSinceCommand[Selected] = false;
         }
 
         public void Execute(string Command, object Input, out object Output)
@@ -87,17 +95,28 @@ namespace Casl
             {
                 throw Error(NotSupported, Command);
             }
-            JObject Values = Battery(Convert.ToInt32(Input));
+            int Index = Convert.ToInt32(Input);
+            JObject Values = Battery(Index);
             if (Values == null)
             {
                 throw Error(BatteryNotPresent, Command);
             }
+            if (ReadSinceCommand[Index] && ChargeState[Index] == 1 && (long?)global::Host.Get(Values, "Current") > 0)
+            {
+                Remaining[Index] = (long?)global::Host.Get(Values, "LastFullChargeCapacity");
+            }
+            else if (ReadSinceCommand[Index] && ChargeState[Index] == 2)
+            {
+                Remaining[Index] = 0;
+            }
+            ReadSinceCommand[Index] = true;
             XElement Info = new XElement("BatteryInfo");
             foreach (JProperty Property in Values.Properties())
             {
                 // A negative current is given as the battery reports it: 16-bit two's complement.
                 bool Negative = Property.Value.Type == JTokenType.Integer && (long)Property.Value < 0;
-                Info.Add(new XElement(Property.Name, Negative ? ((long)Property.Value & 0xFFFF).ToString() : (string)Property.Value));
+                Info.Add(new XElement(Property.Name, Negative ? ((long)Property.Value & 0xFFFF).ToString()
+                    : Property.Name.Equals("RemainingCapacity", StringComparison.OrdinalIgnoreCase) && Remaining[Index] != null ? Remaining[Index].ToString() : (string)Property.Value));
             }
             Output = Info.ToString();
         }
