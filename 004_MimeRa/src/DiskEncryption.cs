@@ -95,11 +95,17 @@ namespace MimeRa
                 foreach (List<byte> bootRecordBytes in bootRecordDictionary.Values)
                 {
                     if (SearchForDiskEncryptionBytePattern(CHECKPOINT_OFFSET, CHECKPOINT_BYTE_PATTERN, bootRecordBytes))
+                    {
                         diskEncryptionProvider = "CheckPoint";
+                    }
                     else if (SearchForDiskEncryptionBytePattern(SYMANTEC_OFFSET, SYMANTEC_BYTE_PATTERN, bootRecordBytes))
+                    {
                         diskEncryptionProvider = "Symantec";
+                    }
                     else if (SearchForDiskEncryptionBytePattern(MCAFEE_OFFSET, MCAFEE_BYTE_PATTERN, bootRecordBytes))
+                    {
                         diskEncryptionProvider = "McAfee";
+                    }
                 }
             }
             catch (Exception)

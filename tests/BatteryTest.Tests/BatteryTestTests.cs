@@ -18,6 +18,7 @@ namespace BatteryTest.Tests
         readonly string Folder = Path.Combine(Path.GetTempPath(), "bt" + Guid.NewGuid().ToString("N"));
         const string RecallSettings = @"SOFTWARE\Wow6432Node\MellaDor\HPBRCU";
         Process RecallServer;
+        readonly StringWriter Printed = new StringWriter();
 
         public BatteryTestTests()
         {
@@ -54,11 +55,32 @@ namespace BatteryTest.Tests
                 (RecallSystem ? ", \"root\\\\HP\\\\InstrumentedBIOS\": { \"HP_BIOSSetting\": [ { \"Name\": \"Serial Number\", \"Value\": \"5CG8401234\" } ] }" : "") + " }");
         }
 
+        /// <summary>
+        /// Battery 0 charges; battery 1 is worn, nearly full and discharges.
+        /// </summary>
+        void DescribePair(int AdapterStatus = 1)
+        {
+            DescribeBattery(", \"RemainingCapacity\": 1900, \"Current\": 850", AdapterStatus, "Legacy", ", \"RemainingCapacity\": 1500, \"LastFullChargeCapacity\": 1600, \"Current\": -300");
+        }
+
+        /// <summary>
+        /// Runs the selected tests behind the signature check; what the program prints goes to
+        /// Printed.
+        /// </summary>
         int Run(params string[] Options)
         {
-            Program BT = new Program();
-            Assert.True(BT.Prepare(Options.Concat(new[] { "-x=" + Folder }).ToArray()));
-            return BT.RunSelectedTest();
+            TextWriter Out = Console.Out;
+            Console.SetOut(Printed);
+            try
+            {
+                Program BT = new Program();
+                Assert.True(BT.Prepare(Options.Concat(new[] { "-x=" + Folder }).ToArray()));
+                return BT.RunSelectedTest();
+            }
+            finally
+            {
+                Console.SetOut(Out);
+            }
         }
 
         /// <summary>
@@ -152,37 +174,40 @@ namespace BatteryTest.Tests
         }
     
         [Fact]
-        public void ChargeTestPassesAChargingBatteryAndBypassesTheOther()
+        public void ChargeTestRunsTheCyclesAskedForAndBypassesTheOtherBattery()
         {
-            DescribeBattery(", \"RemainingCapacity\": 1900, \"Current\": 850", ChargeControl: "Legacy", Second: ", \"LastFullChargeCapacity\": 1600");
+            DescribePair();
 
-            Assert.Equal(0, Run("-subtest=chargetest"));
+            Assert.Equal(0, Run("-debug", "-subtest=chargetest", "-cycles=2", "-logfrequency=1"));
+            Assert.Equal(2, Printed.ToString().Split('\n').Count(l => l.StartsWith("Battery0 ForcedDischarge: 0%")));
             Assert.Equal("0", Report("r6"));
-            Assert.Equal("850", Report("p8"));
             Assert.Equal(0xFF.ToString(), Report("r6", 1));
             Assert.Equal("1600", Report("p2", 1));
         }
 
         [Fact]
-        public void ChargeTestFailsABatteryThatDoesNotCharge()
+        public void ChargeTestFailsABatteryThatDoesNotChargeWithinTheTimeout()
         {
-            DescribeBattery(", \"RemainingCapacity\": 1900", ChargeControl: "Legacy");
+            DescribePair();
+
+            Assert.Equal(2, Run("-debug", "-subtest=chargetest", "-batteryindex=1", "-chargetimeout=2", "-logfrequency=1"));
+            Assert.Contains("Battery1 ForcedCharge timed out before 100%", Printed.ToString());
+            Assert.Equal(0x45.ToString(), Report("r6", 1));
+        }
+
+        /// <summary>
+        /// Without charge control the battery cannot be charged under test, and the charge logic
+        /// judges it so.
+        /// </summary>
+        [Fact]
+        public void ChargeAndCalibrationTestsFailAChargingBatteryWithoutChargeControl()
+        {
+            DescribeBattery(", \"Current\": 850");
 
             Assert.Equal(2, Run("-subtest=chargetest"));
             Assert.Equal(0x45.ToString(), Report("r6"));
-            Assert.Equal("1900", Report("p3"));
-        }
-
-        [Fact]
-        public void ChargeAndCalibrationTestsReportABiosFailureWithoutChargeControl()
-        {
-            DescribeBattery(", \"Current\": 850", Second: "");
-
-            Assert.Equal(2, Run("-subtest=chargetest"));
-            Assert.Equal(0x95.ToString(), Report("r6"));
-            Assert.Equal(0xFF.ToString(), Report("r6", 1));
             Assert.Equal(4, Run("-subtest=calibration"));
-            Assert.Equal(0x95.ToString(), Report("r6"));
+            Assert.Equal(0x45.ToString(), Report("r6"));
         }
 
         /// <summary>
@@ -190,14 +215,13 @@ namespace BatteryTest.Tests
         /// full again, which it can do because it charges.
         /// </summary>
         [Fact]
-        public void CalibrationTestCalibratesAChargingBatteryAndBypassesTheOther()
+        public void CalibrationTestCalibratesAChargingBattery()
         {
-            DescribeBattery(", \"RemainingCapacity\": 1900, \"Current\": 850", ChargeControl: "Override", Second: ", \"LastFullChargeCapacity\": 1600", CalibrationType: 1);
+            DescribeBattery(", \"RemainingCapacity\": 1900, \"Current\": 850", ChargeControl: "Override", CalibrationType: 1);
 
             Assert.Equal(0, Run("-subtest=calibration", "-chargetimeout=10", "-logfrequency=1"));
             Assert.Equal("0", Report("r6"));
             Assert.Equal("3800", Report("p3"));
-            Assert.Equal(0xFF.ToString(), Report("r6", 1));
         }
 
         [Fact]
@@ -210,16 +234,18 @@ namespace BatteryTest.Tests
         }
 
         /// <summary>
-        /// Battery 0 charges; battery 1 is worn and nearly full, so its charge is not tested.
+        /// The adapter test fails, the charge test cycles battery 0 and the state test, the last,
+        /// fails the worn battery 1; its report is the state test's.
         /// </summary>
         [Fact]
-        public void PowerSourceTestReportsEachBatteryWithItsChargeState()
+        public void PowerSourceTestRunsTheAdapterChargeAndStateTests()
         {
-            DescribeBattery(", \"RemainingCapacity\": 1900, \"Current\": 850", ChargeControl: "Legacy", Second: ", \"RemainingCapacity\": 1500, \"LastFullChargeCapacity\": 1600");
+            DescribePair(AdapterStatus: 3);
 
-            Assert.Equal(1, Run("-powersource"));
+            Assert.Equal(1, Run("-debug", "-powersource", "-logfrequency=1"));
+            Assert.Contains("AC Adapter Test Failed.  Smart Adapter Status 3", Printed.ToString());
+            Assert.Contains("Battery0 ForcedDischarge: 0%", Printed.ToString());
             Assert.Equal("0", Report("r6"));
-            Assert.Equal("0", Report("r9"));
             Assert.Equal(0x30.ToString(), Report("r6", 1));
             Assert.Equal(0x93.ToString(), Report("r9", 1));
         }

@@ -51,8 +51,11 @@ namespace BatteryTest
             // WriteDebugLogs writes into .\Debug and does not create it.
             Directory.CreateDirectory("Debug");
             User_Select_BatteryIndex = 0xFF;
+            ChargeTest_CycleCount = 1;
             ChargeTest_ChargeTimeout = 7200;
+            ChargeTest_UpperChargeLevel = 100;
             ChargeTest_LowerChargeLevel = 20;
+            ChargeTest_LowerParkValue = 50;
             ChargeTest_LogFrequency = 60;
             ParseCommandLineOptions(args);
             return LoadCaslObject();
@@ -83,9 +86,9 @@ namespace BatteryTest
         }
 
         /// <summary>
-        /// Runs the tests the options selected and returns the exit code. Each test writes the XML
-        /// report. The power source test is the AC adapter test and the state test, whose charge
-        /// state test judges the charge of each battery; its report is the state test's.
+        /// Runs the tests the options selected and returns the exit code, the last failure's. Each
+        /// test writes the XML report. The power source test is the AC adapter, charge and state
+        /// tests, the state test last, so its report is the state test's.
         /// </summary>
         internal int RunSelectedTest()
         {
@@ -122,15 +125,15 @@ namespace BatteryTest
             {
                 BatteryACAdapterTest(BatteryXmlData, BatteryData, BatteryInfo, ACPowerOn, ACadapterOK, ACAdapterStatus, BatteryLowTemp, SysInfo);
             }
+            if (ChargeTest || PowerSourceTest)
+            {
+                BatteryChargeTest(BatteryXmlData, BatteryData, BatteryInfo, ACPowerOn, ACadapterOK, BatteryLowTemp, SysInfo);
+            }
             if (StateTest || PowerSourceTest)
             {
                 NonHPBatteryDetection(this);
                 new EBR2_DET().runDetection(ref SysInfo);
                 BatteryStateTest((ushort)SystemBatterySupport, BatteryXmlData, BatteryData, BatteryInfo, ACPowerOn, ACadapterOK, BatteryLowTemp, HPBatteryCountrefeit, SysInfo, SmartChargeStatus.FALSE);
-            }
-            if (ChargeTest)
-            {
-                BatteryChargeTest(BatteryXmlData, BatteryData, BatteryInfo, ACPowerOn, ACadapterOK, BatteryLowTemp, SysInfo);
             }
             if (CalibrationTest)
             {
@@ -185,17 +188,33 @@ namespace BatteryTest
         }
 
         /// <summary>
-        /// Reads the batteries as the other tests do, each while it is forced to charge, and judges
-        /// the selected battery (the primary when all are selected) from that reading by the
-        /// charge logic; the fail levels of full charge capacity (percent of design) and cycle
-        /// count mark it weak.
+        /// Reads the batteries as the other tests do, then charges the selected battery (the
+        /// primary when all are selected) to the upper level and discharges it to the lower level
+        /// once a cycle, then parks it at the lower park level; the charge logic then judges it,
+        /// and the fail levels of full charge capacity (percent of design) and cycle count mark it
+        /// weak. The copies read leave the arrays of the other tests as they were.
         /// </summary>
         bool BatteryChargeTest(XmlDocument[] BatteryXmlData, BatteryData[] BatteryData, BatteryInfo[] BatteryInfo, bool ACPowerOn, bool ACadapterOK, bool[] BatteryLowTemp, SystemInfo SysInfo)
         {
             DateTime TestStartTime = DateTime.Now;
-            VisionControlFileCheck(false, (byte)VisionDebugSelect.BATTERY_CHARGE_TYPE);
+            byte Index = User_Select_BatteryIndex == 0xFF ? (byte)0 : User_Select_BatteryIndex;
+            BatteryData = (BatteryData[])BatteryData.Clone();
+            BatteryInfo = (BatteryInfo[])BatteryInfo.Clone();
             GetBatteryTestData(User_Select_BatteryIndex, BatteryXmlData, BatteryData, BatteryInfo);
-            return JudgeCharge(User_Select_BatteryIndex == 0xFF ? (byte)0 : User_Select_BatteryIndex, true, "Battery Charge Test Failed.  Battery ", BatteryTestErrorCodes.ERROR_CHARGETEST_FAILURE,
+            bool Charged = ACPowerOn && ChargeControlSupported == ChargeControlSupport.Supported;
+            for (uint Cycle = 0; Charged && Cycle < ChargeTest_CycleCount; Cycle++)
+            {
+                VisionControlFileCheck(false, (byte)VisionDebugSelect.BATTERY_CHARGE_TYPE);
+                Charged = ChargeToLevel(Index, ChargeControl.ForcedCharge, ChargeTest_UpperChargeLevel, BatteryXmlData, BatteryData, BatteryInfo)
+                    && ChargeToLevel(Index, ChargeControl.ForcedDischarge, ChargeTest_LowerChargeLevel, BatteryXmlData, BatteryData, BatteryInfo);
+            }
+            if (Charged)
+            {
+                Charged = ChargeToLevel(Index, ChargeControl.ForcedCharge, ChargeTest_LowerParkValue, BatteryXmlData, BatteryData, BatteryInfo);
+                CurrentState = ChargeTestStates.ParkingState;
+            }
+            SetBatteryChargeState(Index, ChargeControl.Normal);
+            return JudgeCharge(Index, Charged, "Battery Charge Test Failed.  Battery ", BatteryTestErrorCodes.ERROR_CHARGETEST_FAILURE,
                 TestStartTime, BatteryXmlData, BatteryData, BatteryInfo, ACPowerOn, ACadapterOK, BatteryLowTemp, SysInfo);
         }
 
@@ -246,7 +265,7 @@ namespace BatteryTest
                 BatteryXmlData[Index].LoadXml((string)Xml);
                 ParseBatteryData(Index, BatteryXmlData, BatteryData, BatteryInfo);
                 uint Capacity = GetBatteryCapacity(Index, BatteryData, BatteryInfo);
-                SreenNLogOutput("Battery" + Index + " " + State + ": " + Capacity + "%, " + BatteryInfo[Index].Voltage + " mV, " + BatteryInfo[Index].Current + " mA");
+                SreenNLogOutput("Battery" + Index + " " + State + ": " + Capacity + "%, " + BatteryInfo[Index].Voltage + " mV, " + (short)BatteryInfo[Index].Current + " mA");
                 if (!CheckBatteryAlarms(Index, BatteryData, BatteryInfo))
                 {
                     return false;
@@ -267,8 +286,8 @@ namespace BatteryTest
         /// <summary>
         /// Judges battery Index after a charge procedure (Charged: whether it did what the procedure
         /// asked) and writes the report; the other batteries read are not tested, as in the AC
-        /// adapter test. Without working charge control the battery cannot be charged under test,
-        /// which is a BIOS failure, as in the state test.
+        /// adapter test. Charge control that failed under test is a BIOS failure, as in the state
+        /// test.
         /// </summary>
         bool JudgeCharge(byte Index, bool Charged, string FailMessage, BatteryTestErrorCodes ErrorCode, DateTime TestStartTime, XmlDocument[] BatteryXmlData, BatteryData[] BatteryData, BatteryInfo[] BatteryInfo,
                          bool ACPowerOn, bool ACadapterOK, bool[] BatteryLowTemp, SystemInfo SysInfo)
@@ -295,7 +314,7 @@ namespace BatteryTest
                 {
                     Result = 0x30;
                 }
-                if (ChargeControlSupported != ChargeControlSupport.Supported)
+                if (ChargeControlSupported == ChargeControlSupport.Failed)
                 {
                     Result = (uint)BatteryTestResult.HP_BATTERY_BIOS_FAILURE;
                 }

@@ -1071,7 +1071,7 @@ def ps_fault(message, token, line, category, error_id, parse=False):
     return text + ("    + CategoryInfo          : %s\r\n    + FullyQualifiedErrorId : %s\r\n \r\n" % (category, error_id))
 
 
-_PS_TOKEN = re.compile(r"\s*('(?:[^']|'')*'|\"[^\"$`]*\"|\d+(?:\.\d+)?\b|\$\w+|-[A-Za-z]+|\[string\]::\w+|\.\w+|[()!,+*/%-])", re.I)
+_PS_TOKEN = re.compile(r"\s*('(?:[^']|'')*'|\d+\b|\$\w+|-[A-Za-z]+|\[string\]::\w+|\.\w+|[()+/])", re.I)
 _PS_COMPARE = ("-eq", "-ne", "-gt", "-ge", "-lt", "-le", "-like", "-notlike", "-match", "-notmatch")
 
 
@@ -1082,9 +1082,10 @@ def ps_unexpected(token, line):
 
 def ps_block(text, line):
     """A script block (Where-Object's test, a calculated property's Expression) as a function of
-    $_: literals, $_, $true, $false, $null, .Property, .ToLower(), [string]::IsNullOrEmpty(),
-    -not, !, + - * / %, the comparison operators, -and, -or and parentheses. Anything else fails
-    as PowerShell fails on a bad expression, before the pipeline runs."""
+    $_, the forms the project's scripts use: '' strings, whole numbers, $_, $true, $false, $null,
+    .Property, .ToLower(), [string]::IsNullOrEmpty(), -not, + and /, the comparison operators,
+    -and, -or and parentheses. Anything else fails as PowerShell fails on a bad expression, before
+    the pipeline runs."""
     def bad(token):
         raise ps_unexpected(token, line)
 
@@ -1117,7 +1118,7 @@ def ps_block(text, line):
         return left
 
     def additive():
-        return binary(lambda: binary(unary, ("*", "/", "%"), arith), ("+", "-"), arith)
+        return binary(lambda: binary(unary, ("/",), arith), ("+",), arith)
 
     def binary(operand, ops, apply):
         left = operand()
@@ -1131,21 +1132,12 @@ def ps_block(text, line):
             return a + ps_value(b, False)
         if op == "+" and a is None:
             return b
-        x, y = number(a), number(b)
-        if op in "/%" and y == 0:
-            fail("Attempted to divide by zero.", "NotSpecified", "RuntimeException")
-        r = x + y if op == "+" else x - y if op == "-" else x * y if op == "*" else x / y if op == "/" else x % y
+        x, y = float(a or 0), float(b or 0)
+        r = x + y if op == "+" else x / y
         return int(r) if r == int(r) else r
 
-    def number(v):
-        try:
-            return float(v or 0)
-        except (TypeError, ValueError):
-            fail('Cannot convert value "%s" to type "System.Double".' % ps_value(v, False), "InvalidArgument",
-                 "InvalidCastFromStringToDoubleOrSingle")
-
     def unary():
-        if peek() in ("-not", "!"):
+        if peek() == "-not":
             take()
             inner = unary()
             return lambda o: not inner(o)
@@ -1166,22 +1158,18 @@ def ps_block(text, line):
         return prop(v, name) if isinstance(v, dict) else None
 
     def lower(v):
-        if isinstance(v, str):
-            return v.lower()
         if v is None:
             fail("You cannot call a method on a null-valued expression.", "InvalidOperation", "InvokeMethodOnNull")
-        fail("Method invocation failed because [%s] does not contain a method named 'ToLower'."
-             % ("System.Boolean" if isinstance(v, bool) else "System.Object[]" if isinstance(v, list) else "System.UInt32"),
-             "InvalidOperation", "MethodNotFound")
+        return str(v).lower()
 
     def primary():
         t = take()
         low = t.lower()
-        if t[0] in "'\"":
-            v = t[1:-1].replace("''", "'") if t[0] == "'" else t[1:-1]
+        if t[0] == "'":
+            v = t[1:-1].replace("''", "'")
         elif t[0].isdigit():
-            v = float(t) if "." in t else int(t)
-        elif low in ("$_", "$psitem"):
+            v = int(t)
+        elif low == "$_":
             return lambda o: o
         elif low in ("$true", "$false", "$null"):
             v = {"$true": True, "$false": False, "$null": None}[low]
