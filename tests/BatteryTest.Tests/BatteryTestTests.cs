@@ -186,6 +186,15 @@ namespace BatteryTest.Tests
         }
 
         [Fact]
+        public void ChargeTestParksABatteryAboveTheUpperParkLevelByDischargingIt()
+        {
+            DescribePair();
+
+            Assert.Equal(0, Run("-debug", "-subtest=chargetest", "-cycles=0", "-upperparklevel=40", "-logfrequency=1"));
+            Assert.Contains("Battery0 ForcedDischarge: 0%", Printed.ToString());
+        }
+
+        [Fact]
         public void ChargeTestFailsABatteryThatDoesNotChargeWithinTheTimeout()
         {
             DescribePair();

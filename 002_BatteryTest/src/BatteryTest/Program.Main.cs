@@ -42,8 +42,8 @@ namespace BatteryTest
         }
 
         /// <summary>
-        /// Everything a start does before the support DLL check: the defaults, the options and the
-        /// CASL object.
+        /// Everything a start does before the support DLL check: the defaults, the options, the
+        /// cleanup on Ctrl+C and the CASL object.
         /// </summary>
         internal bool Prepare(string[] args)
         {
@@ -58,6 +58,7 @@ namespace BatteryTest
             ChargeTest_LowerParkValue = 50;
             ChargeTest_LogFrequency = 60;
             ParseCommandLineOptions(args);
+            Console.CancelKeyPress += (Sender, Event) => BatteryTestCleanup();
             return LoadCaslObject();
         }
 
@@ -190,9 +191,10 @@ namespace BatteryTest
         /// <summary>
         /// Reads the batteries as the other tests do, then charges the selected battery (the
         /// primary when all are selected) to the upper level and discharges it to the lower level
-        /// once a cycle, then parks it at the lower park level; the charge logic then judges it,
-        /// and the fail levels of full charge capacity (percent of design) and cycle count mark it
-        /// weak. The copies read leave the arrays of the other tests as they were.
+        /// once a cycle, then parks it: up to the lower park level and, when an upper park level is
+        /// given, down to that; the charge logic then judges it, and the fail levels of full charge
+        /// capacity (percent of design) and cycle count mark it weak. The copies read leave the
+        /// arrays of the other tests as they were.
         /// </summary>
         bool BatteryChargeTest(XmlDocument[] BatteryXmlData, BatteryData[] BatteryData, BatteryInfo[] BatteryInfo, bool ACPowerOn, bool ACadapterOK, bool[] BatteryLowTemp, SystemInfo SysInfo)
         {
@@ -211,6 +213,10 @@ namespace BatteryTest
             if (Charged)
             {
                 Charged = ChargeToLevel(Index, ChargeControl.ForcedCharge, ChargeTest_LowerParkValue, BatteryXmlData, BatteryData, BatteryInfo);
+                if (Charged && ChargeTest_UpperParkValue != 0 && GetBatteryCapacity(Index, BatteryData, BatteryInfo) > ChargeTest_UpperParkValue)
+                {
+                    Charged = ChargeToLevel(Index, ChargeControl.ForcedDischarge, ChargeTest_UpperParkValue, BatteryXmlData, BatteryData, BatteryInfo);
+                }
                 CurrentState = ChargeTestStates.ParkingState;
             }
             SetBatteryChargeState(Index, ChargeControl.Normal);
