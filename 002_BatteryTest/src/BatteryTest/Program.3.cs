@@ -749,18 +749,22 @@ namespace BatteryTest
                 if (ProcessorManufacturerString.ToLower().Contains("nvidia"))
                 {
                     ProcessorManufacturer = PROCESSOR_MANUFACTURER.PROCESSOR_NVIDIA;
+                    return true;
                 }
                 else if (ProcessorManufacturerString.ToLower().Contains("qualcomm"))
                 {
                     ProcessorManufacturer = PROCESSOR_MANUFACTURER.PROCESSOR_QUALCOMM;
+                    return true;
                 }
                 else if (ProcessorManufacturerString.ToLower().Contains("advanced micro devices"))
                 {
                     ProcessorManufacturer = PROCESSOR_MANUFACTURER.PROCESSOR_AMD;
+                    return true;
                 }
                 else if (ProcessorManufacturerString.ToLower().Contains("intel"))
                 {
                     ProcessorManufacturer = PROCESSOR_MANUFACTURER.PROCESSOR_INTEL;
+                    return true;
                 }
             }
             else
