@@ -380,7 +380,7 @@ namespace BatteryTest
 
                 // This is parsed before the DefaultTest shortcut, so the battery index works under
                 // both executable names.
-                if (arg.ToLower().StartsWith("-batteryindex="))
+                if (arg.ToLower().StartsWith("-batteryindex=") && arg.Length > 14)
                 {
                     // 14 is the length of "-batteryindex=", and a leading quote moves the start
                     // one character further. Convert.ToByte throws on non-digits or values above
@@ -683,9 +683,8 @@ namespace BatteryTest
                 int indexV = foo.IndexOf(SearchValue);
                 if (indexV != -1)
                 {
-                    // Exactly 7 characters follow "CN=", the length of the name compared below. A
-                    // shorter subject makes Substring throw, and the catch then returns false.
-                    SubjectData = foo.Substring(indexV + 3, 7);
+                    // The whole common name is taken and compared below.
+                    SubjectData = CertData.GetNameInfo(X509NameType.SimpleName, false);
                 }
                 if (CertData != null)
                 {
