@@ -24,15 +24,18 @@ namespace VisionDiscover
         {
             // Every failure, including a failed sign check, ends in an empty list rather than an
             // exception.
+            ManagementObjectSearcher moSearcher = null;
+            ManagementObjectCollection results = null;
+            ManagementClass mcBios = null;
             try
             {
                 // Get the WMI class/object management
                 ManagementScope scope = new ManagementScope(@"root\wmi");
                 scope.Connect();
                 ObjectQuery oQuery = new WqlObjectQuery(@"SELECT * FROM hpqBIntM");
-                ManagementObjectSearcher moSearcher = new ManagementObjectSearcher(scope, oQuery);
+                moSearcher = new ManagementObjectSearcher(scope, oQuery);
                 ManagementObject[] managementInstances = new ManagementObject[1];
-                ManagementObjectCollection results = moSearcher.Get();
+                results = moSearcher.Get();
                 results.CopyTo(managementInstances, 0);
                 // Only the first hpqBIntM instance is used. With no instance the slot stays null,
                 // the next line throws, and the catch below turns that into an empty list.
@@ -41,7 +44,7 @@ namespace VisionDiscover
                 // member name must match a method on hpqBIntM exactly; renaming a member breaks
                 // the call.
                 ManagementBaseObject methodParameters = hpWMICustomClassInstance.GetMethodParameters(outputsize.ToString());
-                ManagementClass mcBios = new ManagementClass(
+                mcBios = new ManagementClass(
                    @"root\wmi", "hpqBDataIn", null);
                 ManagementObject mFirmwarePacket = mcBios.CreateInstance();
                 // Fill with command characteristics
@@ -78,6 +81,12 @@ namespace VisionDiscover
             {
                 return new List<byte>();
             }
+            finally
+            {
+                results?.Dispose();
+                moSearcher?.Dispose();
+                mcBios?.Dispose();
+            }
         }//=>Don't use this for executing tasks that take longer than 1-2 seconds to complete. We don't know when the execution completes in that case.
 
 
@@ -89,6 +98,9 @@ namespace VisionDiscover
         public static UInt32 executeWithReturnCode(Command command, byte commandtype, List<byte> input, ReturnSize outputsize, out List<byte> output, string commandTarget = "WMI execution", UInt32 waitAfterExecution = 0)
         {
             byte[] success = Encoding.ASCII.GetBytes("SECU");
+            ManagementObjectSearcher moSearcher = null;
+            ManagementObjectCollection results = null;
+            ManagementClass mcBios = null;
             try
             {
                 // Get the WMI class/object management
@@ -100,13 +112,13 @@ namespace VisionDiscover
                 ManagementScope scope = new ManagementScope(@"root\wmi");
                 scope.Connect();
                 ObjectQuery oQuery = new WqlObjectQuery(@"SELECT * FROM hpqBIntM");
-                ManagementObjectSearcher moSearcher = new ManagementObjectSearcher(scope, oQuery);
+                moSearcher = new ManagementObjectSearcher(scope, oQuery);
                 ManagementObject[] managementInstances = new ManagementObject[1];
-                ManagementObjectCollection results = moSearcher.Get();
+                results = moSearcher.Get();
                 results.CopyTo(managementInstances, 0);
                 ManagementObject hpWMICustomClassInstance = managementInstances[0];
                 ManagementBaseObject methodParameters = hpWMICustomClassInstance.GetMethodParameters(outputsize.ToString());
-                ManagementClass mcBios = new ManagementClass(
+                mcBios = new ManagementClass(
                    @"root\wmi", "hpqBDataIn", options);
                 ManagementObject mFirmwarePacket = mcBios.CreateInstance();
                 // Fill with command characteristics
@@ -150,6 +162,12 @@ namespace VisionDiscover
                 // Any failure lands here, whether a missing class, a failed connect, a bad cast or
                 // a missing method.
                 throw new InvalidHpqWMINameSpaceException(command, commandtype, input, outputsize);
+            }
+            finally
+            {
+                results?.Dispose();
+                moSearcher?.Dispose();
+                mcBios?.Dispose();
             }
         }
 
