@@ -27,8 +27,9 @@ namespace MimeRa.Systems.Common
                 }
                 else
                 {
-                    // The first key is reassigned here, so the finally block closes only this
-                    // second key.
+                    // The first key is closed before it is reassigned, so the finally block closes
+                    // the second key.
+                    registryKey?.Close();
                     registryKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\PowerShell\3");
                     temp = registryKey?.GetValue("Install");
                     if (temp != null)
@@ -74,9 +75,9 @@ namespace MimeRa.Systems.Common
             RegistryKey oProcessorKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\PowerShell\3");
             if (oProcessorKey != null)
             {
-                // The cast expects Install to be stored as a DWORD; a key without that value makes
-                // the cast throw.
-                InstallState = (int)oProcessorKey.GetValue("Install");
+                // The cast expects Install to be stored as a DWORD; a key without that value gives
+                // 0.
+                InstallState = (int)oProcessorKey.GetValue("Install", 0);
                 oProcessorKey.Close();
             }
 
