@@ -95,6 +95,7 @@ namespace MimeRa.Systems.HTMLReportHelper
                             {
                                 sw1.WriteLine("<button type=\"button\" class=\"collapsible\" onclick=\"toggleSubsectionLinksButton(this)\">show sub-section links</button>");
                                 sw1.WriteLine("<div class=\"collapsibleContent\">");
+                                var anchors = new List<Tuple<int, int, string>>();
                                 tool.SubHeaders.ForEach(sh =>
                                 {
                                     var encodedSh = WebUtility.HtmlEncode(sh);
@@ -103,10 +104,16 @@ namespace MimeRa.Systems.HTMLReportHelper
                                     StringBuilder linkedSection = new StringBuilder();
                                     linkedSection.AppendLine(string.Format("<a href=\"#{0}\">Back to {0}</a>", tool.Header));
                                     linkedSection.AppendLine(string.Format("<div id=\"{0}\">{0}</div>", encodedSh));
-                                    // Every occurrence of the subheader in the log is replaced
-                                    // with the anchor block, not just the first.
-                                    toolLog = toolLog.Replace(encodedSh, linkedSection.ToString());
+                                    // Only the first occurrence of the subheader in the log that is not
+                                    // already claimed by another subheader gets the anchor block.
+                                    var idx = toolLog.IndexOf(encodedSh, StringComparison.Ordinal);
+                                    while (idx >= 0 && anchors.Any(a => idx < a.Item1 + a.Item2 && a.Item1 < idx + encodedSh.Length))
+                                        idx = toolLog.IndexOf(encodedSh, idx + 1, StringComparison.Ordinal);
+                                    if (idx >= 0)
+                                        anchors.Add(Tuple.Create(idx, encodedSh.Length, linkedSection.ToString()));
                                 });
+                                foreach (var a in anchors.OrderByDescending(a => a.Item1))
+                                    toolLog = toolLog.Remove(a.Item1, a.Item2).Insert(a.Item1, a.Item3);
 
                                 sw1.WriteLine("</div>");
                             }
