@@ -129,8 +129,9 @@ namespace MimeRa.Systems.Tools
             {
                 var val = Util.QueryWMISingleValue(@"root\CIMV2", "SELECT OSArchitecture FROM Win32_OperatingSystem");
                 // The Wow6432Node copy of the Uninstall key exists only on 64-bit Windows, so it
-                // is read only when the reported OS architecture is exactly "64-bit".
-                if (val.Equals("64-bit"))
+                // is read only when the reported OS architecture holds "64", as "64-bit" does and
+                // its translations do.
+                if (val.Contains("64"))
                 {
                     string RegistryKeyPath3 = @"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall";
                     RegistryKey rk3 = Registry.LocalMachine.OpenSubKey(RegistryKeyPath3);
@@ -1191,7 +1192,7 @@ namespace MimeRa.Systems.Tools
 
                 if (File.Exists(techPulsePath))
                 {
-                    Process processReport = new();
+                    using Process processReport = new();
                     ProcessStartInfo infoTechPulse = new();
 
                     infoTechPulse.FileName = techPulsePath;
@@ -1223,6 +1224,7 @@ namespace MimeRa.Systems.Tools
                         }
 
                     } while (processReport.StandardOutput.EndOfStream == false);
+                    processReport.WaitForExit();
 
                     Log.Write(strTechPulse.ToString());
 
@@ -1289,7 +1291,7 @@ namespace MimeRa.Systems.Tools
             string strWriteToHTMLPath = Path.Combine(toolPath, @"IDR_Process_Running_Info.html");
             StringWriter swMessage = new StringWriter();
             StringWriter swMessage2 = new StringWriter();
-            StreamWriter procInfologs = new(strWriteToHTMLPath);
+            using StreamWriter procInfologs = new(strWriteToHTMLPath);
 
             try
             {
@@ -1359,6 +1361,11 @@ namespace MimeRa.Systems.Tools
                 }
                 swMessage.WriteLine(linetobeprinted1);
                 swMessage.WriteLine("");
+
+                procInfologs.WriteLine("<table>");
+                procInfologs.Write(swMessage2.ToString());
+                procInfologs.WriteLine("</table>");
+                procInfologs.Flush();
 
                 Log.WriteLine(swMessage.ToString());
 
