@@ -35,9 +35,10 @@ namespace MimeRa.Systems.Tools
         /// </summary>
         protected List<int> successCodes = new List<int>(new List<int> { ERROR_SUCCESS });
         /// <summary>
-        /// Static, so setting Timeout on any one tool changes it for every tool in the process.
+        /// Default timeout given to each new tool; setting Timeout changes only that tool.
         /// </summary>
         protected static int TIMEOUT_DEFAULT = 600000;
+        private int timeout = TIMEOUT_DEFAULT;
 
         public BaseTool(string commandName, IToolResult toolResult)
         {
@@ -52,7 +53,7 @@ namespace MimeRa.Systems.Tools
         public bool Succeeded => this.succeeded;
         public bool IsHPSpecific { get => this.isHPSpecific; set => this.isHPSpecific = value; }
         public string FilePath { get => this.filePath; set => this.filePath = value; }
-        public int Timeout { get => TIMEOUT_DEFAULT; set => TIMEOUT_DEFAULT = value; }
+        public int Timeout { get => this.timeout; set => this.timeout = value; }
         /// <summary>
         /// Throws if ExtractFiles has not run yet or failed before the array was assigned.
         /// </summary>
