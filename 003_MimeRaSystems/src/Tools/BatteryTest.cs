@@ -48,6 +48,14 @@ namespace MimeRa.Systems.Tools
 
                     OutputTextWriter = new StringWriter();
                     CommandLineLog = new StringWriter();
+                    if (File.Exists(xmlOutputLocation))
+                    {
+                        File.Delete(xmlOutputLocation);
+                    }
+                    if (File.Exists(toolCopyXMLLocation))
+                    {
+                        File.Delete(toolCopyXMLLocation);
+                    }
                     base.Run();
                     Log.WriteLine(CommandLineLog);
 
@@ -104,8 +112,8 @@ namespace MimeRa.Systems.Tools
             { "p17", "BatteryCTNumber" }
         };
         /// <summary>
-        /// Static and only ever overwritten by key, so entries from an earlier run remain when a
-        /// later XML file lacks them.
+        /// Static; cleared at the start of each parse so only entries from the latest XML file
+        /// remain.
         /// </summary>
         public static Dictionary<string, string> ResultsFromXML = new Dictionary<string, string>();
         public static List<string> supportingFiles = new List<string>()
@@ -129,26 +137,31 @@ namespace MimeRa.Systems.Tools
             StringWriter builder = new StringWriter();
             try
             {
+                ResultsFromXML.Clear();
                 fs = new FileStream(xmlFileName, FileMode.Open, FileAccess.Read, FileShare.Read);
                 XmlReader reader = XmlReader.Create(fs);
 
-                while (reader.Read())
+                while (!reader.EOF)
                 {
                     if (reader.NodeType == XmlNodeType.Element && reader.Name == "r")
                     {
                         string indexPymtKey = $"r{reader.GetAttribute("i")}";
                         // ReadElementContentAsString already moves the reader past the element, so
-                        // the second check sees the next node; for an r element it cannot match p.
+                        // the loop only calls Read itself when no element was consumed.
                         string pymtValue = reader.ReadElementContentAsString();
                         ResultsFromXML[indexPymtKey] = pymtValue;
 
                     }
-                    if (reader.NodeType == XmlNodeType.Element && reader.Name == "p")
+                    else if (reader.NodeType == XmlNodeType.Element && reader.Name == "p")
                     {
                         string indexPymtKey = $"p{reader.GetAttribute("i")}";
                         string pymtValue = reader.ReadElementContentAsString();
                         ResultsFromXML[indexPymtKey] = pymtValue;
 
+                    }
+                    else
+                    {
+                        reader.Read();
                     }
 
                 }
@@ -166,13 +179,12 @@ namespace MimeRa.Systems.Tools
                     // as they are.
                     if (rpv.Key.StartsWith("r"))
                     {
-                        // The indexer throws when a mapped key is missing from the XML, which ends
-                        // the whole table at that row and leaves only the rows written so far.
-                        value = GetResultString(ResultsFromXML[rpv.Key]);
+                        // A mapped key missing from the XML leaves its row value empty.
+                        value = ResultsFromXML.TryGetValue(rpv.Key, out string resultValue) ? GetResultString(resultValue) : string.Empty;
                     }
                     else
                     {
-                        value = ResultsFromXML[rpv.Key];
+                        value = ResultsFromXML.TryGetValue(rpv.Key, out string measuredValue) ? measuredValue : string.Empty;
                     }
                     builder.WriteLine($"{rpv.Key,-7} {rpv.Value,-36} {value,-15}");
                 }
@@ -182,6 +194,7 @@ namespace MimeRa.Systems.Tools
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                builder.WriteLine($"-Error reading battery test results: {ex.Message}");
                 _logger?.LogError(ex, "BatteryTest");
             }
             finally
@@ -194,14 +207,17 @@ namespace MimeRa.Systems.Tools
         }
 
         /// <summary>
-        /// Maps the numeric test result to a status line; anything that fails to parse is treated
-        /// as 0 and reported as OK.
+        /// Maps the numeric test result to a status line; anything that fails to parse is reported
+        /// as an undefined result code.
         /// </summary>
         private string GetResultString(string resultCode)
         {
             var result = string.Empty;
             int resultNum;
-            int.TryParse(resultCode, out resultNum);
+            if (!int.TryParse(resultCode, out resultNum))
+            {
+                resultNum = -1;
+            }
             // Use Case numbers to make it easier to check ranges of result codes
             if (resultNum >= 0x00 && resultNum <= 0x04)
             {
@@ -292,7 +308,7 @@ namespace MimeRa.Systems.Tools
             else
             {
                 // Shows the raw text, not the parsed number, so unparsable values stay visible
-                // here only if they also fall outside every range.
+                // here.
                 result = $"{resultCode} - reserved or undefined result code";
             }
             return result;
