@@ -227,25 +227,35 @@ namespace MimeRa.Systems.Tools
                             if (textWriter != null)
                             {
                                 int lineCount = 0;
-                                do
+                                var runningProcess = process;
+                                var readTask = Task.Run(async () =>
                                 {
-                                    output = await process.StandardOutput.ReadLineAsync();
-                                    lineCount++;
-                                    await textWriter.WriteLineAsync(output);
+                                    do
+                                    {
+                                        output = await runningProcess.StandardOutput.ReadLineAsync();
+                                        lineCount++;
+                                        await textWriter.WriteLineAsync(output);
+                                    }
+                                    while (!runningProcess.StandardOutput.EndOfStream);
+                                });
+                                // Output is read in the background, so the 15-minute timeout
+                                // also covers the time spent reading standard output.
+                                bool readCompleted = await Task.WhenAny(readTask, Task.Delay(Timeout)) == readTask;
+                                if (readCompleted)
+                                {
+                                    await readTask;
                                 }
-                                while (!process.StandardOutput.EndOfStream);
-                                // Output is read to the end before the timed wait. The 15-minute
-                                // timeout therefore only starts counting once cdb closes its
-                                // standard output.
-                                if (!await process.WaitForExitAsync(TimeSpan.FromMilliseconds(Timeout)))
+                                if (!readCompleted || !await process.WaitForExitAsync(TimeSpan.FromMilliseconds(Timeout)))
                                 {
                                     await Log.WriteLineAsync($"{Path.GetFileName(this.filePath)} timed out after {Timeout} milliseconds.");
+                                    succeeded = false;
                                     try
                                     {
                                         await Log.WriteLineAsync("Process Status :" + process.HasExited);
                                         if (!process.HasExited)
                                         {
                                             process.Kill();
+                                            process.Dispose();
                                             process = new Process();
                                         }
                                     }
@@ -279,12 +289,14 @@ namespace MimeRa.Systems.Tools
                                 if (!await process.WaitForExitAsync(TimeSpan.FromMilliseconds(Timeout)))
                                 {
                                     await Log.WriteLineAsync($"{Path.GetFileName(this.filePath)} timed out after {Timeout} milliseconds.");
+                                    succeeded = false;
                                     try
                                     {
                                         await Log.WriteLineAsync("Process Status :" + process.HasExited);
                                         if (!process.HasExited)
                                         {
                                             process.Kill();
+                                            process.Dispose();
                                             process = new Process();
                                         }
                                     }
@@ -295,10 +307,9 @@ namespace MimeRa.Systems.Tools
 
 
                                     this.toolResult.Result = Log.ToString();
-                                    // When output is not redirected and cdb times out, the method
-                                    // returns at this point. Any remaining dumps, the zip wait and
-                                    // the log listing are skipped.
-                                    return this.toolResult;
+                                    // When output is not redirected and cdb times out, the loop
+                                    // continues with the remaining dumps, the zip wait and the
+                                    // log listing.
                                 }
                             }
 
