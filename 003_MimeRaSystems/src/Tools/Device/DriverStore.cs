@@ -217,7 +217,6 @@ namespace MimeRa.Systems.Tools.Device
                     }
                 }
             }
-            catch (Exception) { }
             finally
             {
                 Microsoft.Dism.DismApi.Shutdown();
