@@ -59,14 +59,17 @@ namespace MimeRa.Systems.Tools
                 GetIntelChipsetVersion();
                 // Enumerate devices and their drivers
                 //Win32_PnPEntity 
-                ManagementObjectCollection PnpObjectCollection = new ManagementClass("Win32_PnPEntity").GetInstances();
+                using ManagementClass PnpClass = new ManagementClass("Win32_PnPEntity");
+                using ManagementObjectCollection PnpObjectCollection = PnpClass.GetInstances();
                 
                 //Win32_SystemDriver
-                ManagementObjectCollection SystemDriverObjectsCollection = new ManagementClass("Win32_SystemDriver").GetInstances();
+                using ManagementClass SystemDriverClass = new ManagementClass("Win32_SystemDriver");
+                using ManagementObjectCollection SystemDriverObjectsCollection = SystemDriverClass.GetInstances();
 
                 //Win32_PnPSignedDriver 
                 //Win32_PnPSignedDriver provides the capability to query the attributes of drivers on a computer system.
-                ManagementObjectCollection PnpDriverObjectsCollection = new ManagementClass("Win32_PnPSignedDriver").GetInstances();
+                using ManagementClass PnpDriverClass = new ManagementClass("Win32_PnPSignedDriver");
+                using ManagementObjectCollection PnpDriverObjectsCollection = PnpDriverClass.GetInstances();
                 foreach (ManagementObject mgmtDeviceObj in PnpObjectCollection)
                 {
                     // Devices whose ID contains \ROOT or \STORAGE\VOLUMESNAPSHOT are skipped, so
