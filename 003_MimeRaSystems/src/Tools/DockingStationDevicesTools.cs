@@ -495,7 +495,7 @@ namespace MimeRa.Systems.Tools
                         int currentLenth = iLen - i1;
                         lstLen.Add(new Tuple<string, int>(strSplittedHWIDs[i - 1].Trim(), currentLenth));
 
-                        i1 = iLen + 1;
+                        i1 = iLen;
                     }
 
                     for (int i = 2; i < strPNPlines.Length; i++)
@@ -1004,7 +1004,7 @@ namespace MimeRa.Systems.Tools
         private bool InstallETagWMIProvider()
         {
             string text = Path.Combine(toolPath, "HP_DockAccessoryWMIProvider.msi");
-            Util.ExtractEmbeddedResource("MimeRa.Tools.Dock.HP_DockAccessoryWMIProvider.msi", text);
+            Util.ExtractEmbeddedResource("MimeRa.Systems.Tools.Dock.HP_DockAccessoryWMIProvider.msi", text);
             if (!File.Exists(text))
             {
                 Log.WriteLine("Failed to extract ETag provider installation HPDockWMIProvider.exe. Try installing manually.");
@@ -1088,7 +1088,7 @@ namespace MimeRa.Systems.Tools
             Log.WriteLine(sw.ToString());
 
             // Collecting HP_Dock_Checker_PSExecutionPOLICY_LIST.log file
-            archive.AddFile(BatchId, Path.Combine(toolPath, ExecutionPolicyFile), commandName, Log, toolResult);
+            archive.AddFile(BatchId, Path.Combine(Path.GetDirectoryName(strTempFile), ExecutionPolicyFile), commandName, Log, toolResult);
         }
 
         public void GetAnalyzerChecker()
@@ -1116,7 +1116,7 @@ namespace MimeRa.Systems.Tools
             Log.WriteLine(sw.ToString());
 
             // Collecting HP_Analyzer_Checker_PSExecutionPOLICY_LIST.log file
-            archive.AddFile(BatchId, Path.Combine(toolPath, ExecutionPolicyFile), commandName, Log, toolResult);
+            archive.AddFile(BatchId, Path.Combine(Path.GetDirectoryName(strTempFile1), ExecutionPolicyFile), commandName, Log, toolResult);
 
         }
 
@@ -1186,7 +1186,7 @@ namespace MimeRa.Systems.Tools
 
                     process.StandardInput.WriteLine(string.Format("  Get-ExecutionPolicy -l >> {0}", PSExeFileName));
 
-                    process.StandardInput.WriteLine(string.Format("  Set-ExecutionPolicy -ExecutionPolicy RemoteSigned -Force   >> {0}", PSExeFileName));                    
+                    process.StandardInput.WriteLine(string.Format("  Set-ExecutionPolicy -ExecutionPolicy RemoteSigned -Scope Process -Force   >> {0}", PSExeFileName));
 
                 }
 
@@ -1232,6 +1232,7 @@ namespace MimeRa.Systems.Tools
                 // necessarily the script's own result.
                 if (process.WaitForExit((int)timeOut.TotalMilliseconds))
                 {
+                    process.WaitForExit();
                     if (process.ExitCode != 0)
                     {
                         throw new Exception("Failed run... PowerShell command");
