@@ -48,10 +48,10 @@ public class DxDiag
         Log.WriteLine("[Graphics INF Driver Version Details]");
 
         string Logfilepath = Path.Combine(this.ToolPath, "dxdiag.log");
-        string strCommand = string.Format("/whql:on /t {0}", Logfilepath);
+        string strCommand = string.Format("/whql:on /t \"{0}\"", Logfilepath);
         try
         {
-            Process exp = new Process();
+            using Process exp = new Process();
             ProcessStartInfo px = new ProcessStartInfo();
             px.FileName = DXDIAGS_FILENAME;
             px.Arguments = strCommand;
@@ -66,7 +66,7 @@ public class DxDiag
             // but the Intel and AMD checks below still run.
             if (File.Exists(Logfilepath))
             {
-                StreamReader sr = new StreamReader(Logfilepath);
+                using StreamReader sr = new StreamReader(Logfilepath);
                 string sLine = string.Empty;
                 string CardNameLine = string.Empty;
                 string DriverVersionLine = string.Empty;
