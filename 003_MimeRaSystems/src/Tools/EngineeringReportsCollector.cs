@@ -421,6 +421,7 @@ namespace MimeRa.Systems.Tools
                                 }
                                 else
                                     Log.Write($"Error in Configuration {curLine[3]}, \n {line}: Config line skipped");
+                                continue;
                             }
                             if (curLine[3].Equals("AllDirectories"))
                                 subFolderOption = SearchOption.AllDirectories;
@@ -598,6 +599,7 @@ namespace MimeRa.Systems.Tools
                         var systemlogReader = QueryEventLog("System", evtlogQuery, false);
                         //Get the Events in the System Log file.
                         GetEventsFromReader(systemlogReader, ref lstRestartTime);
+                        systemlogReader.Dispose();
                     }
                     catch (Exception ex)
                     {
@@ -1018,8 +1020,8 @@ namespace MimeRa.Systems.Tools
                                     rec.StartInfo.UseShellExecute = false;
                                     rec.StartInfo.RedirectStandardOutput = true;
                                     rec.Start();
-                                    rec.WaitForExit(300000);
                                     sd = rec.StandardOutput.ReadToEnd();
+                                    rec.WaitForExit(300000);
                                     Log.WriteLine("SetupDiag.exe process completed with exit code {0} :{1}",rec.ExitCode,DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                                     rec.Close();
 
@@ -1116,7 +1118,7 @@ namespace MimeRa.Systems.Tools
                         var regKey = MimeRa.Systems.Utils.Util.RegistryKeyFromPath(row.FromPath, Log);
                         if (regKey == null)
                         {
-                            swregKeys.WriteLine("Key:" + row.FromPath + " Not Found.");
+                            Log.WriteLine("Key:" + row.FromPath + " Not Found.");
                             continue;
                         }
 
@@ -1727,6 +1729,7 @@ namespace MimeRa.Systems.Tools
                     
                     proc.StandardInput.Flush();
                     proc.StandardInput.Close();
+                    proc.WaitForExit();
 
                     tempout.WriteLine();
                     foreach (string file in sEFILog)
