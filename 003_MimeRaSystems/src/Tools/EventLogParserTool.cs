@@ -471,6 +471,8 @@ namespace MimeRa.Systems.Tools
         /// <returns></returns>
         private string GetUnexpectedReboots()
         {
+            StringBuilder sb = new StringBuilder();
+            StringBuilder sbReco = new StringBuilder();
             try
             {
                 const int MAX = 5;
@@ -480,9 +482,6 @@ namespace MimeRa.Systems.Tools
                 int[] ids = { 161, 41, 6005, 6008, 1001, 24652, 817, 28, 65, 5600, 5601, 5614, 19, 43, 44, 55, 81, 82, 83, 84, 85, 86, 87, 88, 89, 98, 117, 129, 141, 153, 157,
                 521, 523, 526, 530, 531, 782, 782, 793, 823, 824, 842, 4101, 24604, 24629, 24630, 24632, 24635, 24636, 24637, 24638, 24639, 24641, 24643, 24645, 24653, 24654, 24657, 24658, 24659, 24672, 24680, 24681, 24682, 24684, 24685};
                 iterationCount = ids.Length;
-
-                StringBuilder sb = new StringBuilder();
-                StringBuilder sbReco = new StringBuilder();
 
 
                 // The IDs are queried in groups of MAX (5), rounding up. With 66 IDs that gives
@@ -510,6 +509,7 @@ namespace MimeRa.Systems.Tools
                     // shows which IDs were empty.
                     string queryEventIds = queryEvents.Replace("System/EventID=", "").Replace("*", "");
                     string events = GetEventsFromReader(logReader, queryEventIds);
+                    logReader.Dispose();
 
 
                     // The same ID filter runs against the BitLocker management log, and its
@@ -518,6 +518,7 @@ namespace MimeRa.Systems.Tools
                     EventLogReader logReaderRECO = QueryEventLog("Microsoft-Windows-BitLocker/BitLocker Management", queryEvents);
 
                     string eventsRECO = GetEventsFromReader(logReaderRECO);
+                    logReaderRECO.Dispose();
 
                     if (mm != 0)
                     {
@@ -541,7 +542,7 @@ namespace MimeRa.Systems.Tools
             }
             catch (Exception e)
             {
-                return e.Message;
+                return sb.ToString() + Environment.NewLine + sbReco.ToString() + Environment.NewLine + e.Message;
             }
 
         }
@@ -718,14 +719,13 @@ namespace MimeRa.Systems.Tools
                     {
                         sw.WriteLine("No events found.");
                     }
-                    // The end marker sits inside the try, so an exception skips it and leaves the
-                    // start marker unmatched.
-                    sw.WriteLine("@EndLongSection");
                 }
                 catch (Exception ex)
                 {
                     sw.WriteLine(ex.Message);
                 }
+                // The end marker is written after the try, so it always closes the start marker.
+                sw.WriteLine("@EndLongSection");
 
                 return sw.ToString();
             }
@@ -861,6 +861,10 @@ namespace MimeRa.Systems.Tools
                         if (eventInstance.ProviderName.Equals("Microsoft-Windows-HttpService"))
                         {
 
+                        }
+                        else
+                        {
+                            sb.AppendLine(FormatEventString(eventInstance) + "\t " + strMessage.Replace(Environment.NewLine, ""));
                         }
                     }
 
