@@ -137,7 +137,7 @@ namespace MimeRa.Tests
                     "hpqBIntM": [ { "InstanceName": "ACPI\\PNP0C14\\0_0", "Active": true } ],
                     "hpqBIntM::hpqBIOSInt1024": [
                         { "in": { "InData": { "CommandType": 65, "hpqBData": [ 1, 0, 0, 0 ] } },
-                          "out": { "OutData": { "Sign": {{PassSign}}, "rwReturnCode": 0, "Data": { "type": "uint8[]", "value": "{{"01021430051218262001F0F0".PadRight(2048, '0')}}" } } } },
+                          "out": { "OutData": { "Sign": {{PassSign}}, "rwReturnCode": 0, "Data": { "type": "uint8[]", "value": "{{"02021430051218262001F0F0000000153005121826200278F0".PadRight(2048, '0')}}" } } } },
                         { "in": { "InData": { "CommandType": 65, "hpqBData": [ 2, 0, 0, 0 ] } },
                           "out": { "OutData": { "Sign": {{PassSign}}, "rwReturnCode": 0, "Data": { "type": "uint8[]", "value": "{{new string('0', 2048)}}" } } } },
                         { "in": { "InData": { "CommandType": 65, "hpqBData": [ 3, 0, 0, 0 ] } },
@@ -148,6 +148,9 @@ namespace MimeRa.Tests
 
             Assert.Contains("14:30:5 12-18-2026", result);
             Assert.Contains("1024             1024             Fan A stall. (1)", result);
+            // The first log holds one of its two readings; the second log starts after both slots.
+            Assert.Contains("15:30:5 12-18-2026", result);
+            Assert.Contains("2048             1024             ", result);
             Assert.Contains("No fan error logs found for fan #2", result);
             Assert.Contains("Error: 6 - 06h: Invalid command parameter", result);
         }

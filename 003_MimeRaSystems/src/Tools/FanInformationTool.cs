@@ -18,7 +18,7 @@ public class FanInformationTool : BaseTool, IFanInformationTool, IDisposable
     private const int LOG_READING_SIZE = 3;
     /// <summary>
     /// Divided by the one-byte raw reading to give RPM, so a raw value of 0xF0 (240) gives 1024
-    /// RPM; a raw value of zero would throw on the division.
+    /// RPM; a raw value of zero is reported as zero RPM.
     /// </summary>
     private const uint RPM_CONVERSION_FACTOR = 245760;
 
@@ -139,16 +139,19 @@ public class FanInformationTool : BaseTool, IFanInformationTool, IDisposable
                             subLog.WriteLine("TargetTachRPM    ActualTachRPM    Message");
 
                             // A reading whose status byte is zero ends that log early, and nIndex
-                            // is then not advanced past the unused readings.
+                            // is then advanced past the unused readings.
                             for (int fanLogIndex = 0; fanLogIndex < maxLogReadings; fanLogIndex++)
                             {
                                 if (outputData[nIndex] == 0)
+                                {
+                                    nIndex += (int)(maxLogReadings - fanLogIndex) * LOG_READING_SIZE;
                                     break;
+                                }
                                 else
                                 {
                                     string sError = GetErrorMessage(outputData[nIndex]);
-                                    uint targetSpeed = RPM_CONVERSION_FACTOR / outputData[nIndex + 1];
-                                    uint actualSpeed = RPM_CONVERSION_FACTOR / outputData[nIndex + LOG_READING_SIZE - 1];
+                                    uint targetSpeed = outputData[nIndex + 1] == 0 ? 0 : RPM_CONVERSION_FACTOR / outputData[nIndex + 1];
+                                    uint actualSpeed = outputData[nIndex + LOG_READING_SIZE - 1] == 0 ? 0 : RPM_CONVERSION_FACTOR / outputData[nIndex + LOG_READING_SIZE - 1];
 
                                     // Measured speeds of 968 RPM (0x3C8) or less are reported as
                                     // zero.
