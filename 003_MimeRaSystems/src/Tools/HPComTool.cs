@@ -137,7 +137,7 @@ public class HPComTool : BaseTool, IHPComTool, IDisposable
 
             // Without product name and OS name the helper cannot be given its arguments, so the
             // tool is skipped.
-            if (sProductName == string.Empty || osversion == string.Empty)
+            if (sProductName == string.Empty || osversion == string.Empty || osCaption == string.Empty)
             {
                 Log.WriteLine("Error in getting the details to run the tool. So Skipping the tool.");
                 toolResult.Result = Log.ToString();
@@ -166,6 +166,7 @@ public class HPComTool : BaseTool, IHPComTool, IDisposable
                     argList = new[] { "-SYSID", sSystemIDValue, "-OS", osCaption.Substring(0, 10), "-VER", displayVersion, "-USERPATH", userPath };
                 }
 
+                process.Dispose();
                 process = new Process
                 {
                     StartInfo =
@@ -196,7 +197,7 @@ public class HPComTool : BaseTool, IHPComTool, IDisposable
                         {
                             if (File.Exists(cvaFinalFilePath))
                             {
-                                string[]? output = new StreamReader(cvaFinalFilePath).ReadToEnd().Split(new char[]
+                                string[]? output = File.ReadAllText(cvaFinalFilePath).Split(new char[]
                                 {
                                     '\r',
                                     '\n'
@@ -300,6 +301,10 @@ public class HPComTool : BaseTool, IHPComTool, IDisposable
         catch (Exception ex)
         {
             Log.WriteLine("Exception extracting and running Tool HPCOM. Msg:{0}", ex.Message);
+        }
+        finally
+        {
+            process.Dispose();
         }
         toolResult.Result = Log.ToString();
         toolResult.SubHeaders = SubHeaders;
