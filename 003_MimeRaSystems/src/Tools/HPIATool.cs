@@ -171,55 +171,56 @@ namespace MimeRa.Systems.Tools
                     {
                         eg.WriteLine($"Error       : {"An instance of HPIA is already running. Please close HPIA before running MimeRa."}");
                         eg.WriteLine($"Exit Code   : {"1"}");
-                        toolResult.Result = eg.ToString();
-                        return toolResult;
+                        HPIA_RunStatus = RunStatus.Errored;
                     }
-
-                    //Check for the exe of HPIA existed or not
-                    string installationLocation = $"C:\\SWSetup\\{HPIA_SOFTPAQ}\\{HPIA_EXE}";
-                    // When the executable is missing the installer bundled in ToolPath is run; the
-                    // result is only logged, and the steps below continue even if the install
-                    // failed.
-                    if (!File.Exists(installationLocation))
+                    else
                     {
-                        eg.Write("HPIA file not found in the location " + installationLocation);
-                        
-                        var hpiaSoftpaqLocation = Path.Combine(ToolPath, HPIA_SOFTPAQ_EXE);
-                        eg.Write("Trying to install the HPIA SOFTPAQ(" + hpiaSoftpaqLocation + ")");
-                        eg.Write("File Check (" + hpiaSoftpaqLocation + ") Status:" + File.Exists(hpiaSoftpaqLocation));
-
-                        bool installstatus = Install(hpiaSoftpaqLocation);
-                        eg.Write("HPIA SOFTPAQ Install Result:" + installstatus.ToString());
-
-                    }
-
-                    eg.Write("Pre Release Check. Start");
-                    // Runs before HPIA so that a newer pre-release extracted over the install
-                    // folder is the one executed.
-                    CheckForPreReleases(installationLocation);
-                    eg.Write("Pre Release Check. Stop");
-
-                    eg.Write("Running the HPIA Exe Start");
-                    RunHPIA(installationLocation);
-                    eg.Write("Running the HPIA Exe Stop");
-
-                    // Reports are written to the "HPIA" subfolder because RunHPIA passes relative
-                    // report and log folders with the install folder as working directory.
-                    foreach (var hpiaSubFile in Directory.GetFiles(Path.Combine(Path.GetDirectoryName(installationLocation), "HPIA"), "*.*"))
-                    {
-                        // Keeps the name of the HTML report without its extension; with several
-                        // matching files the last one listed wins.
-                        if (hpiaSubFile.Contains("htm"))
+                        //Check for the exe of HPIA existed or not
+                        string installationLocation = $"C:\\SWSetup\\{HPIA_SOFTPAQ}\\{HPIA_EXE}";
+                        // When the executable is missing the installer bundled in ToolPath is run; the
+                        // result is only logged, and the steps below continue even if the install
+                        // failed.
+                        if (!File.Exists(installationLocation))
                         {
-                            HTML_LOGNAME = Path.GetFileNameWithoutExtension(hpiaSubFile);
+                            eg.Write("HPIA file not found in the location " + installationLocation);
+                        
+                            var hpiaSoftpaqLocation = Path.Combine(ToolPath, HPIA_SOFTPAQ_EXE);
+                            eg.Write("Trying to install the HPIA SOFTPAQ(" + hpiaSoftpaqLocation + ")");
+                            eg.Write("File Check (" + hpiaSoftpaqLocation + ") Status:" + File.Exists(hpiaSoftpaqLocation));
+
+                            bool installstatus = Install(hpiaSoftpaqLocation);
+                            eg.Write("HPIA SOFTPAQ Install Result:" + installstatus.ToString());
 
                         }
-                        // Every report file is archived except the installer executable.
-                        if (!Path.GetFileName(hpiaSubFile).Equals(HPIA_SOFTPAQ_EXE))
-                            archive.AddFile(BatchId, hpiaSubFile, commandName, eg, toolResult);
-                    }
 
-                    ParseHPIAReport();
+                        eg.Write("Pre Release Check. Start");
+                        // Runs before HPIA so that a newer pre-release extracted over the install
+                        // folder is the one executed.
+                        CheckForPreReleases(installationLocation);
+                        eg.Write("Pre Release Check. Stop");
+
+                        eg.Write("Running the HPIA Exe Start");
+                        RunHPIA(installationLocation);
+                        eg.Write("Running the HPIA Exe Stop");
+
+                        // Reports are written to the "HPIA" subfolder because RunHPIA passes relative
+                        // report and log folders with the install folder as working directory.
+                        foreach (var hpiaSubFile in Directory.GetFiles(Path.Combine(Path.GetDirectoryName(installationLocation), "HPIA"), "*.*"))
+                        {
+                            // Keeps the name of the HTML report without its extension; with several
+                            // matching files the last one listed wins.
+                            if (hpiaSubFile.Contains("htm"))
+                            {
+                                HTML_LOGNAME = Path.GetFileNameWithoutExtension(hpiaSubFile);
+
+                            }
+                            // Every report file is archived except the installer executable.
+                            if (!Path.GetFileName(hpiaSubFile).Equals(HPIA_SOFTPAQ_EXE))
+                                archive.AddFile(BatchId, hpiaSubFile, commandName, eg, toolResult);
+                        }
+
+                        ParseHPIAReport();
+                    }
                 }
                 else
                 {
@@ -332,6 +333,10 @@ namespace MimeRa.Systems.Tools
             {
                 eg.Write(@"Exception installing HP Image Assistant.");
                 eg.Write(ex.Message);
+            }
+            finally
+            {
+                process.Dispose();
             }
             return false;
         }
@@ -476,6 +481,10 @@ namespace MimeRa.Systems.Tools
                 eg.WriteLine(ex);
 
                 return RunResult.Exception;
+            }
+            finally
+            {
+                process.Dispose();
             }
 
         }
