@@ -65,7 +65,7 @@ namespace MimeRa.Systems.Tools
                 bool hpHwes = false;
                 try
                 {
-                    RegistryKey r = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\OEM");
+                    using RegistryKey r = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\OEM");
                     if (r != null)
                     {
                         string BuildDate = string.Empty; 
@@ -193,7 +193,7 @@ namespace MimeRa.Systems.Tools
                 sw.WriteLine();
                 sw.WriteLine("Contents of c:\\system.sav:");
 
-                Process proc = new Process();
+                using Process proc = new Process();
                 ProcessStartInfo startInfo = new ProcessStartInfo();
                 startInfo.FileName = "cmd.exe";
                 startInfo.Arguments = string.Format(@"/c ""{0}""", "dir c:\\system.sav /s /b");
@@ -221,6 +221,7 @@ namespace MimeRa.Systems.Tools
 
                 }
                 while (!proc.StandardOutput.EndOfStream);
+                proc.WaitForExit();
 
                 sw.WriteLine();
                 sw.WriteLine("Contents of c:\\Recovery:");
@@ -292,8 +293,8 @@ namespace MimeRa.Systems.Tools
                         {
                             sw.WriteLine($"{"Appx"} - {subKeyName}");
                             sw.WriteLine(new String('-', subKeyName.Length + 3));
-                            var subKey = regKey.OpenSubKey(subKeyName);
-                            foreach (string name in subKey.GetValueNames())
+                            using var subKey = regKey.OpenSubKey(subKeyName);
+                            foreach (string name in subKey?.GetValueNames() ?? Array.Empty<string>())
                             {
                                 try
                                 {
