@@ -89,18 +89,28 @@ namespace MimeRa.Systems.Tools
 
                 // The tool will exit with this code:
                 // Returns zero on success; a non-zero number otherwise.
-                Util.ExecuteProcess(processName, processArgs, sw, true);
-
-                // Restart happens before the output writer is closed. An exception thrown by
-                // ExecuteProcess skips the restart and leaves the service stopped.
-                if (flag)
+                try
                 {
-                    Util.StartService("WRT");
+                    Util.ExecuteProcess(processName, processArgs, sw, true);
                 }
-
-                // The writer must be closed before the same file is reopened by XmlDocument.Load
-                // below.
-                sw.Close();
+                finally
+                {
+                    // Restart happens before the output writer is closed. Both also run when
+                    // ExecuteProcess throws.
+                    try
+                    {
+                        if (flag)
+                        {
+                            Util.StartService("WRT");
+                        }
+                    }
+                    finally
+                    {
+                        // The writer must be closed before the same file is reopened by XmlDocument.Load
+                        // below.
+                        sw.Close();
+                    }
+                }
 
                 if (File.Exists(xmlLogFilePath))
                 {
