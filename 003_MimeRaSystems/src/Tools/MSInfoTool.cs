@@ -37,9 +37,9 @@ namespace MimeRa.Systems.Tools
             try
             {
                 string fullpath = Path.Combine(toolPath, "msinfo.txt");
-                // The path is passed unquoted, so a toolPath containing spaces splits the
+                // The path is passed quoted, so a toolPath containing spaces stays one
                 // argument.
-                Util.ExecuteProcess("cmd.exe", "/c msinfo32.exe /report " + fullpath, sw);
+                Util.ExecuteProcess("cmd.exe", "/c msinfo32.exe /report \"" + fullpath + "\"", sw);
                 // The text file is added to the archive before its contents are appended to the
                 // report.
                 archive.AddFile(BatchId, fullpath, commandName, sw, toolResult);
@@ -56,7 +56,7 @@ namespace MimeRa.Systems.Tools
             {
                 string fullpath = Path.Combine(toolPath, "msinfo.nfo");
                 // Process output is discarded here; only exceptions reach the report.
-                Util.ExecuteProcess("cmd.exe", "/c msinfo32.exe /nfo " + fullpath, new StringWriter());
+                Util.ExecuteProcess("cmd.exe", "/c msinfo32.exe /nfo \"" + fullpath + "\"", new StringWriter());
                 archive.AddFile(BatchId, fullpath, commandName, sw, toolResult);
             }
             catch (Exception ex)
