@@ -176,7 +176,8 @@ namespace MimeRa.Tests
                     "Win32_PhysicalMemoryArray": [ { "Description": "Physical Memory Array", "Location": 3, "MaxCapacity": 67108864, "MemoryDevices": 2, "MemoryErrorCorrection": 3, "Use": 3 } ],
                     "Win32_PhysicalMemory": [ { "BankLabel": "BANK 0", "Capacity": { "type": "uint64", "value": 17179869184 }, "ConfiguredClockSpeed": 5600, "Speed": 5600,
                         "ConfiguredVoltage": 1100, "DataWidth": 64, "TotalWidth": 64, "Description": "Physical Memory", "DeviceLocator": "DIMM 1", "FormFactor": 12,
-                        "SMBIOSMemoryType": 24, "TypeDetail": 128, "Manufacturer": "Samsung", "PartNumber": "M425R2GA3BB0-CWMOD", "SerialNumber": "4A2B1C3D" } ] } }
+                        "SMBIOSMemoryType": 24, "TypeDetail": 128, "Manufacturer": "Samsung", "PartNumber": "M425R2GA3BB0-CWMOD", "SerialNumber": "4A2B1C3D" },
+                      { "BankLabel": "BANK 2", "DeviceLocator": "DIMM 2", "SMBIOSMemoryType": 34, "PartNumber": "HMCG88AGBSA095N" } ] } }
                 """);
             DescribeRegistry();
             Describe("programs.json", """
@@ -194,6 +195,8 @@ namespace MimeRa.Tests
             Assert.Contains("Capacity               = 16 GB", result);
             Assert.Contains("Form Factor            = SODIMM", result);
             Assert.Contains("Memory Type            = DDR3", result);
+            // SMBIOS type code 0x22 is DDR5.
+            Assert.Contains("Memory Type            = DDR5", result);
             Assert.Contains("Part Number            = M425R2GA3BB0-CWMOD", result);
         }
 

@@ -291,36 +291,43 @@ namespace MimeRa.Systems.Tools
 
 
         /// <summary>
-        /// Explicit values follow the SMBIOS type codes. 23 has no member, and Enum.ToString prints
+        /// Explicit values follow the SMBIOS type codes. Reserved codes 0x15-0x17 have no member, and Enum.ToString prints
         /// any undefined number as digits.
         /// </summary>
         enum MemoryType
         {
-            Unknown = 0x00,
-            Other = 01,
-            DRAM = 02,
-            Synchronous_DRAM = 03,
-            Cache_DRAM = 04,
-            EDO = 05,
-            EDRAM = 06,
-            VRAM = 07,
-            SRAM = 08,
-            RAM = 09,
-            ROM = 10,
-            Flash = 11,
-            EEPROM = 12,
-            FEPROM = 13,
-            EPROM = 14,
-            CDRAM = 15,
-            _3DRAM = 16,
-            SDRAM = 17,
-            SGRAM = 18,
-            RDRAM = 19,
-            DDR = 20,
-            DDR2 = 21,
-            DDR2_FB_DIMM = 22,
-            DDR3 = 24,
-            FBD2 = 25
+            Other = 0x01,
+            Unknown = 0x02,
+            DRAM = 0x03,
+            EDRAM = 0x04,
+            VRAM = 0x05,
+            SRAM = 0x06,
+            RAM = 0x07,
+            ROM = 0x08,
+            Flash = 0x09,
+            EEPROM = 0x0A,
+            FEPROM = 0x0B,
+            EPROM = 0x0C,
+            CDRAM = 0x0D,
+            _3DRAM = 0x0E,
+            SDRAM = 0x0F,
+            SGRAM = 0x10,
+            RDRAM = 0x11,
+            DDR = 0x12,
+            DDR2 = 0x13,
+            DDR2_FB_DIMM = 0x14,
+            DDR3 = 0x18,
+            FBD2 = 0x19,
+            DDR4 = 0x1A,
+            LPDDR = 0x1B,
+            LPDDR2 = 0x1C,
+            LPDDR3 = 0x1D,
+            LPDDR4 = 0x1E,
+            Logical_non_volatile_device = 0x1F,
+            HBM = 0x20,
+            HBM2 = 0x21,
+            DDR5 = 0x22,
+            LPDDR5 = 0x23
         }
 
         static string[] FormFactor =
