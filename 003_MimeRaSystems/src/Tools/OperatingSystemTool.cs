@@ -34,7 +34,7 @@ namespace MimeRa.Systems.Tools
             // field empty and the others still print.
             try
             {
-                var regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\OEM");
+                using var regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\OEM");
                 if (regKey != null)
                 {
                     string hpProSvsModBuildDate = string.Empty;
