@@ -287,6 +287,7 @@ namespace MimeRa.Systems.Tools
             catch (Exception ex)
             {
                 Console.WriteLine("Error writing JSON1 file: " + ex.Message);
+                throw;
             }
         }
 
