@@ -148,7 +148,10 @@ namespace MimeRa.Systems.Tools
                             }
                         }
                     }
-                    catch { }
+                    catch (Exception exp)
+                    {
+                        Log.WriteLine(exp);
+                    }
                 }
                 else
                 {
