@@ -232,7 +232,7 @@ namespace MimeRa.Systems.Tools
                 List<string> sCmdCollection = new List<string>();
                 sCmdCollection.Add("  Get-ExecutionPolicy  >> ExecutionPOLICY_LIST.log");
                 sCmdCollection.Add("  Get-ExecutionPolicy -l >> ExecutionPOLICY_LIST.log");
-                sCmdCollection.Add("  Set-ExecutionPolicy -ExecutionPolicy RemoteSigned -Force  ");
+                sCmdCollection.Add("  Set-ExecutionPolicy -ExecutionPolicy RemoteSigned -Scope Process -Force  ");
                 sCmdCollection.Add("  Set-ExecutionPolicy -ExecutionPolicy AllSigned -Scope Process ");
                 sCmdCollection.Add(" Set-ExecutionPolicy -ExecutionPolicy Bypass -Scope Process ");
                 sCmdCollection.Add(@"Import-Module C:\Windows\System32\WindowsPowerShell\v1.0\Modules\Provisioning\arm64\provpackageapi.dll");
@@ -289,14 +289,12 @@ namespace MimeRa.Systems.Tools
                                         };
 
                                         DateTime dt;
-                                        // InstallSource is read from a seventh column whenever a
-                                        // date parses in the sixth; a six-column line throws
-                                        // IndexOutOfRange here, and the catch below drops the
-                                        // whole package, not just its date.
+                                        // InstallSource is read from a seventh column when a
+                                        // date parses in the sixth and that column is present.
                                         if (parts.Length > 5 && DateTime.TryParse(parts[5], out dt))
                                         {
                                             package.InstallDateTime = dt;
-                                            package.InstallSource = parts[6].ToString();
+                                            package.InstallSource = parts.Length > 6 ? parts[6].ToString() : null;
                                         }
 
                                         packages.Add(package);
@@ -402,25 +400,25 @@ namespace MimeRa.Systems.Tools
             // and a null from the helper (missing key or failed query) falls through to those
             // sources.
             string sPackageId = package.PackageId.Replace("\"", "").Trim();
+            string sPackageName = package.PackageName.Replace("\"", "").Trim();
             DateTime? regtime = ProvRegHelper.GetRegLastWriteTime(@"SOFTWARE\Microsoft\Provisioning\PackageInfo\{" + sPackageId + "}");
             if (regtime.HasValue)
             {
                 package.InstallDateTime = regtime.Value;
                 package.InstallSource = "Registry";
             }
-            else if (eventMap.ContainsKey(package.PackageName))
+            else if (eventMap.ContainsKey(sPackageName))
             {
-                package.InstallDateTime = eventMap[package.PackageName];
+                package.InstallDateTime = eventMap[sPackageName];
                 package.InstallSource = "EventLog";
             }
             else
             {
-                // PackageName keeps its CSV quotes here, so an exact match needs a file stem that
-                // is the quoted name; when that misses, the lookup falls back to substring
-                // matching either way round. FirstOrDefault takes whichever hit the dictionary
-                // enumerates first, so with several overlapping stems the chosen file is not fixed
-                // by name.
-                string stem = package.PackageName.ToLower();
+                // The exact match uses the name with its CSV quotes stripped; when that misses,
+                // the lookup falls back to substring matching either way round. FirstOrDefault
+                // takes whichever hit the dictionary enumerates first, so with several overlapping
+                // stems the chosen file is not fixed by name.
+                string stem = sPackageName.ToLower();
                 FileInfo ppkgFile = null;
 
                 if (ppkgMap.ContainsKey(stem))
@@ -470,11 +468,11 @@ namespace MimeRa.Systems.Tools
             var sb = new StringBuilder();
 
             // Calculate column widths
-            int maxPackageId = Math.Max(9, packages.Max(p => p.PackageId?.Length ?? 0));
-            int maxPackageName = Math.Max(11, packages.Max(p => p.PackageName?.Length ?? 0));
-            int maxVersion = Math.Max(7, packages.Max(p => p.Version?.Length ?? 0));
-            int maxOwnerType = Math.Max(9, packages.Max(p => p.OwnerType?.Length ?? 0));
-            int maxRank = Math.Max(4, packages.Max(p => p.Rank?.Length ?? 0));
+            int maxPackageId = Math.Max(9, packages.Select(p => p.PackageId?.Length ?? 0).DefaultIfEmpty(0).Max());
+            int maxPackageName = Math.Max(11, packages.Select(p => p.PackageName?.Length ?? 0).DefaultIfEmpty(0).Max());
+            int maxVersion = Math.Max(7, packages.Select(p => p.Version?.Length ?? 0).DefaultIfEmpty(0).Max());
+            int maxOwnerType = Math.Max(9, packages.Select(p => p.OwnerType?.Length ?? 0).DefaultIfEmpty(0).Max());
+            int maxRank = Math.Max(4, packages.Select(p => p.Rank?.Length ?? 0).DefaultIfEmpty(0).Max());
 
             // Limit widths to reasonable maximums
             maxPackageId = Math.Min(maxPackageId, 40);
