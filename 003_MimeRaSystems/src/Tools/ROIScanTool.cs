@@ -66,11 +66,13 @@ namespace MimeRa.Systems.Tools
                 // Paths are quoted so folders with spaces arrive as single arguments.
                 roiScanProcessStartInfo.Arguments = string.Format(@"""{0}"" /Full /LogVerbose /Quiet /Logfolder ""{1}""", scriptPath, ToolPath);
 
-                Process process = new Process();
-                process.StartInfo = roiScanProcessStartInfo;
-                process.Start();
-                // There is no timeout here: Run blocks until cscript exits.
-                process.WaitForExit();
+                using (Process process = new Process())
+                {
+                    process.StartInfo = roiScanProcessStartInfo;
+                    process.Start();
+                    // There is no timeout here: Run blocks until cscript exits.
+                    process.WaitForExit();
+                }
                 
                 if (Directory.Exists(rawLollectionFolder))
                 {
