@@ -341,16 +341,16 @@ namespace MimeRa.Systems.Tools
 
         #region RecoveryPartitionInfo
         /// <summary>
-        /// This has the same setup as EnumBCD, but it uses Log.Write instead of WriteLine, so its
-        /// heading and output lines are not ended with a line break by this method.
+        /// This has the same setup as EnumBCD, but it uses Log.Write instead of WriteLine for its
+        /// output, so its output lines are not ended with a line break by this method.
         /// </summary>
         private void RecoveryPartitionInfo()
         {
             try
             {
                 AddSubheading("[Recovery Partition Info]");
-                Log.Write("[Recovery Partition Info]");
-                Log.Write("------------------------");
+                Log.WriteLine("[Recovery Partition Info]");
+                Log.WriteLine("------------------------");
                 CommandLineLog = Log;
                 OutputTextWriter = new StringWriter();
                 FilePath = @"C:\windows\System32\ReAgentc.exe";
@@ -412,6 +412,7 @@ namespace MimeRa.Systems.Tools
                     strWriter.WriteLine(line);
                 } while (!process.StandardOutput.EndOfStream);
                 process.WaitForExit();
+                process.Dispose();
 
                 StringReader sReader = new StringReader(strWriter.ToString());
                 while ((line = sReader.ReadLine()) != null)
@@ -487,6 +488,7 @@ namespace MimeRa.Systems.Tools
 
                 } while (!process.StandardOutput.EndOfStream);
                 process.WaitForExit();
+                process.Dispose();
 
                 string newDiskSummaryFilePath = Path.Combine(toolPath, diskSummaryInfoname);
                 if (File.Exists(newDiskSummaryFilePath))
@@ -625,8 +627,11 @@ namespace MimeRa.Systems.Tools
             string esc_color_Bold = "\u001b[1m";
             if (File.Exists(outFilePath))
             {
-                StreamReader sr = new StreamReader(outFilePath);
-                string line = sr.ReadToEnd();
+                string line;
+                using (StreamReader sr = new StreamReader(outFilePath))
+                {
+                    line = sr.ReadToEnd();
+                }
                 string[] esc_color_characters = { esc_color_Red, esc_color_Green, esc_color_Bold, esc_color_White };
                 foreach (string pattern in esc_color_characters)
                 {
@@ -669,6 +674,7 @@ namespace MimeRa.Systems.Tools
 
                 } while (!process.StandardOutput.EndOfStream);
                 process.WaitForExit();
+                process.Dispose();
                 return true;
             }
             catch (Exception ex)
@@ -700,8 +706,8 @@ namespace MimeRa.Systems.Tools
             try
             {
                 AddSubheading("[WMI Repository]");
-                Log.Write("[WMI Repository]");
-                Log.Write("----------------");
+                Log.WriteLine("[WMI Repository]");
+                Log.WriteLine("----------------");
                 Process process = new Process();
                 StringWriter outStr = new StringWriter();
                 process.StartInfo.UseShellExecute = false;
@@ -731,6 +737,7 @@ namespace MimeRa.Systems.Tools
 
                 } while (!process.StandardOutput.EndOfStream);
                 process.WaitForExit();
+                process.Dispose();
                 Log.WriteLine("");
                 return true;
             }
@@ -757,10 +764,12 @@ namespace MimeRa.Systems.Tools
             outStr.WriteLine("[SMART Data Status]");
             outStr.WriteLine("-------------------");
             outStr.Flush();
+            ManagementClass mc = null;
+            ManagementObjectCollection moc = null;
             try
             {
-                ManagementClass mc = new ManagementClass(@"\\.\root\wmi", "MSStorageDriver_FailurePredictStatus", null);
-                ManagementObjectCollection moc = mc.GetInstances();
+                mc = new ManagementClass(@"\\.\root\wmi", "MSStorageDriver_FailurePredictStatus", null);
+                moc = mc.GetInstances();
                 foreach (ManagementObject mo in moc)
                 {
                     // A PredictFailure entry is printed only when Active is "True" and
@@ -1031,6 +1040,8 @@ namespace MimeRa.Systems.Tools
                 Log.WriteLine(outStr.ToString());
                 outStr.Flush();
                 outStr.Close();
+                if (moc != null) moc.Dispose();
+                if (mc != null) mc.Dispose();
             }
         }
         #endregion
