@@ -126,6 +126,8 @@ namespace MimeRa.Systems.Tools
                             catch (Exception e1)
                             {
                                     _logger.LogError(e1, @"Failed to execute HPSureStart_summery.exe, the summary report will not be generated.");
+                                    Log.WriteLine("Failed to execute " + sExePyPath + ", the summary report will not be generated.");
+                                    Log.WriteLine(e1);
 
                             }
                         }
@@ -133,6 +135,8 @@ namespace MimeRa.Systems.Tools
                     catch (Exception e2)
                     {
                             _logger.LogError(e2, @"Failed to execute read-audit-log.exe, the logs will not be collected.");
+                            Log.WriteLine("Failed to execute read-audit-log.exe, the logs will not be collected.");
+                            Log.WriteLine(e2);
 
                     }
                 }
