@@ -102,10 +102,10 @@ namespace MimeRa.Systems.Tools
                             }
                             foreach (string row in output)
                             {
-                                // Skips the separator and header lines of the table output. Every
-                                // other line is treated as one zone: the temperature comes first,
-                                // then the instance name.
-                                if (row.StartsWith("---") == false && row.StartsWith("CurrentTemperature") == false)
+                                // Skips blank lines and the separator and header lines of the table
+                                // output. Every other line is treated as one zone: the temperature
+                                // comes first, then the instance name.
+                                if (string.IsNullOrWhiteSpace(row) == false && row.StartsWith("---") == false && row.StartsWith("CurrentTemperature") == false)
                                 {
                                     string[] cols = row.Split(new char[] { ' ', '\\' }, StringSplitOptions.RemoveEmptyEntries);
                                     // Drops the temperature and joins the rest of the instance
@@ -139,15 +139,15 @@ namespace MimeRa.Systems.Tools
                                     {
 
                                         // The raw reading is in tenths of a kelvin. For example
-                                        // 3032 gives 303 K, 30 C and 62 F. The F value is C + 32
-                                        // with no 9/5 factor. A reading of 0 or below leaves all
+                                        // 3032 gives 303 K, 30 C and 86 F. The F value is
+                                        // C * 9 / 5 + 32. A reading of 0 or below leaves all
                                         // three at 0.
                                         templast = Convert.ToInt32(cols[0]);
                                         if (templast > 0)
                                         {
                                             temp1 = templast / 10;
                                             temp2 = temp1 - 273;
-                                            temp3 = temp2 + 32;
+                                            temp3 = temp2 * 9 / 5 + 32;
                                         }
                                     }
                                     catch (Exception ex5)
@@ -195,12 +195,13 @@ namespace MimeRa.Systems.Tools
                             {
                                 string columndatalist = Util.CollectFanStatus();
                                 // Adds one fan entry per thermal row. Later, the report reads fan
-                                // details by row index, so a failed fan query leaves fewer entries
-                                // than rows.
+                                // details by row index, so a failed fan query adds an empty entry
+                                // to keep them in step.
                                 columndatalistFanDetails.Add(columndatalist);
                             }
                             catch (Exception ex34)
                             {
+                                columndatalistFanDetails.Add(string.Empty);
                                 Console.WriteLine(ex34.ToString());
                             }
                             Thread.Sleep(15000);
@@ -315,7 +316,7 @@ namespace MimeRa.Systems.Tools
                         outputList.Add(csvmax);
                         outputList.Add(csvavg);
 
-                        StreamWriter writer1 = new StreamWriter(filepathNew);
+                        using StreamWriter writer1 = new StreamWriter(filepathNew);
                         writer1.WriteLine(builder1.ToString());
                         writer1.WriteLine(builder2.ToString());
                         int k = 0;
@@ -324,7 +325,7 @@ namespace MimeRa.Systems.Tools
                             // The detailed rows come from dtThermalsKCF, whose cells carry unit
                             // text. Fan details are inserted right after the timestamp, which
                             // matches the header order.
-                            List<string> CSVRow = Enumerable.Cast<string>(dr.ItemArray).ToList();
+                            List<string> CSVRow = dr.ItemArray.Select(x => x.ToString()).ToList();
                             string strbld = string.Empty;
                             j = 0;
                             foreach (var row in dr.ItemArray)
@@ -332,9 +333,7 @@ namespace MimeRa.Systems.Tools
                                 if (strbld == string.Empty)
                                 {
                                     strbld = string.Format("{0 , -23}", row.ToString());
-                                    // k indexes fan samples in step with thermal rows. If a fan
-                                    // query failed, this index runs out of range and the catch
-                                    // discards the rest of the report.
+                                    // k indexes fan samples in step with thermal rows.
                                     string[] StatusDetails = columndatalistFanDetails[k++].Split(new string[] { "," }, StringSplitOptions.None);
                                     CSVRow.InsertRange(1, StatusDetails);
                                     for (int ii = 0; ii < numOfFans; ii++)
