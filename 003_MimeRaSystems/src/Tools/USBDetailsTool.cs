@@ -52,8 +52,8 @@ namespace MimeRa.Systems.Tools
                 StringWriter processLog = new StringWriter();
                 // Both runs write their console output to processLog, which becomes this section's
                 // text; each run saves one output format.
-                Util.ExecuteProcess(exePath, " /q /f /savexml:" + xmlPath, processLog);
-                Util.ExecuteProcess(exePath, " /q /f /saveall:" + txtPath, processLog);
+                Util.ExecuteProcess(exePath, " /q /f /savexml:\"" + xmlPath + "\"", processLog);
+                Util.ExecuteProcess(exePath, " /q /f /saveall:\"" + txtPath + "\"", processLog);
 
                 // A file is added to the archive only if the executable actually produced it;
                 // missing outputs are skipped and nothing is logged for them.
