@@ -121,14 +121,16 @@ namespace MimeRa.Systems.Tools
         {
             try
             {
-                // The script is expected to drop an SRSv2*.zip file into c:\rigel; it is not
-                // checked that the file comes from this run.
+                // The script is expected to drop an SRSv2*.zip file into c:\rigel; only a file
+                // created after the script was started is taken.
+                DateTime runStartTime = DateTime.Now;
                 Util.ExecuteProcess("powershell.exe", "-ExecutionPolicy unrestricted c:\\rigel\\x64\\scripts\\provisioning\\ScriptLaunch.ps1 CollectSrsV2Logs.ps1");
                 var dir = new DirectoryInfo("c:\\rigel");
 
                 //File sorted based on creation time
-                string latestFilePath = dir.GetFiles("SRSv2*.zip").OrderByDescending(file => file.CreationTime)
-                                 .FirstOrDefault().FullName;
+                string latestFilePath = dir.GetFiles("SRSv2*.zip").Where(file => file.CreationTime >= runStartTime)
+                                 .OrderByDescending(file => file.CreationTime)
+                                 .FirstOrDefault()?.FullName;
                 if (File.Exists(latestFilePath))
                 {
                     archive.AddFile(BatchId, latestFilePath, CommandName, Log, toolResult);
@@ -210,9 +212,9 @@ namespace MimeRa.Systems.Tools
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
-
+                    Log.WriteLine("Error reading firmware version file: " + ex.Message);
                 }
             }
             Log.WriteLine("-------------------");
@@ -299,7 +301,7 @@ namespace MimeRa.Systems.Tools
                 }
                 else if (devKey == DevicePropertyKeys.Device.HardwareIds)
                 {
-                    if (component.Contains("CORC_Product_ID"))
+                    if (component.Contains("CORC_ProductId"))
                     {
                         string hardwareId = ((string[])(object)((PropertyValue<DevicePropertyKey, DevicePropertyType>)deviceInfo.GetProperty(devKey)).Value)[0].ToString();
                         // Takes the text after the first backslash of the first hardware ID, for
@@ -351,6 +353,7 @@ namespace MimeRa.Systems.Tools
         { @"VID_04F3&PID_25AD", "CORC Touch FW" },
         { @"VID_0BDA&PID_5412", "CORC Realtek HUB" },
         { @"VID_03F0&PID_0E67", "IXVEVO Video Ingest" },
+        { @"DISPLAY\RTK", "CORC_ProductId"},
     };
 
         private static IDictionary<string, string> deviceListDrivers = new Dictionary<string, string>()
@@ -359,7 +362,6 @@ namespace MimeRa.Systems.Tools
         { @"VID_03F0&PID_0D66&COL01", "HPCK_SRS" },
         { @"VID_17E9&PID_4301", "Displaylink Wireless" },
         { @"VEN_8086&DEV_24F3", "WLAN" },
-        { @"DISPLAY\RTK", "CORC_ProductId"},
     };
     }
 }
