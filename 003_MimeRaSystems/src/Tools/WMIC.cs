@@ -26,7 +26,7 @@ namespace MimeRa.Systems.Tools
         /// Fields list to show;
         /// By default, use ALL fileds;
         /// </summary>
-        public string Fields { get; set; } = " / ALL";
+        public string Fields { get; set; } = "/ALL";
         
         /// <summary>
         /// TABLE, the default output format;
@@ -79,29 +79,32 @@ namespace MimeRa.Systems.Tools
                 pro.CreateNoWindow = true;
 
                 //Execute Command
-                Process process = new Process();
+                using Process process = new Process();
                 process.StartInfo = pro;
                 process.Start();
-                // Output is read only after the process exits. If the output fills the pipe
-                // buffer, the process can block until the 30 second timeout, in which case Results
+                // Output is read asynchronously while waiting, so a full pipe buffer cannot block
+                // the process. If it runs past the 30 second timeout, it is killed and Results
                 // stays empty.
+                Task<string> output = process.StandardOutput.ReadToEndAsync();
                 if (!process.WaitForExit(timeout))
                 {
+                    process.Kill();
                     int timeoutSec = timeout / 1000;
                     this.Log.WriteLine("wmic.exe timed out after {0} seconds.", timeoutSec);
                     return;
                 }
 
+                StringReader reader = new StringReader(output.Result);
                 string line = string.Empty;
                 do
                 {
-                    line = process.StandardOutput.ReadLine();
+                    line = reader.ReadLine();
                     if (line != null && !line.Trim().Equals(string.Empty))
                     {
                         Log.WriteLine(line);
                     }
                 }
-                while (!process.StandardOutput.EndOfStream);
+                while (reader.Peek() != -1);
                 this.Results = Log.ToString();
                 this.Log.WriteLine(Log.ToString());
             }
