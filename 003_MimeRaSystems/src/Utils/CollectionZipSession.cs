@@ -51,6 +51,7 @@ namespace MimeRa.Systems.Utils
 
         private ZipArchive GetZipArchive(string filePath)
         {
+            FileStream? stream = null;
             try
             {
                 if (!File.Exists(filePath))
@@ -58,19 +59,22 @@ namespace MimeRa.Systems.Utils
                     _logger.LogInformation("Zip file does not exist at {FilePath}, creating a new one", filePath);
                     // If the file is created between the existence check and this call, CreateNew
                     // throws.
-                    return new ZipArchive(new FileStream(filePath, FileMode.CreateNew, FileAccess.ReadWrite), ZipArchiveMode.Create);
+                    stream = new FileStream(filePath, FileMode.CreateNew, FileAccess.ReadWrite);
+                    return new ZipArchive(stream, ZipArchiveMode.Create);
                 }
                 else
                 {
                     _logger.LogInformation("Creating new ZipArchive for file {FilePath}", filePath);
                     // OpenOrCreate uses the default FileShare.Read, so other readers may open the
                     // file but writers cannot while it is open.
-                    return new ZipArchive(new FileStream(filePath, FileMode.OpenOrCreate), ZipArchiveMode.Update, false);
+                    stream = new FileStream(filePath, FileMode.OpenOrCreate);
+                    return new ZipArchive(stream, ZipArchiveMode.Update, false);
                 }
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Try to get Zip Archive object");
+                stream?.Dispose();
                 throw;
             }
         }
