@@ -97,6 +97,7 @@ namespace MimeRa.Systems.Utils
                             if(process.HasExited == false)
                             {
                                 process.Kill();
+                                process.Dispose();
                                 process = new Process();
                             }
                         }
@@ -124,6 +125,7 @@ namespace MimeRa.Systems.Utils
                             if (process.HasExited == false)
                             {
                                 process.Kill();
+                                process.Dispose();
                                 process = new Process();
                             }
                         }
@@ -174,7 +176,8 @@ namespace MimeRa.Systems.Utils
                 }
                 pr.StartInfo = processStartInfo;
 
-                pr.Start();              
+                pr.Start();
+                pr.Dispose();
             }
             catch (Exception ex)
             {
