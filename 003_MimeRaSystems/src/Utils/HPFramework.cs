@@ -278,7 +278,7 @@ namespace MimeRa.Systems.Utils
             }
             do
             {
-                response = Console.ReadLine();
+                response = Console.ReadLine() ?? "no";
                 if (response.ToLower() == "yes")
                 {
                     Console.WriteLine("Attempting to install IXVEVO SW Framework. Installer will launch in new window...");
