@@ -101,7 +101,7 @@ namespace MimeRa.Systems.Utils
             {
 
                 // create the method parameters class
-                ManagementClass iMgt = new ManagementClass(WMINameSpace,
+                using ManagementClass iMgt = new ManagementClass(WMINameSpace,
                                                            "hpqBIntM",
                                                            new ObjectGetOptions(null,
                                                                                 TimeSpan.MaxValue,
@@ -109,7 +109,7 @@ namespace MimeRa.Systems.Utils
 
                 // The input block carries the command, its type, the fixed "SECU" signature and
                 // the payload, with Size set from InData.Length.
-                ManagementClass iData = new ManagementClass(WMINameSpace,
+                using ManagementClass iData = new ManagementClass(WMINameSpace,
                                                             "hpqBDataIn",
                                                             null);
 
@@ -125,8 +125,10 @@ namespace MimeRa.Systems.Utils
 
                 inParams["InData"] = iData;
                 // now we can execute the method
-                foreach (ManagementBaseObject instance in iMgt.GetInstances())
+                using ManagementObjectCollection instances = iMgt.GetInstances();
+                foreach (ManagementBaseObject instance in instances)
                 {
+                    using ManagementBaseObject current = instance;
                     // Only the first instance is used. Both paths of the inner try end with break.
                     ManagementBaseObject outParams = 
                         ((ManagementObject)instance).InvokeMethod(WmiDisplay,inParams,null).GetPropertyValue("OutData") as ManagementBaseObject;
@@ -134,15 +136,13 @@ namespace MimeRa.Systems.Utils
                     outsig = (byte[])outParams["Sign"];
                     rc = (uint)outParams["rwReturnCode"];
 
-                    if ((OutData.Length > 0) && (rc == 0) &&
-                        ((BitConverter.ToUInt32(outsig, 0) == PassSignature)))
-                    {
-                        OutData = (Byte[])outParams["Data"];
-                    }
-
                     try
                     {
-                        OutData = (Byte[])outParams["Data"];
+                        if ((OutData.Length > 0) && (rc == 0) &&
+                            ((BitConverter.ToUInt32(outsig, 0) == PassSignature)))
+                        {
+                            OutData = (Byte[])outParams["Data"];
+                        }
                         break;
                     }
                     catch
@@ -198,8 +198,8 @@ namespace MimeRa.Systems.Utils
         public static readonly int
             FanErrorIndex = 52;
         /// <summary>
-        /// FanErrorIndex (52) and PanelStateIndex (53) are positions in PvtReadTypes, not command
-        /// type values. Entry 52 is type 41h and entry 53 is type 43h. Reordering the tail of
+        /// FanErrorIndex (52) and PanelStateIndex (54) are positions in PvtReadTypes, not command
+        /// type values. Entry 52 is type 41h and entry 54 is type 3Eh. Reordering the tail of
         /// PvtReadTypes breaks these indexes.
         /// </summary>
         public static readonly UInt32
@@ -208,7 +208,7 @@ namespace MimeRa.Systems.Utils
 
         /* display device state WMI details */
         public static readonly int
-            PanelStateIndex = 53;
+            PanelStateIndex = 54;
         public static readonly UInt32
             PanelStateCommandType = 0x3E; /* Privacy panel get*/
 
