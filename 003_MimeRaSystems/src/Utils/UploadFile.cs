@@ -140,7 +140,7 @@ namespace MimeRa.Systems.Utils
 
                 Util.ExtractEmbeddedResource("MimeRa.Systems.Utils.AutoUpload.msedgedriver.exe", manageEngineChromePath);
 
-                Process SharePointProcess = new Process();
+                using Process SharePointProcess = new Process();
                 SharePointProcess.StartInfo.FileName = Path.Combine(dependencyPath, sSharePointExe);
                 SharePointProcess.StartInfo.WorkingDirectory = dependencyPath;
                 // ArgumentList quotes each entry, so spaces in the path or password stay inside a
@@ -186,9 +186,8 @@ namespace MimeRa.Systems.Utils
                     Console.WriteLine(ex.Message);
                 }
 
-                // Only exit code -1 counts as failure here. The return below reports success
-                // whatever this flag holds, and the flag only reaches the caller through the catch
-                // path.
+                // Only exit code -1 counts as failure here. The return below reports this flag to
+                // the caller.
                 if (SharePointProcess.ExitCode == -1)
                 {
                     isFileUploadedOnSharePoint = false;
@@ -200,7 +199,7 @@ namespace MimeRa.Systems.Utils
 
                 
 
-                return (true, "File Uploaded Successfully.");
+                return (isFileUploadedOnSharePoint, isFileUploadedOnSharePoint ? "File Uploaded Successfully." : "File Upload Failed.");
 
 
 
