@@ -56,31 +56,33 @@ namespace MimeRa.Systems.Utils
 
         public void Run()
         {
-            WebClient webDL = new WebClient();
-            webDL.Credentials = new NetworkCredential(username, password);
-            Uri uri = new Uri(url);
-            // Sets the process-wide protocol list, so it affects every later connection in the
-            // process, not just this download.
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-            // Up to four attempts (i = 1..4), with a 3 second pause after each of the first three
-            // failures.
-            for (int i = 1; i < 5; i++)
+            using (WebClient webDL = new WebClient())
             {
-                try
+                webDL.Credentials = new NetworkCredential(username, password);
+                Uri uri = new Uri(url);
+                // Sets the process-wide protocol list, so it affects every later connection in the
+                // process, not just this download.
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                // Up to four attempts (i = 1..4), with a 3 second pause after each of the first three
+                // failures.
+                for (int i = 1; i < 5; i++)
                 {
-                    webDL.DownloadFile(uri, filePath);
-                    break;
-                }
-                catch (Exception e)
-                {
-                    // Only the last failure is written to the console; earlier ones are swallowed
-                    // and Run never throws for a download error.
-                    if (i < 4)
+                    try
                     {
-                        Thread.Sleep(3000);
-                        continue;
+                        webDL.DownloadFile(uri, filePath);
+                        break;
                     }
-                    Console.WriteLine(e.Message);
+                    catch (Exception e)
+                    {
+                        // Only the last failure is written to the console; earlier ones are swallowed
+                        // and Run never throws for a download error.
+                        if (i < 4)
+                        {
+                            Thread.Sleep(3000);
+                            continue;
+                        }
+                        Console.WriteLine(e.Message);
+                    }
                 }
             }
         }
