@@ -15,6 +15,7 @@ namespace MimeRa.Systems.Utils
     {
         private readonly Channel<ZipTask> _queue;
         private readonly ConcurrentQueue<ZipTask> _pending = new();
+        private readonly object _queueLock = new();
 
         public ZipTaskQueue()
         {
@@ -23,9 +24,12 @@ namespace MimeRa.Systems.Utils
 
         public void QueueFile(ZipTask task)
         {
-            _pending.Enqueue(task);      // 記錄所有排隊中的 task
-            // On an unbounded channel that has not been completed, TryWrite always succeeds.
-            _queue.Writer.TryWrite(task);// 放入佇列
+            lock (_queueLock)
+            {
+                _pending.Enqueue(task);      // 記錄所有排隊中的 task
+                // On an unbounded channel that has not been completed, TryWrite always succeeds.
+                _queue.Writer.TryWrite(task);// 放入佇列
+            }
         }
 
         public async Task<ZipTask> DequeueAsync(CancellationToken cancellationToken)
