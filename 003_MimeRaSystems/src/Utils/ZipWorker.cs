@@ -32,6 +32,7 @@ namespace MimeRa.Systems.Utils
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
         {
             _logger.LogInformation("ZipWorker started.");
+            var monitorTask = MonitorSessionsAsync(stoppingToken);
             // Cancellation from DequeueAsync is swallowed and the loop condition then ends the
             // service.
             while (!stoppingToken.IsCancellationRequested)
@@ -45,6 +46,14 @@ namespace MimeRa.Systems.Utils
                 catch (Exception ex)
                 {
                     _logger.LogError(ex, "Error while processing zip task.");
+                }
+            }
+            try { await monitorTask; } catch (OperationCanceledException) { }
+            foreach (var kv in _sessions.ToArray())
+            {
+                if (_sessions.TryRemove(kv.Key, out var openSession))
+                {
+                    lock (openSession.SyncRoot) { openSession.Dispose(); }
                 }
             }
             _logger.LogInformation("ZipWorker stopped.");
@@ -110,7 +119,7 @@ namespace MimeRa.Systems.Utils
                     if (!session.IsClosed && (now - session.LastActivity).TotalMinutes > 5)
                     {
                         _logger.LogInformation("Closing idle session {cat}", session.BatchId);
-                        session.Dispose();
+                        lock (session.SyncRoot) { session.Dispose(); }
                         _sessions.TryRemove(kv.Key, out _);
                     }
                 }
@@ -125,8 +134,7 @@ namespace MimeRa.Systems.Utils
             if (_sessions.TryRemove(batchId, out var session))
             {
                 // 等待 lock 出來後再 Dispose
-                while (Monitor.IsEntered(this)) { }
-                session.Dispose();
+                lock (session.SyncRoot) { session.Dispose(); }
                 _logger.LogInformation("Manually closed {cat}", batchId);
             }
         }
