@@ -75,6 +75,7 @@ namespace MimeRa
             {
                 writer.Flush();
                 writer.Close();
+                process.Dispose();
             }
 
             //cleanup BCU tool
