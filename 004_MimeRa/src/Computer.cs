@@ -338,7 +338,7 @@ namespace MimeRa
                         Program.gsOperatingSystem = "95";
                         break;
                     case 10:
-                        if (vs.Revision.ToString() == "2222A")
+                        if (vs.Build == 2222)
                             Program.gsOperatingSystem = "98SE";
                         else
                             Program.gsOperatingSystem = "98";
@@ -474,7 +474,7 @@ namespace MimeRa
         /// This reads the product's download index page and scrapes the newest BIOS version from
         /// it. It returns null when either ID is empty, when no version pattern matches, or when
         /// any request or parse step throws. The first "F." hit is tried before the "System BIOS"
-        /// search, which only runs when no "F." appears anywhere.
+        /// search, which only runs when that hit gives no version.
         /// </summary>
         private static string GetWebBIOSString(string sProdNameId, string sProdSeriesId, string sSwEnvOid)
         {
@@ -519,7 +519,7 @@ namespace MimeRa
                         sBiosVersion = sTempBiosString;
                     }
                 }
-                else
+                if (sBiosVersion == null)
                 {
                     int iBIOSversionsSearchSystemBIOS = sWebSourceString.IndexOf("System BIOS");
                     if (iBIOSversionsSearchSystemBIOS >= 0)
@@ -1628,7 +1628,7 @@ namespace MimeRa
                         // Blank names or values, written as a single space, are left out.
                         if (!sSequence.Equals("0") && sName != null && 
                             sCurValue != null && !sName.Equals(" ") && !sCurValue.Equals(" ") && !sSequence.Equals("9999") &&
-                            !BIOSSet.ContainsKey(sSequence))
+                            !BIOSSet.ContainsKey(String.Format("{0:D3}", oReturn.Properties["Sequence"].Value)))
                         {
                             // Sequence is zero-padded to 3 digits, so 7 becomes "007". The
                             // SortedList sorts its string keys in numeric order for values up to
@@ -2081,6 +2081,7 @@ namespace MimeRa
                             {
                                 compProductStr = vi.LegalCopyright;
                             }
+                            compProductStr = compProductStr.Replace("{", " ").Replace("}", " ");
 
                             fileDescStr = vi.FileDescription;
 
@@ -2434,9 +2435,9 @@ namespace MimeRa
         public static void WmiComputerDescription()
         {
             Console.WriteLine(" Analyzing Computer Description, please wait... ");
-            // Every section appends to the same results file, and the file is closed only after
-            // EnumBCD. A section that throws without its own catch ends the run before the close.
-            StreamWriter sw = File.AppendText(Program.sFileResults);
+            // Every section appends to the same results file, and the file is closed after
+            // EnumBCD, or when a section throws without its own catch.
+            using StreamWriter sw = File.AppendText(Program.sFileResults);
 
             if (Program.bSkipSlow == false)
             {
@@ -2671,15 +2672,15 @@ namespace MimeRa
             {
                 if (mgmtObj.Properties["Availability"].Value != null)
                 {
-                    // Availability values 11 and 12 are passed to the ConfigManagerErrorCode text
-                    // table, so their descriptions come from the matching CM_PROB entries.
+                    // Availability 11 means the device is not installed and 12 means an install
+                    // error.
                     if (mgmtObj.Properties["Availability"].Value.ToString() == "11" ||
                         mgmtObj.Properties["Availability"].Value.ToString() == "12")
                     {
                         iProblemCount++;
                         sw.WriteLine(" Device: " + mgmtObj.Properties["Caption"].Value.ToString() + " -- Problem: " +
                            mgmtObj.Properties["Availability"].Value.ToString() +
-                           GetDeviceProblemString(Convert.ToInt16(mgmtObj.Properties["Availability"].Value)));
+                           (mgmtObj.Properties["Availability"].Value.ToString() == "11" ? " - Not Installed" : " - Install Error"));
                         sw.Flush();
                     }
                 }
