@@ -101,6 +101,8 @@ namespace MimeRa
             // Softpaqs are grouped in blocks of 500 within each thousand. For example, 54321 gives
             // sp54001-54500 and 54700 gives sp54501-55000.
             iValue = iSPNumber % 1000;
+            if (iValue == 0)
+                iValue = 1000;
             iLowRange = iSPNumber - iValue;
             if (iValue >= 501)
             {
