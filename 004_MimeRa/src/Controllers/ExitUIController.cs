@@ -76,6 +76,8 @@ namespace MimeRa.Controllers
                 }
             }
 
+            foreach (Process edgeInstance in edgeInstances) edgeInstance.Dispose();
+
             // Every MimeRaUI process is killed, without checking the window title.
             Process[] uiProcesses = Process.GetProcessesByName("MimeRaUI");
 
@@ -90,6 +92,7 @@ namespace MimeRa.Controllers
                     logger.LogError(ex, "Error occurred while killing process");
                 }
             }
+            foreach (Process uiProcess in uiProcesses) uiProcess.Dispose();
             // The response is always 200, even if some kills failed.
             return Ok("Exit UI Controller is working.");
         }
