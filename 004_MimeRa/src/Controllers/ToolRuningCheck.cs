@@ -22,6 +22,20 @@ namespace MimeRa.Controllers
         private readonly ILogger<ToolRuningCheck> logger;
         private readonly ApplicationSessionHelper applicationSessionHelper;
         private readonly Systems.Service.ThermalLogService _thermalLogService;
+        private static readonly object toolStatusLock = new object();
+
+        private static bool TryMarkToolRunning(string toolName)
+        {
+            lock (toolStatusLock)
+            {
+                if (ToolsHelper.GetToolRuningStatus(toolName))
+                {
+                    return false;
+                }
+                ToolsHelper.SetToolRuningStatus(toolName, true);
+                return true;
+            }
+        }
 
         public ToolRuningCheck(ILogger<ToolRuningCheck> logger, IConfiguration configuration, ApplicationSessionHelper applicationSessionHelper, Systems.Service.ThermalLogService thermalLogService)
         {
@@ -79,14 +93,13 @@ namespace MimeRa.Controllers
             try
             {
                 string toolName = ((ControllerActionDescriptor)context.ActionDescriptor).ControllerName;
-                // Checking the flag and then setting it are two separate calls, so two requests
-                // arriving together can both pass the check.
-                if (!ToolsHelper.GetToolRuningStatus(toolName))
+                // Checking the flag and then setting it happen together under one lock, so only
+                // one of two requests arriving together can pass the check.
+                if (TryMarkToolRunning(toolName))
                 {
                     // Thermal logging is shared by every tool; StartTask starts it only when no
                     // sampler runs, whether a tool or POST /ThermalLog/start started it.
                     _thermalLogService.StartTask();
-                    ToolsHelper.SetToolRuningStatus(toolName, true);
                 }
                 else
                 {
@@ -100,8 +113,7 @@ namespace MimeRa.Controllers
             }
             catch (Exception ex)
             {
-                // Any exception is only logged, so the action still runs without the running flag
-                // having been set.
+                // Any exception is only logged, so the action still runs.
                 logger.LogError(ex, "ToolRuningCheck.OnActionExecuting()");
             }
         }
