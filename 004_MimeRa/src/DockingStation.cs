@@ -57,6 +57,7 @@ namespace MimeRa
                 // RedirectStandardOutput is false, so the tool's console output is not captured.
                 // The results come only from update.log.
                 process.WaitForExit();
+                process.Dispose();
 
                 // Add the update.log output to the results log.
                 if (System.IO.File.Exists("update.log"))
@@ -120,6 +121,7 @@ namespace MimeRa
                 process.StartInfo.RedirectStandardOutput = false;
                 process.Start();
                 process.WaitForExit();
+                process.Dispose();
 
                 return true;
             }
