@@ -107,6 +107,10 @@ namespace MimeRa
                 sw.WriteLine(" An error occurred running the Intel AMT discovery tool {0} - {1}", SCSDISCOVERY_FILENAME, ex.Message);
                 return ERROR_GEN_FAILURE;
             }
+            finally
+            {
+                process.Dispose();
+            }
 #pragma warning restore 0168
         }
 
