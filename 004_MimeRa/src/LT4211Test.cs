@@ -16,6 +16,7 @@ namespace MimeRa
             Console.WriteLine(" Running LT4211Test tool, please wait... ");
 
             StreamWriter sw = File.AppendText(Program.sFileResults);
+            Process p = null;
 
             try
             {
@@ -23,7 +24,7 @@ namespace MimeRa
 
                 // One Process object is reused for both runs; only the arguments change between
                 // them.
-                Process p = new Process();
+                p = new Process();
 
                 p.StartInfo.UseShellExecute = false;
                 p.StartInfo.FileName = System.IO.Path.Combine(System.IO.Path.Combine(Util.GetExePath(), "LT4211Test\\HP_M_Tool_Acadia"), @"HP M_Tool.exe");
@@ -79,10 +80,25 @@ namespace MimeRa
                 // makes this write throw out of the method.
                 sw.WriteLine(" LT4211Test tool problem - " + e.Message);
             }
+            finally
+            {
+                sw.Close();
+                if (p != null)
+                {
+                    p.Dispose();
+                }
+            }
 
             // Runs after both success and caught failures, so extracted files are removed either
             // way.
-            LT4211Test.Cleanup();
+            try
+            {
+                LT4211Test.Cleanup();
+            }
+            catch (System.Exception e)
+            {
+                Console.WriteLine(" LT4211Test cleanup problem - " + e.Message);
+            }
         }
 
         ////////////////////////////////////////////////////////////////////////////////////////////
