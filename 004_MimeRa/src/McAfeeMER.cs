@@ -29,7 +29,10 @@ namespace MimeRa
                 // String.Contains is ordinal and case-sensitive, so only subkeys spelled exactly
                 // "McAfee" count.
                 if (name.Contains("McAfee"))
+                {
+                    software.Close();
                     return true;
+                }
             }
 
             software.Close();
@@ -38,7 +41,10 @@ namespace MimeRa
             foreach (string name in names)
             {
                 if (name.Contains("McAfee"))
+                {
+                    software.Close();
                     return true;
+                }
             }
 
             software.Close();
@@ -91,6 +97,7 @@ namespace MimeRa
             finally
             {
                 writer.Close();
+                process.Dispose();
             }
 
             // Runs whether or not the start succeeded; File.Delete does not throw when the file is
