@@ -39,11 +39,11 @@ namespace MimeRa
 
             // Find the subkey in the registry
             string keyName = @"SYSTEM\CurrentControlSet\Enum\" + sPNP; 
-            RegistryKey rkEnum = Registry.LocalMachine.OpenSubKey(keyName);
+            using RegistryKey rkEnum = Registry.LocalMachine.OpenSubKey(keyName);
             if (rkEnum != null)
             {
                 // Find 'Device Parameters'
-                RegistryKey rkEDID = rkEnum.OpenSubKey("Device Parameters");
+                using RegistryKey rkEDID = rkEnum.OpenSubKey("Device Parameters");
                 if (rkEDID != null)
                 {
                     // Get the raw data
@@ -372,11 +372,12 @@ namespace MimeRa
             {
                 // Only WmiMonitorID instances are enumerated. Each one yields one Display section
                 // and one registry EDID dump.
-                ManagementClass mc = new ManagementClass(@"\\.\root\wmi", "WmiMonitorID", null);
-                ManagementObjectCollection moc = mc.GetInstances();
+                using ManagementClass mc = new ManagementClass(@"\\.\root\wmi", "WmiMonitorID", null);
+                using ManagementObjectCollection moc = mc.GetInstances();
                 int DisplayNumber = 1;
 
                 foreach (ManagementObject mo in moc)
+                using (mo)
                 {
                     sw.WriteLine(" [Display {0}]", DisplayNumber++);
                     sw.WriteLine(" -----------");
