@@ -60,6 +60,10 @@ namespace MimeRa
             {
                 sw.WriteLine(" Msdt problem - " + e.Message);
             }
+            finally
+            {
+                msdtProc.Dispose();
+            }
         }
 
         ////////////////////////////////////////////////////////////////////////////////////////////
