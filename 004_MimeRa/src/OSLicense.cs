@@ -46,6 +46,10 @@ namespace MimeRa
             {
                 sw.WriteLine(" SlMgr.vbs - " + e.Message);
             }
+            finally
+            {
+                process.Dispose();
+            }
         }
 
         public static void DisplayOSLicense(StreamWriter sw)
