@@ -164,14 +164,16 @@ namespace MimeRa
 				// The three catalog lookups each share one stream and must rewind it between
 				// calls, because each creates a fresh XmlReader that starts at the current
 				// position.
-				GetCatalogProductId(productName, fsmodelcatalog, out this.productId);
+				if (!GetCatalogProductId(productName, fsmodelcatalog, out this.productId))
+				{
+					this.initialized = false;
+					return;
+				}
 
 				// reset stream
 				fsmodelcatalog.Seek(0, SeekOrigin.Begin);
 
-				// The OS lookup returns the Id of the last OperatingSystem element read even when
-				// nothing matches. A miss therefore gives the last OS in the file rather than an
-				// empty id.
+				// The OS lookup returns an empty id when nothing matches.
 				GetCatalogOSId(osName, osArchitecture, fsmodelcatalog, out this.osId, out this.ssmName);
 
 				// apply language substitutions (example: 0009 (English International) to 1033 (English U.S.))
@@ -194,9 +196,8 @@ namespace MimeRa
 				///////////////////////////////////////////////////
 
 				this.productCatalogFilename = Path.Combine(this.productCatalogLocation, this.productId + ".xml");
-				// If the product was not found, productId falls back to the last model's Id or to
-				// empty. Opening a missing file throws here, which leaves the object
-				// uninitialized.
+				// If the product was not found, Initialize has already returned. Opening a
+				// missing file throws here, which leaves the object uninitialized.
 				fsproductcatalog = new FileStream(this.productCatalogFilename, FileMode.Open, FileAccess.Read, FileShare.Read);
 
 				GetModelSoftPaqs(this.productId, this.osId, this.languageId, fsproductcatalog, out this.productModelSoftPaqs);
@@ -383,12 +384,16 @@ namespace MimeRa
 				foreach (string modelSp in this.productModelSoftPaqs)
 				{
 					// Keeps only ids in both the model's package list and the hardware-id list,
-					// then picks the numerically largest. If none match, latestSoftPaq stays empty
-					// and an empty SoftPaq is still returned with true.
+					// then picks the numerically largest. If none match, the method returns false.
 					if (driverSoftPaqs.Contains(modelSp) && CompareSoftpaq(modelSp, latestSoftPaq) == 1)
 					{
 						latestSoftPaq = modelSp;
 					}
+				}
+
+				if (latestSoftPaq.Equals(String.Empty))
+				{
+					return false;
 				}
 
 				// create the driver softpaq
@@ -965,8 +970,7 @@ namespace MimeRa
 			{
 				if (xmlReader.NodeType == XmlNodeType.Element && xmlReader.Name == "ProductModel")
 				{
-					// Set before matching and never cleared, so when no model matches, the out
-					// value holds the last model's Id while the method returns false.
+					// Set before matching and cleared again when no model matches.
 					productId = xmlReader.GetAttribute("Id");
 
 					while (xmlReader.Read())
@@ -1024,6 +1028,7 @@ namespace MimeRa
 				}
 			}
 
+			productId = String.Empty;
 			return false;
 		}
 
@@ -1142,6 +1147,8 @@ namespace MimeRa
 				}
 			}
 
+			osId = String.Empty;
+			ssmName = String.Empty;
 			return false;
 		}
 
@@ -1156,7 +1163,7 @@ namespace MimeRa
 			{
 				if (xmlReader.NodeType == XmlNodeType.Element && xmlReader.Name == "Language")
 				{
-					// As with the OS lookup, a miss leaves the last Language Id in the out value.
+					// As with the OS lookup, a miss leaves an empty Language Id in the out value.
 					languageId = xmlReader.GetAttribute("Id");
 
 					while (xmlReader.Read())
@@ -1189,6 +1196,7 @@ namespace MimeRa
 				}
 			}
 
+			languageId = String.Empty;
 			return false;
 		}
 
@@ -1652,10 +1660,13 @@ namespace MimeRa
 					{
 						do
 						{
-							// ReadLine returns null at end of stream, so a section with no blank
-							// line after it throws on EndsWith below, and the method returns
-							// false.
+							// ReadLine returns null at end of stream, which also ends the
+							// section.
 							line = sr.ReadLine();
+							if (line == null)
+							{
+								break;
+							}
 
 							// save file information if the SSM matches the OS name
 							if (line.EndsWith(ssmOSName))
