@@ -90,10 +90,16 @@ namespace MimeRa
                 
                 // Get ACPI table
                 StreamWriter acpiSw = new StreamWriter("RWE_ACPI.log", false);
-                acpiSw.WriteLine(" [ACPI Table]");
-                acpiSw.WriteLine(" --------");
-                Util.ExecuteProcess(rwPathExe, "/command=\"ACPI Dump\" /stdout", acpiSw);
-                acpiSw.Close();
+                try
+                {
+                    acpiSw.WriteLine(" [ACPI Table]");
+                    acpiSw.WriteLine(" --------");
+                    Util.ExecuteProcess(rwPathExe, "/command=\"ACPI Dump\" /stdout", acpiSw);
+                }
+                finally
+                {
+                    acpiSw.Close();
+                }
 
             }
             catch (Exception e)
@@ -152,8 +158,8 @@ namespace MimeRa
                 }
                 else if (n.StartsWith("MimeRa.RWEverything.Config"))
                 {
-                    // 31 is the length of "MimeRa.RWEverything.Config" plus its trailing dot.
-                    name = n.Substring(31, n.Length - 31);
+                    // 27 is the length of "MimeRa.RWEverything.Config" plus its trailing dot.
+                    name = n.Substring(27, n.Length - 27);
                     fullname = Path.Combine(path, name);
                     Util.ExtractEmbeddedResource(n, fullname);
                     rwFiles.Add(fullname);
