@@ -257,7 +257,7 @@ namespace MimeRa
                     string[] productKeys = key.GetSubKeyNames();
                     foreach (string productKeyName in productKeys)
                     {
-                        RegistryKey productKey = key.OpenSubKey(productKeyName);
+                        using RegistryKey productKey = key.OpenSubKey(productKeyName);
                         if (productKey != null)
                         {
                             string prodLocation = productKey.GetValue("InstallLocation") as string;
@@ -267,10 +267,12 @@ namespace MimeRa
                             if (installLocation.Equals(prodLocation, StringComparison.InvariantCultureIgnoreCase))
                             {
                                 uninstallString = productKey.GetValue("UninstallString") as string;
+                                key.Close();
                                 return true;
                             }
                         }
                     }
+                    key.Close();
                 }
 
                 keyRootPath = @"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall";
@@ -280,7 +282,7 @@ namespace MimeRa
                     string[] productKeys = key.GetSubKeyNames();
                     foreach (string productKeyName in productKeys)
                     {
-                        RegistryKey productKey = key.OpenSubKey(productKeyName);
+                        using RegistryKey productKey = key.OpenSubKey(productKeyName);
                         if (productKey != null)
                         {
                             string prodLocation = productKey.GetValue("InstallLocation") as string;
@@ -288,10 +290,12 @@ namespace MimeRa
                             if (installLocation.Equals(prodLocation, StringComparison.InvariantCultureIgnoreCase))
                             {
                                 uninstallString = productKey.GetValue("UninstallString") as string;
+                                key.Close();
                                 return true;
                             }
                         }
                     }
+                    key.Close();
                 }
             }
             catch (Exception exc)
@@ -729,13 +733,14 @@ namespace MimeRa
         }
 
         /// <summary>
-        /// Copies the whole report. There is no existence check: a null path from GetSDMResultsPath
-        /// makes new FileInfo throw.
+        /// Copies the whole report. Returns false when GetSDMResultsPath finds no report.
         /// </summary>
         public static bool CopySDMResults()
         {
             bool bWriteLine = false;
             string sSummaryFilePath = Sdm.GetSDMResultsPath();
+            if (sSummaryFilePath == null)
+                return bWriteLine;
             FileInfo fi = new FileInfo(sSummaryFilePath);
             if (fi.Length == 0)
                 return bWriteLine;
