@@ -148,9 +148,11 @@ namespace MimeRa.Utils
             };
 
             IntPtr fileInfoPtr = Marshal.AllocHGlobal(Marshal.SizeOf<WINTRUST_FILE_INFO>());
+            bool fileInfoMarshaled = false;
             try
             {
                 Marshal.StructureToPtr(fileInfo, fileInfoPtr, false);
+                fileInfoMarshaled = true;
 
                 var trustData = new WINTRUST_DATA
                 {
@@ -169,10 +171,15 @@ namespace MimeRa.Utils
                 };
 
                 Guid actionId = WINTRUST_ACTION_GENERIC_VERIFY_V2;
-                return WinVerifyTrust(IntPtr.Zero, ref actionId, ref trustData);
+                uint verifyResult = WinVerifyTrust(IntPtr.Zero, ref actionId, ref trustData);
+                trustData.dwStateAction = 2;               // WTD_STATEACTION_CLOSE
+                WinVerifyTrust(IntPtr.Zero, ref actionId, ref trustData);
+                return verifyResult;
             }
             finally
             {
+                if (fileInfoMarshaled)
+                    Marshal.DestroyStructure<WINTRUST_FILE_INFO>(fileInfoPtr);
                 Marshal.FreeHGlobal(fileInfoPtr);
             }
         }
