@@ -49,11 +49,17 @@ namespace MimeRa.Utils
             {
                 try
                 {
-                    if (TryDownload(client, uri, resourceFilePath).Wait(600_000) &&
+                    var download = TryDownload(client, uri, resourceFilePath);
+                    if (download.Wait(600_000) &&
                         File.Exists(resourceFilePath))
                     {
                         client.DownloadProgressChanged -= progress;
                         return resourceFilePath;
+                    }
+                    if (!download.IsCompleted)
+                    {
+                        client.CancelAsync();
+                        try { download.Wait(); } catch { }
                     }
                 }
                 catch (Exception ex)
@@ -69,7 +75,7 @@ namespace MimeRa.Utils
 
         private async System.Threading.Tasks.Task TryDownload(WebClient client, Uri uri, string resourceFilePath)
         {
-            await client.DownloadFileTaskAsync(uri, resourceFilePath);
+            await client.DownloadFileTaskAsync(uri, resourceFilePath).ConfigureAwait(false);
         }
         private void ProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
@@ -107,6 +113,7 @@ namespace MimeRa.Utils
             StreamReader reader = null;
             try
             {
+                versionString    = "";
                 reader           = new StreamReader(tempFilepath);
                 string       line;
                 int          maxLines = 100;
@@ -140,7 +147,7 @@ namespace MimeRa.Utils
                     else
                     {
                         Console.WriteLine("Unable to parse web version digits. Update not completed.");
-                        return versions;
+                        return null;
                     }
                 }
                 return versions;
@@ -159,7 +166,7 @@ namespace MimeRa.Utils
 
                 //Delete ReadmeTemp.txt file if exists in directory
                 int     count    = 0;
-                string  tempFile = Path.Combine(System.Environment.CurrentDirectory, README_NAME);
+                string  tempFile = tempFilepath;
                 while (true)
                 {
                     try
