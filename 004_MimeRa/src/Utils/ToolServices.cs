@@ -73,7 +73,7 @@ namespace MimeRa.Utils
                         await semaphore.WaitAsync();
                         // Registered before the request starts, so UpdateToolStatus always finds
                         // the key when it marks completion.
-                        toolStatus.Add(tool.Name, false);
+                        lock (toolStatus) { toolStatus.Add(tool.Name, false); }
                         var apiTask = GetToolResult(client, tool.Name, semaphore);
                         tasks.Add(apiTask);
                     }
@@ -331,11 +331,15 @@ namespace MimeRa.Utils
         /// </summary>
         private void UpdateToolStatus(string toolName, bool status)
         {
-            if (toolStatus.ContainsKey(toolName))
+            int completedTasks;
+            lock (toolStatus)
             {
-                toolStatus[toolName] = status;
+                if (toolStatus.ContainsKey(toolName))
+                {
+                    toolStatus[toolName] = status;
+                }
+                completedTasks = toolStatus.Count(a => a.Value);
             }
-            int completedTasks = toolStatus.Count(a => a.Value);
             Console.WriteLine("Progress: {0}/{1} tools completed.", completedTasks, totalTools);
         }
 
