@@ -69,6 +69,10 @@ namespace MimeRa
             {
                 sw.WriteLine(" ZenviTix tool problem - " + e.Message);
             }
+            finally
+            {
+                stProc.Dispose();
+            }
            
         }
 
