@@ -1622,6 +1622,7 @@ namespace MimeRa.Systems.Tools
                             TimeSpan waitTime = new TimeSpan(0, 5, 0);
                             if (proc1.WaitForExit((int)waitTime.TotalMilliseconds))
                             {
+                                proc1.WaitForExit();
                                 if (proc1.ExitCode != 0)
                                 {
                                     tempout.WriteLine("Failed run... SecureBoot Details");

@@ -965,6 +965,7 @@ namespace MimeRa.Systems.Tools
                 var timeout = new TimeSpan(0, 5, 0);
                 if (process.WaitForExit((int)timeout.TotalMilliseconds))
                 {
+                    process.WaitForExit();
                     if (process.ExitCode != 0)
                     {
                         throw new Exception("Failed run... command");
@@ -1021,6 +1022,7 @@ namespace MimeRa.Systems.Tools
                 var timeout = new TimeSpan(0, 5, 0);
                 if (process.WaitForExit((int)timeout.TotalMilliseconds))
                 {
+                    process.WaitForExit();
                     if (process.ExitCode != 0)
                     {
                         throw new Exception("Failed run... command");

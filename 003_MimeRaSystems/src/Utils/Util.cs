@@ -2004,6 +2004,7 @@ namespace MimeRa.Systems.Utils
                 }
                 else
                 {
+                    process.WaitForExit();
                     if (process.ExitCode != 0)
                     {
                         throw new Exception("Failed run... command");
@@ -2266,6 +2267,7 @@ namespace MimeRa.Systems.Utils
                 }
                 else
                 {
+                    process.WaitForExit();
                     if (process.ExitCode != 0)
                     {
                         throw new Exception("Failed run... command");
@@ -2331,6 +2333,7 @@ namespace MimeRa.Systems.Utils
                 }
                 else
                 {
+                    process.WaitForExit();
                     if (process.ExitCode != 0)
                     {
                         throw new Exception("Failed run... command");
@@ -2425,6 +2428,7 @@ namespace MimeRa.Systems.Utils
                 }
                 else
                 {
+                    process.WaitForExit();
                     if (process.ExitCode != 0)
                     {
                         throw new Exception("Failed run... command");
@@ -2517,6 +2521,7 @@ namespace MimeRa.Systems.Utils
                 }
                 else
                 {
+                    process.WaitForExit();
                     if (process.ExitCode != 0)
                     {
                         throw new Exception("Failed run... command");
