@@ -139,7 +139,7 @@ namespace MimeRa.Systems.Tools
                 List<string> strings = new List<string>();
                 strings.Add("  Get-ExecutionPolicy  ");
                 strings.Add("  Get-ExecutionPolicy -l  ");
-                strings.Add("  Set-ExecutionPolicy -ExecutionPolicy RemoteSigned -Force  ");
+                strings.Add("  Set-ExecutionPolicy -ExecutionPolicy RemoteSigned -Scope Process -Force  ");
                 strings.Add("  Set-ExecutionPolicy -ExecutionPolicy AllSigned -Scope Process ");
                 strings.Add(" Set-ExecutionPolicy -ExecutionPolicy Bypass -Scope Process ");
                 strings.Add(" import-module HPCMSL \"");

@@ -370,7 +370,7 @@ namespace MimeRa.Systems.Tools
                 {
                     Commands.Add(@"  Get-ExecutionPolicy  >> ExecutionPOLICY_LIST.log");
                     Commands.Add(@"  Get-ExecutionPolicy -l >> ExecutionPOLICY_LIST.log");
-                    Commands.Add(@"  Set-ExecutionPolicy -ExecutionPolicy RemoteSigned -Force  ");
+                    Commands.Add(@"  Set-ExecutionPolicy -ExecutionPolicy RemoteSigned -Scope Process -Force  ");
                     Commands.Add(@"  Set-ExecutionPolicy -ExecutionPolicy AllSigned -Scope Process ");
                     Commands.Add(@" Set-ExecutionPolicy -ExecutionPolicy Bypass -Scope Process ");
                 }
@@ -562,7 +562,7 @@ namespace MimeRa.Systems.Tools
             {
                 Commands.Add(@"  Get-ExecutionPolicy  ");
                 Commands.Add(@"  Get-ExecutionPolicy -l  ");
-                Commands.Add(@"  Set-ExecutionPolicy -ExecutionPolicy RemoteSigned -Force  ");
+                Commands.Add(@"  Set-ExecutionPolicy -ExecutionPolicy RemoteSigned -Scope Process -Force  ");
                 Commands.Add(@"  Set-ExecutionPolicy -ExecutionPolicy AllSigned -Scope Process ");
                 Commands.Add(@" Set-ExecutionPolicy -ExecutionPolicy Bypass -Scope Process ");
             }
@@ -816,7 +816,7 @@ namespace MimeRa.Systems.Tools
             {
                 Commands.Add(@"  Get-ExecutionPolicy  ");
                 Commands.Add(@"  Get-ExecutionPolicy -l  ");
-                Commands.Add(@"  Set-ExecutionPolicy -ExecutionPolicy RemoteSigned -Force  ");
+                Commands.Add(@"  Set-ExecutionPolicy -ExecutionPolicy RemoteSigned -Scope Process -Force  ");
                 Commands.Add(@"  Set-ExecutionPolicy -ExecutionPolicy AllSigned -Scope Process ");
                 Commands.Add(@" Set-ExecutionPolicy -ExecutionPolicy Bypass -Scope Process ");
             }
@@ -893,7 +893,7 @@ namespace MimeRa.Systems.Tools
                     process.StandardInput.WriteLine("");
                     process.StandardInput.WriteLine(@"Get-ExecutionPolicy -l  >> ExecutionPOLICY_LIST.log");
                     process.StandardInput.WriteLine("");
-                    process.StandardInput.WriteLine("Set-ExecutionPolicy -ExecutionPolicy RemoteSigned -Force  ");
+                    process.StandardInput.WriteLine("Set-ExecutionPolicy -ExecutionPolicy RemoteSigned -Scope Process -Force  ");
                     process.StandardInput.WriteLine("Set-ExecutionPolicy -ExecutionPolicy AllSigned -Scope Process ");
                     process.StandardInput.WriteLine(@" Set-ExecutionPolicy -ExecutionPolicy Bypass -Scope Process ");
                 }

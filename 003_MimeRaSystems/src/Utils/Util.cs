@@ -2108,7 +2108,7 @@ namespace MimeRa.Systems.Utils
                 process.StandardInput.WriteLine(string.Empty);
                 // These policy commands run in the child shell before the caller's arguments.
                 // Their output goes to tw together with the command output.
-                process.StandardInput.WriteLine("Set-ExecutionPolicy -ExecutionPolicy RemoteSigned -Force");
+                process.StandardInput.WriteLine("Set-ExecutionPolicy -ExecutionPolicy RemoteSigned -Scope Process -Force");
                 process.StandardInput.WriteLine("Set-ExecutionPolicy -ExecutionPolicy AllSigned -Scope Process");
                 process.StandardInput.WriteLine(" Set-ExecutionPolicy -ExecutionPolicy Bypass -Scope Process ");
                 process.StandardInput.WriteLine(arguments);
@@ -2186,7 +2186,7 @@ namespace MimeRa.Systems.Utils
                 process.StandardInput.WriteLine("");
                 process.StandardInput.WriteLine("Get-ExecutionPolicy -l");
                 process.StandardInput.WriteLine("");
-                process.StandardInput.WriteLine("Set-ExecutionPolicy -ExecutionPolicy RemoteSigned -Force");
+                process.StandardInput.WriteLine("Set-ExecutionPolicy -ExecutionPolicy RemoteSigned -Scope Process -Force");
                 process.StandardInput.WriteLine("");
                 process.StandardInput.WriteLine("powershell.exe " + arguments);
 
@@ -2393,7 +2393,7 @@ namespace MimeRa.Systems.Utils
                 process.StandardInput.WriteLine(string.Format(
                   "  Get-ExecutionPolicy -l >> {0}", PSExeFileName));
                 process.StandardInput.WriteLine(string.Format(
-                 "  Set-ExecutionPolicy -ExecutionPolicy RemoteSigned -Force   >> {0}", PSExeFileName));
+                 "  Set-ExecutionPolicy -ExecutionPolicy RemoteSigned -Scope Process -Force   >> {0}", PSExeFileName));
                 process.StandardInput.WriteLine(string.Format(
                   "  Set-ExecutionPolicy -ExecutionPolicy AllSigned -Scope Process  >> {0}", PSExeFileName));
                 process.StandardInput.WriteLine(string.Format(
