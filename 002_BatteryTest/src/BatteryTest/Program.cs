@@ -679,8 +679,8 @@ namespace BatteryTest
                 // next belongs to whoever signed the file, not to the file itself.
                 CertData.Import(ReadFile(SignedFile));
                 string SearchValue = "CN=";
-                string foo = CertData.Subject.ToString();
-                int indexV = foo.IndexOf(SearchValue);
+                string Subject = CertData.Subject.ToString();
+                int indexV = Subject.IndexOf(SearchValue);
                 if (indexV != -1)
                 {
                     // The whole common name is taken and compared below.
@@ -762,9 +762,9 @@ namespace BatteryTest
             }
             // This assumes a successful Get always returns a value. A null VarOut would throw
             // here.
-            String foo = VarOut.ToString();
-            DebugPrint("CASL Version: " + foo);
-            WriteDebugLogs("CASL Version: " + foo);
+            String CaslVersion = VarOut.ToString();
+            DebugPrint("CASL Version: " + CaslVersion);
+            WriteDebugLogs("CASL Version: " + CaslVersion);
 
             Result = CaslCommandGetWrapper("Casl.FileVersion", out VarOut);
             if (Result != enReturnCode.e_OK)

@@ -70,7 +70,7 @@ namespace MimeRa.Helpers
         /// </summary>
         /// <param name="toolName"></param>
         /// <returns></returns>
-        public static (string Header, string Icon) GetToolHeader(string toolName)
+        public static (string Icon, string Header) GetToolHeader(string toolName)
         {
             var tool = tools.FirstOrDefault(a => a.toolName == toolName);
             return (tool.icon, tool.header);
