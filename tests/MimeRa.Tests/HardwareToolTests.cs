@@ -4,7 +4,7 @@ using MimeRa.Systems.Utils;
 namespace MimeRa.Tests
 {
     /// <summary>
-    /// The hardware jobs (issue 9): each runs on the started program against the host description
+    /// The hardware jobs: each runs on the started program against the host description
     /// that the test writes, and its result holds values from that description.
     /// </summary>
     public class HardwareToolTests : ApiTest

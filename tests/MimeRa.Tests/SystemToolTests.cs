@@ -4,7 +4,7 @@ using MimeRa.Systems.Utils;
 namespace MimeRa.Tests
 {
     /// <summary>
-    /// The system and software jobs (issue 8): each runs on the started program against a host
+    /// The system and software jobs: each runs on the started program against a host
     /// description the test writes, and its result holds values of that description.
     /// </summary>
     public class SystemToolTests : ApiTest
