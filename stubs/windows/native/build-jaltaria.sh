@@ -1,7 +1,7 @@
 #!/bin/sh
-# Builds the C stand-ins of the Windows DLLs that JaltaRia (005_JaltaRia) calls - hid.dll,
+# Builds the C stand-ins of the Windows DLLs that JaltaRia calls - hid.dll,
 # setupapi.dll, kernel32.dll - and the simulated sensor hub they share (libsensorhub.so) into
-# the folder given as the first argument (default: ./out/jaltaria). 005_JaltaRia/JaltaRia.csproj
+# the folder given as the first argument (default: ./out/jaltaria). JaltaRia/JaltaRia.csproj
 # runs it (off Windows) before it builds, and copies ./out/jaltaria beside the assemblies of every
 # project that references it.
 # Needs gcc and Debian's libjansson-dev.
