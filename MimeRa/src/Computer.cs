@@ -2481,7 +2481,6 @@ namespace MimeRa
             // The BCD dump always runs, even when bSkipSlow skips the slow sections.
             EnumBCD(sw);
             sw.Flush();
-            sw.Close();
         }
 
         /// <summary>

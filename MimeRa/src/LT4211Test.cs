@@ -72,12 +72,10 @@ namespace MimeRa
 
                 sw.WriteLine();
                 sw.Flush();
-                sw.Close();
             }
             catch (System.Exception e)
             {
-                // A failure before the close writes to the still-open log; a failure after Close
-                // makes this write throw out of the method.
+                // The log is still open here; it is closed below.
                 sw.WriteLine(" LT4211Test tool problem - " + e.Message);
             }
             finally

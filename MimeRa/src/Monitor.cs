@@ -337,8 +337,6 @@ namespace MimeRa
                     sw.WriteLine("  Number of optional EDID Extension Blocks: {0}", EDID[126]);
 
                     sw.WriteLine("  Checksum: {0,1:X2}h", EDID[127]);
-
-                    rkEDID.Close();
                 }
                 else
                 {
@@ -346,7 +344,6 @@ namespace MimeRa
                     // header with no data under it.
                     Console.WriteLine("  Problem Opening keyName: " + keyName + "\\Device Parameters");
                 }
-                rkEnum.Close();
             }
             else
             {

@@ -95,7 +95,6 @@ namespace MimeRa.Systems.Tools
                         Log.WriteLine($"Build OS            = {hpProSvsModBuildOS}");
                         Log.WriteLine($"Build ervicePack    = {hpProSvsModBuildServicePack}");
                         Log.WriteLine($"Build Version       = {hpProSvsModBuildVersion}");
-                        regKey.Close();
                     }
                 }
                 Log.WriteLine();
