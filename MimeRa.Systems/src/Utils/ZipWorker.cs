@@ -49,12 +49,9 @@ namespace MimeRa.Systems.Utils
                 }
             }
             try { await monitorTask; } catch (OperationCanceledException) { }
-            foreach (var kv in _sessions.ToArray())
+            foreach (var batchId in _sessions.Keys)
             {
-                if (_sessions.TryRemove(kv.Key, out var openSession))
-                {
-                    lock (openSession.SyncRoot) { openSession.Dispose(); }
-                }
+                CloseSession(batchId);
             }
             _logger.LogInformation("ZipWorker stopped.");
         }
