@@ -316,11 +316,18 @@ namespace MimeRa.Tests
         {
             DescribeWmi();
             Describe("registry.json", $$"""{ {{PowerShellEngine}} }""");
+            // The scan writes more than a pipe holds before it ends, and a warning.
+            string scan = string.Join(", ", Enumerable.Range(1, 1500).Select(i => $"\"Checked softpaq sp{150000 + i} against the reference list\""));
+            Describe("programs.json", $$"""
+                [ { "program": "powershell", "args": "*Analyzer_HPIA_01.ps1 -Action Scan*", "stdout": [ {{scan}}, "Scan finished" ],
+                    "stderr": "WARNING: debug output is on" } ]
+                """);
 
-            string result = await Run("/HPIA");
+            string result = await Task.Run(() => Run("/HPIA")).WaitAsync(TimeSpan.FromSeconds(120));
 
             Assert.Contains(@"HPIA file not found in the location C:\SWSetup\sp174326\HPImageAssistant.exe", result);
             Assert.Contains("Running the HPIA PS Script :Analyzer_HPIA_01.ps1", result);
+            Assert.Contains("Scan finished", result);
         }
     }
 }

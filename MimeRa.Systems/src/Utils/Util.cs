@@ -1823,9 +1823,9 @@ namespace MimeRa.Systems.Utils
                 process.StartInfo.RedirectStandardError = true;
                 process.Start();
 
-                // stderr is read fully before stdout. A process that fills the stdout pipe first
-                // can stall both sides until the timeout.
-                string errors = process.StandardError.ReadToEnd();
+                // stderr is read on a task while stdout is read below, so a process that fills
+                // either pipe cannot stall both sides.
+                Task<string> errorsTask = process.StandardError.ReadToEndAsync();
 
                 do
                 {
@@ -1842,6 +1842,7 @@ namespace MimeRa.Systems.Utils
                         tw.WriteLine(process.StandardOutput.ReadLine());
                     }
                 } while (!process.StandardOutput.EndOfStream);
+                string errors = errorsTask.Result;
                 TimeSpan maxExeTimeSpan = new TimeSpan(0, 5, 0);
 
                 if (!process.WaitForExit((int)maxExeTimeSpan.TotalMilliseconds))
