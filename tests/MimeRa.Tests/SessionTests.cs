@@ -121,8 +121,10 @@ namespace MimeRa.Tests
         [Fact]
         public async Task BatchIsSavedAsZipWithReportToolFilesAndThermalLog()
         {
-            // Above build 19042 the thermal zones are read through PowerShell.
-            Describe("wmi.json", SamplePc.Replace("19041", "22631"));
+            // Above build 19042 the thermal zones are read through PowerShell; a zone without a
+            // reading leaves empty cells in its rows.
+            Describe("wmi.json", SamplePc.Replace("19041", "22631").Replace("\"CurrentTemperature\": 3132 }",
+                "\"CurrentTemperature\": 3132 }, { \"InstanceName\": \"ACPI\\\\ThermalZone\\\\TZ01_0\" }"));
             Describe("registry.json", """
             { "HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\PowerShell\\1\\PowerShellEngine": { "ApplicationBase": { "type": "REG_EXPAND_SZ", "value": "%WINDOWS_STUBS_BIN%" } } }
             """);
@@ -156,6 +158,13 @@ namespace MimeRa.Tests
             await Task.Delay(3000);
             samples.Refresh();
             Assert.Equal(sampled, samples.Length);
+
+            // A tool run for the batch after its save goes into the same zip at the next save.
+            zip.Dispose();
+            await Run("/Service");
+            Assert.True((await Client().PostAsync("/SaveResult", null)).IsSuccessStatusCode);
+            using ZipArchive resaved = ZipFile.OpenRead(zipPath);
+            Assert.Equal(2, resaved.Entries.Count(e => e.Name == $"IDR_SN4711_{BatchId}.htm"));
         }
 
         [Fact]

@@ -338,8 +338,8 @@ namespace MimeRa.Systems.Service
                         else
                         {
                             // Min, max and average are taken over every row of the column. An
-                            // empty cell, such as one from a zone that appeared late, throws when
-                            // converted and sends control to the CSV catch.
+                            // empty cell, such as one from a zone that appeared late, reads as
+                            // null and counts as 0.
                             valueMIn.Add(dcValue.Min(column => Convert.ToDecimal(column.Field<string>(dc.ColumnName))).ToString());
                             valueMax.Add(dcValue.Max(column => Convert.ToDecimal(column.Field<string>(dc.ColumnName))).ToString());
                             valueAVG.Add(dcValue.Average(column => Convert.ToDecimal(column.Field<string>(dc.ColumnName))).ToString());
@@ -377,7 +377,9 @@ namespace MimeRa.Systems.Service
                     int tmpK = 0;
                     foreach (DataRow r in dtThermalsKCF.Rows)
                     {
-                        List<string> cells = r.ItemArray.Cast<string>().ToList();
+                        // A cell left empty (DBNull) by a late zone or an unparsable reading is
+                        // written as an empty string.
+                        List<string> cells = r.ItemArray.Select(cell => cell.ToString()).ToList();
                         String strTemp = string.Empty;
                         colCnt = 0;
                         foreach (var cr in r.ItemArray)

@@ -54,8 +54,8 @@ namespace MimeRa.Systems.Utils
         // Map To Static field
         private static readonly ConcurrentDictionary<string, SemaphoreSlim> _zipLocks = new();
         /// <summary>
-        /// Open archives keyed by zip path. Lookups and removals go by Path, but entries are never
-        /// removed from the list, even after disposal.
+        /// Open archives keyed by zip path. Every batch shares the list, so adding and saving read
+        /// and change it only under a lock on it; SaveZIPAsync removes the archives it disposes.
         /// </summary>
         public static List<ZIPEntity> zIPEntities = new List<ZIPEntity>();
 
@@ -280,7 +280,7 @@ namespace MimeRa.Systems.Utils
                         ZipArchiveMode.Create,
                         leaveOpen: false // Default is false
                     );
-                    zIPEntities.Add(new ZIPEntity
+                    lock (zIPEntities) zIPEntities.Add(new ZIPEntity
                     {
                         Path = filePath,
                         Archive = newZipArchive
@@ -292,7 +292,8 @@ namespace MimeRa.Systems.Utils
                     _logger.LogInformation("Zip file already exists at {FilePath}", filePath);
                    
                     // Check if there's already an open ZipArchive for the file path
-                    var existingZipEntity = zIPEntities.Where(a => a.Path == filePath).FirstOrDefault();
+                    ZIPEntity existingZipEntity;
+                    lock (zIPEntities) existingZipEntity = zIPEntities.Where(a => a.Path == filePath).FirstOrDefault();
                     if (existingZipEntity != null && existingZipEntity.Archive != null)
                     {
                         // If there is, return it
@@ -305,7 +306,7 @@ namespace MimeRa.Systems.Utils
                         ZipArchiveMode.Update,
                         leaveOpen: false
                     );
-                    zIPEntities.Add(new ZIPEntity
+                    lock (zIPEntities) zIPEntities.Add(new ZIPEntity
                     {
                         Path = filePath,
                         Archive = existingZipArchive
@@ -450,7 +451,7 @@ namespace MimeRa.Systems.Utils
                     try
                     {
                         // Dispose all zip archives for this file path
-                        foreach (var zipEntity in zIPEntities.Where(z => z.Path == filePath).ToList())
+                        foreach (var zipEntity in TakeZipEntities(filePath))
                         {
                             zipEntity.Archive?.Dispose();
                         }
@@ -466,7 +467,7 @@ namespace MimeRa.Systems.Utils
                 else
                 {
                     // Fallback if no semaphore exists
-                    foreach (var zipEntity in zIPEntities.Where(z => z.Path == filePath).ToList())
+                    foreach (var zipEntity in TakeZipEntities(filePath))
                     {
                         zipEntity.Archive?.Dispose();
                     }
@@ -554,6 +555,20 @@ namespace MimeRa.Systems.Utils
             {
                 // Errors are logged and not rethrown, so a bad DeveloperLog never fails the save.
                 _logger.LogError(ex, "Error adding DeveloperLog folder to zip");
+            }
+        }
+
+        /// <summary>
+        /// Removes the path's archives from the shared list and returns them, so that a later
+        /// AddFile for the batch opens the saved zip again instead of a disposed archive.
+        /// </summary>
+        private static List<ZIPEntity> TakeZipEntities(string filePath)
+        {
+            lock (zIPEntities)
+            {
+                List<ZIPEntity> taken = zIPEntities.Where(z => z.Path == filePath).ToList();
+                zIPEntities.RemoveAll(z => z.Path == filePath);
+                return taken;
             }
         }
 
