@@ -41,7 +41,9 @@ namespace MimeRa.Tests
                       "ConfigManagerErrorCode": 0, "Availability": null, "PNPClass": "Net", "HardwareID": [ "PCI\\VEN_8086&DEV_51F1&SUBSYS_00948086&REV_01" ] },
                     { "Name": "IXVEVO 5MP Camera", "DeviceID": "USB\\VID_30C9&PID_00AD&MI_00\\6&2D6B6BB&0&0000", "Description": "USB Video Device",
                       "Service": "usbvideo", "Status": "Error", "Manufacturer": "Microsoft", "ConfigManagerErrorCode": 28,
-                      "HardwareID": [ "USB\\VID_30C9&PID_00AD&REV_0005&MI_00" ] } ],
+                      "HardwareID": [ "USB\\VID_30C9&PID_00AD&REV_0005&MI_00" ] },
+                    { "Name": "Generic USB Hub", "DeviceID": "USB\\VID_05E3&PID_0610\\5&1A2B3C4D&0&1", "Service": "USBHUB3", "Status": "OK" },
+                    { "Name": "Generic USB Hub", "DeviceID": "USB\\VID_05E3&PID_0610\\5&1A2B3C4D&0&2", "Service": "USBHUB3", "Status": "OK" } ],
                 "Win32_SystemDriver": [ { "Name": "Netwtw10", "PathName": "C:\\WINDOWS\\system32\\drivers\\Netwtw10.sys" } ],
                 "Win32_PnPSignedDriver": [ { "Description": "Intel(R) Wi-Fi 6E AX211 160MHz", "DriverVersion": "23.60.0.10",
                                              "DriverDate": "20240605000000.******+000", "InfName": "oem42.inf" } ]
@@ -58,6 +60,8 @@ namespace MimeRa.Tests
             Assert.Contains("\"Version\"=\"10.1.19627.8423\"", result);
             Assert.Single(System.Text.RegularExpressions.Regex.Matches(result, @"\[Intel Chipset Settings"));
             Assert.Contains("Enumeration complete. 1 device(s) found.", result);
+            Assert.Contains(@"USB\VID_05E3&PID_0610\5&1A2B3C4D&0&1", result);
+            Assert.Contains(@"USB\VID_05E3&PID_0610\5&1A2B3C4D&0&2", result);
         }
 
         [Theory]

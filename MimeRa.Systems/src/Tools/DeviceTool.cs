@@ -87,22 +87,22 @@ namespace MimeRa.Systems.Tools
                         DevObj.ConfigManagerErrorCode = mgmtDeviceObj.GetPropertyValue(CONFIG_MGR_ERR_CODE)?.ToString() ?? " ";
                         DevObj.Availability = mgmtDeviceObj.GetPropertyValue(AVAILABILITY)?.ToString() ?? " ";
                         //Write it to a hashmap that we can update later
-                        //We take the name first, then populate further down the line
-                        DeviceDriverCollection[DevObj.Name] = DevObj;
+                        //Keyed by the device ID, so devices that share a name are all kept
+                        DeviceDriverCollection[DevObj.DeviceID] = DevObj;
                         //Add to these Maps to help with the merging later on.
                         if (DevObj.Service != null)
                         {
                             // Service and Description always hold at least " " by this point, so
                             // these null checks never skip. Devices with no service therefore
                             // share the " " key, and the last one enumerated owns it.
-                            serviceAndNameMergeMap[DevObj.Service] = DevObj.Name;
+                            serviceAndNameMergeMap[DevObj.Service] = DevObj.DeviceID;
                         }
                         if (DevObj.Description != null)
                         {
                             // Matching on Description is last-writer-wins as well. When several
                             // devices share a description, only one of them gets driver details
                             // from Win32_PnPSignedDriver.
-                            descriptionMergeMap[DevObj.Description] = DevObj.Name;
+                            descriptionMergeMap[DevObj.Description] = DevObj.DeviceID;
                         }
                     }
                 }
@@ -430,12 +430,12 @@ namespace MimeRa.Systems.Tools
                     // Convert.ToInt32 on the " " placeholder throws a FormatException. That
                     // happens when a device has no ConfigManagerErrorCode, and it aborts Run.
                     DevObj.ErrorString = this.GetDeviceProblemString(System.Convert.ToInt32(DevObj.ConfigManagerErrorCode));
-                    DeviceProblemCollection[DevObj.Name] = DevObj;
+                    DeviceProblemCollection[DevObj.DeviceID] = DevObj;
                 }
                 if (DevObj.Status == "Error")
                 {
                     DevObj.ErrorString = this.GetDeviceProblemString(System.Convert.ToInt32(DevObj.ConfigManagerErrorCode));
-                    DeviceProblemCollection[DevObj.Name] = DevObj;
+                    DeviceProblemCollection[DevObj.DeviceID] = DevObj;
                 }
             }
             log.WriteLine();

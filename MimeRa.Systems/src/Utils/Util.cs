@@ -331,13 +331,11 @@ namespace MimeRa.Systems.Utils
                 {
                     widths.Add(prop, prop.Length);
                 }
-                // The sorted list is keyed by the keyProp value, so rows print in that order. Two
-                // objects with the same key make Add throw, and the table is replaced by the
-                // exception text.
-                SortedList<string, CollectionObjectBase> sorted = new SortedList<string, CollectionObjectBase>();
+                // Rows print in the order of their keyProp value; objects with the same value,
+                // such as two devices of one name, keep their order and are all printed.
+                List<CollectionObjectBase> sorted = collection.Values.OrderBy(collectionObject => collectionObject.getPropertyValue(keyProp)).ToList();
                 foreach (CollectionObjectBase collectionObject in collection.Values)
                 {
-                    sorted.Add(collectionObject.getPropertyValue(keyProp), collectionObject);
                     foreach (string prop in fields)
                     {
                         // Each column width is the longest of the header and every value. For
@@ -379,7 +377,7 @@ namespace MimeRa.Systems.Utils
                 List<string> attribs = new List<string>();
 
                 //Write contents
-                foreach (CollectionObjectBase collectionObject in sorted.Values)
+                foreach (CollectionObjectBase collectionObject in sorted)
                 {
                     foreach (string prop in fields)
                     {
