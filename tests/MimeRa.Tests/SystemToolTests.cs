@@ -433,8 +433,10 @@ namespace MimeRa.Tests
             Assert.Matches(@"-- +\nError +\S+ \S+ +Microsoft-Windows-WLAN-AutoConfig +5002 *\nError +\S+ \S+ +Microsoft-Windows-WLAN-AutoConfig +10000 *\n", result);
         }
 
-        [Fact]
-        public async Task NetworkReportsAdaptersCommandsAndArchivesTheWlanReport()
+        [Theory]
+        [InlineData("437")]
+        [InlineData("850")]
+        public async Task NetworkReportsAdaptersCommandsAndArchivesTheWlanReport(string codePage)
         {
             string report = Path.Combine(HostFolder, "wlan-report-latest.html");
             Describe("wmi.json", $$"""
@@ -454,7 +456,9 @@ namespace MimeRa.Tests
             {
                 new { program = "ipconfig", args = "/all", stdout = "   IPv4 Address. . . . . . . . . . . : 10.20.30.40(Preferred)\r\n" },
                 new { program = "route", args = "print", stdout = "          0.0.0.0          0.0.0.0       10.20.30.1      10.20.30.40     25\r\n" },
-                new { program = "chcp", args = "", stdout = "Active code page: 437\r\n" },
+                new { program = "chcp", args = "", stdout = $"Active code page: {codePage}\r\n" },
+                new { program = "netsh", args = "interface ipv4 show subinterface",
+                      stdout = "   MTU  MediaSenseState   Bytes In  Bytes Out  Interface\r\n   1500                1  921534467   42118856  Wi-Fi\r\n" },
                 new { program = "netsh", args = "wlan show wlanreport", stdout = "Report written to: " + report + "\r\n",
                       files = new[] { new { path = report, text = "<html>wlan</html>" } } },
             }));
@@ -472,6 +476,8 @@ namespace MimeRa.Tests
             Assert.Single(System.Text.RegularExpressions.Regex.Matches(result, "InstallDir"));
             Assert.Single(System.Text.RegularExpressions.Regex.Matches(result, "fMinimizeConnections"));
             Assert.Contains("Network/wlan-report-latest.html", ArchivedFiles(json));
+            // Other than 437, 20127 or 65001 netsh runs in a cmd shell; its lines stay apart.
+            Assert.Matches(@"MediaSenseState +Bytes In +Bytes Out +Interface\r?\n +1500 ", result);
         }
     }
 }

@@ -632,13 +632,13 @@ namespace MimeRa.Systems.Tools
                 {
                     string? sline = myProcess.StandardOutput.ReadLine();
                     // In the cmd path, the output includes echoed prompts and command lines.
-                    // checkIgnoreString filters those out, and Log.Write keeps the line breaks the
-                    // shell already emitted.
+                    // checkIgnoreString filters those out, and each line kept is written on a
+                    // line of its own, as ReadLine drops its line break.
                     if (sCh.Equals(""))
                     {
                         if (checkIgnoreString(sline))
                         {
-                            Log.Write(" " + sline);
+                            Log.WriteLine(" " + sline);
                         }
                     }
                     else
@@ -701,7 +701,7 @@ namespace MimeRa.Systems.Tools
                     {
                         if (checkIgnoreString(sline))
                         {
-                            Log.Write(" " + sline);
+                            Log.WriteLine(" " + sline);
                         }
                     }
                     else
@@ -749,7 +749,7 @@ namespace MimeRa.Systems.Tools
                     {
                         if (checkIgnoreString(sline))
                         {
-                            Log.Write(" " + sline);
+                            Log.WriteLine(" " + sline);
                         }
                     }
                     else
@@ -798,7 +798,7 @@ namespace MimeRa.Systems.Tools
                     {
                         if (checkIgnoreString(sline))
                         {
-                            Log.Write(" " + sline);
+                            Log.WriteLine(" " + sline);
                         }
                     }
                     else
@@ -883,7 +883,7 @@ namespace MimeRa.Systems.Tools
                     {
                         if (checkIgnoreString(sline))
                         {
-                            Log.Write(" " + sline);
+                            Log.WriteLine(" " + sline);
                         }
                     }
                     else
@@ -932,7 +932,7 @@ namespace MimeRa.Systems.Tools
                     {
                         if (checkIgnoreString(sline))
                         {
-                            Log.Write(" " + sline);
+                            Log.WriteLine(" " + sline);
                         }
                     }
                     else
@@ -982,7 +982,7 @@ namespace MimeRa.Systems.Tools
                     {
                         if (checkIgnoreString(sline))
                         {
-                            Log.Write(" " + sline);
+                            Log.WriteLine(" " + sline);
                         }
                     }
                     else
