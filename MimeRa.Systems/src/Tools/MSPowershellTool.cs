@@ -866,7 +866,7 @@ namespace MimeRa.Systems.Tools
                 process.StartInfo.RedirectStandardOutput = true;
                 process.Start();
                 outStream = process.StandardOutput;
-                Task.Run(() =>
+                Task reader = Task.Run(() =>
                 {
                     while (true)
                     {
@@ -904,6 +904,8 @@ namespace MimeRa.Systems.Tools
                 var timeout = new TimeSpan(0, 5, 0);
                 if (process.WaitForExit((int)timeout.TotalMilliseconds))
                 {
+                    // The reader task has written the last line to tw once it ends.
+                    reader.Wait();
                     if (process.ExitCode != 0)
                     {
                         throw new Exception("Failed run... PowerShell command");

@@ -2077,10 +2077,10 @@ namespace MimeRa.Systems.Utils
                 process.Start();
                 System.IO.StreamReader sr = process.StandardOutput;
                 //read strems async
-                Task.Run(() =>
+                Task reader = Task.Run(() =>
                 {
-                    // The reader task writes to tw from another thread, at the same time as the
-                    // caller's later writes to tw.
+                    // The reader task writes to tw from another thread. When the process ends in
+                    // time, the caller waits for this task before it writes to tw again.
                     while (true)
                     {
                         try
@@ -2125,6 +2125,8 @@ namespace MimeRa.Systems.Utils
                 }
                 else
                 {
+                    // The reader task has written the last line to tw once it ends.
+                    reader.Wait();
                     if (process.ExitCode != 0)
                     {
                         throw new Exception("Failed run... PowerShell command");
@@ -2159,7 +2161,7 @@ namespace MimeRa.Systems.Utils
                 System.IO.StreamReader sr = process.StandardOutput;
 
                 //read streams async
-                Task.Run(() =>
+                Task reader = Task.Run(() =>
                 {
                     while (true)
                     {
@@ -2202,6 +2204,8 @@ namespace MimeRa.Systems.Utils
                 }
                 else
                 {
+                    // The reader task has written the last line to tw once it ends.
+                    reader.Wait();
                     if (process.ExitCode != 0)
                     {
                         throw new Exception("Failed run... PowerShell command");
