@@ -3,7 +3,8 @@
 # sftp.upload.example port 2222 and puts the batch's zip in the session's start directory.
 # This script (run as root; it may be run again) installs Debian's openssh-server if missing,
 # makes the test user (its home is the upload directory), starts a second sshd on 127.0.0.1:2222
-# with password login and SFTP only, and points sftp.upload.example at 127.0.0.1 in /etc/hosts.
+# with password login and SFTP only, points sftp.upload.example at 127.0.0.1 in /etc/hosts and
+# lists the server's keys for it in ~/.ssh/known_hosts.
 set -eu
 
 SFTP_USER="${SFTP_USER:-mimera}"
@@ -52,5 +53,16 @@ fi
 if ! grep -Eq '^[[:space:]]*127\.0\.0\.1[[:space:]].*\bsftp\.upload\.example\b' /etc/hosts; then
     echo "127.0.0.1 sftp.upload.example" >> /etc/hosts
 fi
+
+# The upload trusts the server only by its key in the user's ~/.ssh/known_hosts (UploadFile.cs),
+# so this user's file gets the keys of this server, in place of any earlier ones.
+mkdir -p "$HOME/.ssh"
+ssh-keygen -R "[sftp.upload.example]:2222" >/dev/null 2>&1 || true
+keys=""
+for i in 1 2 3 4 5; do
+    keys="$(ssh-keyscan -p 2222 sftp.upload.example 2>/dev/null)" && [ -n "$keys" ] && break
+    sleep 1
+done
+echo "$keys" >> "$HOME/.ssh/known_hosts"
 
 echo "SFTP server: sftp://$SFTP_USER@sftp.upload.example:2222 (password $SFTP_PASSWORD), uploads land in $UPLOAD_DIR"

@@ -59,6 +59,27 @@ namespace MimeRa.Tests
         }
 
         [Fact]
+        public async Task UploadToAServerWhoseKeyIsNotTheKnownOneIsRefused()
+        {
+            string home = Environment.GetEnvironmentVariable("HOME");
+            Directory.CreateDirectory(Path.Combine(HostFolder, ".ssh"));
+            File.WriteAllText(Path.Combine(HostFolder, ".ssh", "known_hosts"),
+                "[sftp.upload.example]:2222 ssh-ed25519 AAAAC3NzaC1lZDI1NTE5AAAAIJEx+3D5Rh+fVQxS2TdeuJ2lEBtcVl0j/w0NmGDEOeSb\n");
+            SetEnvironment("HOME", HostFolder);
+            try
+            {
+                (string zip, JsonElement result) = await SaveAndUpload(Password);
+
+                Assert.False(result.GetProperty("status").GetBoolean());
+                Assert.Equal("Host key could not be verified.", result.GetProperty("message").GetString());
+            }
+            finally
+            {
+                SetEnvironment("HOME", home);
+            }
+        }
+
+        [Fact]
         public async Task UploadWithAWrongPasswordReportsFailure()
         {
             (string zip, JsonElement result) = await SaveAndUpload("not-the-password");

@@ -1,4 +1,5 @@
 using Renci.SshNet;
+using Renci.SshNet.Common;
 using Microsoft.SharePoint.Client;
 using System;
 using System.IO;
@@ -31,6 +32,7 @@ namespace MimeRa.Systems.Utils
 
             using (SftpClient sftp = new SftpClient("sftp.upload.example",2222, username, password))
             {
+                sftp.HostKeyReceived += TrustKnownHostOnly;
                 try
                 {
                     sftp.Connect();
@@ -50,6 +52,21 @@ namespace MimeRa.Systems.Utils
                 }
             }
             return (true, "File Uploaded Successfully.");
+        }
+
+        /// <summary>
+        /// Trusts the server only when the user's .ssh\known_hosts lists its key for the host, as
+        /// "[host]:port" when the port is not 22, so credentials and logs go to no other server.
+        /// </summary>
+        private static void TrustKnownHostOnly(object sender, HostKeyEventArgs e)
+        {
+            ConnectionInfo server = ((BaseClient)sender).ConnectionInfo;
+            string host = server.Port == 22 ? server.Host : $"[{server.Host}]:{server.Port}";
+            string knownHosts = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ssh", "known_hosts");
+            string key = Convert.ToBase64String(e.HostKey);
+            e.CanTrust = System.IO.File.Exists(knownHosts) && System.IO.File.ReadLines(knownHosts)
+                .Select(line => line.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+                .Any(fields => fields.Length >= 3 && fields[0].Split(',').Contains(host) && fields[2] == key);
         }
 
         /// <summary>
@@ -223,6 +240,7 @@ namespace MimeRa.Systems.Utils
             string sourceFilename = archive.GetZipArchivePath(batchId);
             using (SftpClient sftp = new SftpClient("sftp.upload.example",2222, username, password))
             {
+                sftp.HostKeyReceived += TrustKnownHostOnly;
                 try
                 {
                     sftp.Connect();
