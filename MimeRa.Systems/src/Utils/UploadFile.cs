@@ -97,7 +97,7 @@ namespace MimeRa.Systems.Utils
                 string sourceFilename = archive.GetZipArchivePath(batchId);
 
                 string siteUrl = "https://portal.example/";
-                string libraryTitle = "Shared%20Documents/Detailed%20Logs%20Folder/";
+                string folderUrl = "/Shared Documents/Detailed Logs Folder";
                 using (var context = new ClientContext(siteUrl))
                 {
                     Web web = context.Web;
@@ -108,7 +108,7 @@ namespace MimeRa.Systems.Utils
                     context.ExecuteQuery();
 
 
-                    var list = context.Web.Lists.GetByTitle(libraryTitle);
+                    var folder = context.Web.GetFolderByServerRelativeUrl(folderUrl);
                     FileCreationInformation fI = new FileCreationInformation();
                     // Reads the whole zip into memory, so the memory used grows with the size of
                     // the bundle.
@@ -116,7 +116,7 @@ namespace MimeRa.Systems.Utils
                     fI.Overwrite = true;
                     var BatchFileName = Path.GetFileName(sourceFilename);
                     fI.Url = BatchFileName;
-                    Microsoft.SharePoint.Client.File upload = list.RootFolder.Files.Add(fI);
+                    Microsoft.SharePoint.Client.File upload = folder.Files.Add(fI);
                     upload.ListItemAllFields.Update();
                     context.Load(upload);
                     context.ExecuteQuery();

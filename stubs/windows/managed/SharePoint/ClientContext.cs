@@ -38,17 +38,7 @@ namespace Microsoft.SharePoint.Client
     {
         public string Title { get; }
 
-        public ListCollection Lists { get; } = new ListCollection();
-    }
-
-    public class ListCollection : ClientObject
-    {
-        public List GetByTitle(string title) => new List();
-    }
-
-    public class List : ClientObject
-    {
-        public Folder RootFolder { get; } = new Folder();
+        public Folder GetFolderByServerRelativeUrl(string serverRelativeUrl) => new Folder();
     }
 
     public class Folder : ClientObject
